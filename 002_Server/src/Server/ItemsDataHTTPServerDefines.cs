@@ -1,0 +1,8 @@
+namespace EvroVio
+{
+internal class ItemsDataHTTPServerDefines
+{
+    public const int MESSAGE_ERROR_PROGRESS_BASE = -1000;
+    public const int MESSAGE_ERROR_PROGRESS_RANGE = 100;
+}
+}

@@ -1,0 +1,20 @@
+namespace EvroVio
+{
+    //-----------------------------------------------------------------------------
+    public class TMeasurementTypeHelper
+    {
+        public static bool Expert_KeepProcessing(TMeasurementType MeasurementType)
+        {
+            switch (MeasurementType)
+            {
+                case TMeasurementType.Cardio5:
+                case TMeasurementType.RR:
+                case TMeasurementType.HolterBP:
+                case TMeasurementType.HolterX2:
+                    return true;
+            }
+            return false;
+        }
+    }
+    //-----------------------------------------------------------------------------
+}
