@@ -10,7 +10,7 @@ using System.Threading;
 using System.Web;
 using System.Xml;
 using Utils;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip;
 using EvroVio;
 using DevicesServer;
@@ -348,7 +348,7 @@ namespace ItemsDataServer
                         fileStream.Read(buffer, 0, size);
                         entry.Size = size;
                         crc.Reset();
-                        crc.Update(buffer, 0, size);
+                        crc.Update(new ArraySegment<byte>(buffer, 0, size));
                         entry.Crc = crc.Value;
                         dst.PutNextEntry(entry);
                         dst.Write(buffer, 0, size);
@@ -1178,7 +1178,7 @@ namespace ItemsDataServer
                                   fileStream.Read(buffer, 0, file_length);
                                   entry.Size = file_length;
                                   crc.Reset();
-                                  crc.Update(buffer, 0, file_length);
+                                  crc.Update(new ArraySegment<byte>(buffer, 0, file_length));
                                   entry.Crc = crc.Value;
                                   dst_stream.PutNextEntry(entry);
                                   dst_stream.Write(buffer, 0, file_length);
@@ -1201,7 +1201,7 @@ namespace ItemsDataServer
                                   entry.DateTime = DateTime.Now;
                                   entry.Size = file_length;
                                   crc.Reset();
-                                  crc.Update(buffer, 0, file_length);
+                                  crc.Update(new ArraySegment<byte>(buffer, 0, file_length));
                                   entry.Crc = crc.Value;
                                   dst_stream.PutNextEntry(entry);
                                   dst_stream.Write(buffer, 0, file_length);
@@ -1348,7 +1348,7 @@ namespace ItemsDataServer
                         finally { Directory.Delete(TempMeasurementFolder, true); }
 
                       }
-                      catch (ZipAuthenticationException)
+                      catch (ZipException)
                       {
                         SendError(HttpStatusCode.Unauthorized, "Authentication is failed");
                         return true;

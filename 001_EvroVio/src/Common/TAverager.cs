@@ -31,16 +31,16 @@ namespace unitChanels
             {
                 for (int j = 0; j < Sample_Count; j++)
                 {
-                    int i = CH << 1;
+                    int i = (j * ChannelsCount + CH) << 1;
                     Int16 S = (Int16)(BA[i] | (BA[i + 1] << 8));
                     AverageSums[CH] -= Buffer[CH][Pos];
+                    AverageSums[CH] += S;
+                    Buffer[CH][Pos] = S;
                     Pos++;
                     if (Pos >= Size)
                     {
                         Pos = 0;
                     }
-                    AverageSums[CH] += S;
-                    Buffer[CH][Pos] = S;
 
                     S -= (Int16)(AverageSums[CH] / Size);
                     BA[i] = (byte)(S & 0xFF);

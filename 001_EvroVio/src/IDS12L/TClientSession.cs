@@ -12,7 +12,7 @@ using System.Xml;
 using System.Net.Sockets;
 
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 
 using EvroVio;
 using SocketConnection;
@@ -1417,7 +1417,7 @@ public class TClientSession
 
                                   Entry.Size = size;
                                   crc.Reset();
-                                  crc.Update(buf, 0, size);
+                                  crc.Update(new ArraySegment<byte>(buf, 0, size));
                                   Entry.Crc = crc.Value;
 
                                   OutStream.PutNextEntry(Entry);
@@ -2369,7 +2369,7 @@ public class TClientSession
           Entry.DateTime = DateTime.Now;
         Entry.Size = size;
         crc.Reset();
-        crc.Update(buf, 0, size);
+        crc.Update(new ArraySegment<byte>(buf, 0, size));
         Entry.Crc = crc.Value;
 
         OutStream.PutNextEntry(Entry);

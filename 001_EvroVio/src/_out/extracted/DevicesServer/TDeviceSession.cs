@@ -20,7 +20,7 @@ using System.Windows.Forms;
 using SocketConnection;
 using ComponentAce.Compression.Libs.zlib;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using MeasurementDevices;
 using EvroVio;
 using ExpertsServer;
@@ -225,7 +225,7 @@ namespace DevicesServer
                                                         // sucessfully stored
                                                         TConnection.Connection_WriteDescriptor(Connection, 0);
                                                     }
-                                                    catch (ZipAuthenticationException)
+                                                    catch (ZipException)
                                                     {
                                                         TConnection.Connection_WriteDescriptor(Connection, -13);
                                                         throw;
@@ -265,7 +265,7 @@ namespace DevicesServer
                                                     // sucessfully stored
                                                     TConnection.Connection_WriteDescriptor(Connection, 0);
                                                 }
-                                                catch (ZipAuthenticationException)
+                                                catch (ZipException)
                                                 {
                                                     TConnection.Connection_WriteDescriptor(Connection, -13);
                                                 }
@@ -374,7 +374,7 @@ namespace DevicesServer
                                                                                         FS.Read(B1, 0, Size1);
                                                                                         Entry.Size = Size1;
                                                                                         Checksum.Reset();
-                                                                                        Checksum.Update(B1, 0, Size1);
+                                                                                        Checksum.Update(new ArraySegment<byte>(B1, 0, Size1));
                                                                                         Entry.Crc = Checksum.Value;
                                                                                         ZOS.PutNextEntry(Entry);
                                                                                         ZOS.Write(B1, 0, Size1);
@@ -514,7 +514,7 @@ namespace DevicesServer
                                                                                             FS.Read(B1, 0, Size1);
                                                                                             Entry.Size = Size1;
                                                                                             Checksum.Reset();
-                                                                                            Checksum.Update(B1, 0, Size1);
+                                                                                            Checksum.Update(new ArraySegment<byte>(B1, 0, Size1));
                                                                                             Entry.Crc = Checksum.Value;
                                                                                             ZOS.PutNextEntry(Entry);
                                                                                             ZOS.Write(B1, 0, Size1);
@@ -673,7 +673,7 @@ namespace DevicesServer
                                                                                                 FS.Read(B1, 0, Size1);
                                                                                                 Entry.Size = Size1;
                                                                                                 Checksum.Reset();
-                                                                                                Checksum.Update(B1, 0, Size1);
+                                                                                                Checksum.Update(new ArraySegment<byte>(B1, 0, Size1));
                                                                                                 Entry.Crc = Checksum.Value;
                                                                                                 Entry.DosTime = TMSDosTimeConverter.ToDosTime(File.GetLastWriteTime(S));
                                                                                                 ZOS.PutNextEntry(Entry);
@@ -704,7 +704,7 @@ namespace DevicesServer
                                                                                             Entry.DateTime = DateTime.Now;
                                                                                             Entry.Size = Size1;
                                                                                             Checksum.Reset();
-                                                                                            Checksum.Update(B1, 0, Size1);
+                                                                                            Checksum.Update(new ArraySegment<byte>(B1, 0, Size1));
                                                                                             Entry.Crc = Checksum.Value;
                                                                                             Entry.DosTime = TMSDosTimeConverter.ToDosTime(File.GetLastWriteTime(FileName));
                                                                                             ZOS.PutNextEntry(Entry);
@@ -1187,7 +1187,7 @@ namespace DevicesServer
                                                                             FS.Read(B1, 0, Size1);
                                                                             Entry.Size = Size1;
                                                                             Checksum.Reset();
-                                                                            Checksum.Update(B1, 0, Size1);
+                                                                            Checksum.Update(new ArraySegment<byte>(B1, 0, Size1));
                                                                             Entry.Crc = Checksum.Value;
                                                                             ZOS.PutNextEntry(Entry);
                                                                             ZOS.Write(B1, 0, Size1);
@@ -1307,7 +1307,7 @@ namespace DevicesServer
                                                             // sucessfully stored
                                                             TConnection.Connection_WriteDescriptor(Connection, 0);
                                                         }
-                                                        catch (ZipAuthenticationException)
+                                                        catch (ZipException)
                                                         {
                                                             TConnection.Connection_WriteDescriptor(Connection, -13);
                                                             throw;
@@ -1362,7 +1362,7 @@ namespace DevicesServer
                                                             // sucessfully stored
                                                             TConnection.Connection_WriteDescriptor(Connection, 0);
                                                         }
-                                                        catch (ZipAuthenticationException)
+                                                        catch (ZipException)
                                                         {
                                                             TConnection.Connection_WriteDescriptor(Connection, -13);
                                                             throw;
@@ -1427,7 +1427,7 @@ namespace DevicesServer
                                                             // sucessfully stored
                                                             TConnection.Connection_WriteDescriptor(Connection, 0);
                                                         }
-                                                        catch (ZipAuthenticationException)
+                                                        catch (ZipException)
                                                         {
                                                             TConnection.Connection_WriteDescriptor(Connection, -13);
                                                             throw;
@@ -1599,7 +1599,7 @@ namespace DevicesServer
                                                             // sucessfully stored
                                                             TConnection.Connection_WriteDescriptor(Connection, 0);
                                                         }
-                                                        catch (ZipAuthenticationException)
+                                                        catch (ZipException)
                                                         {
                                                             TConnection.Connection_WriteDescriptor(Connection, -13);
                                                             throw;
@@ -1665,7 +1665,7 @@ namespace DevicesServer
                                                             // sucessfully stored
                                                             TConnection.Connection_WriteDescriptor(Connection, 0);
                                                         }
-                                                        catch (ZipAuthenticationException)
+                                                        catch (ZipException)
                                                         {
                                                             TConnection.Connection_WriteDescriptor(Connection, -13);
                                                             throw;
@@ -1735,7 +1735,7 @@ namespace DevicesServer
                                                             // sucessfully stored
                                                             TConnection.Connection_WriteDescriptor(Connection, 0);
                                                         }
-                                                        catch (ZipAuthenticationException)
+                                                        catch (ZipException)
                                                         {
                                                             TConnection.Connection_WriteDescriptor(Connection, -13);
                                                             throw;
@@ -1807,7 +1807,7 @@ namespace DevicesServer
                                                             // sucessfully stored
                                                             TConnection.Connection_WriteDescriptor(Connection, 0);
                                                         }
-                                                        catch (ZipAuthenticationException)
+                                                        catch (ZipException)
                                                         {
                                                             TConnection.Connection_WriteDescriptor(Connection, -13);
                                                             throw;
@@ -2400,7 +2400,7 @@ namespace DevicesServer
                                                     {
                                                         Measurements_SaveFileStream(MemoryStream, DeviceID, DeviceFolder, out MeasurementsFolder);
                                                     }
-                                                    catch (ZipAuthenticationException)
+                                                    catch (ZipException)
                                                     {
                                                         TConnection.Connection_WriteDescriptor(Connection, -13);
                                                         throw;
@@ -2454,7 +2454,7 @@ namespace DevicesServer
                                                     {
                                                         Measurements_SaveFileStream(MemoryStream, DeviceID, DeviceFolder, out MeasurementsFolder);
                                                     }
-                                                    catch (ZipAuthenticationException)
+                                                    catch (ZipException)
                                                     {
                                                         TConnection.Connection_WriteDescriptor(Connection, -13);
                                                         throw;
@@ -2518,7 +2518,7 @@ namespace DevicesServer
                                                     {
                                                         Measurements_SaveFileStream(MemoryStream, DeviceID, DeviceFolder, out MeasurementsFolder);
                                                     }
-                                                    catch (ZipAuthenticationException)
+                                                    catch (ZipException)
                                                     {
                                                         TConnection.Connection_WriteDescriptor(Connection, -13);
                                                         throw;
@@ -2572,7 +2572,7 @@ namespace DevicesServer
                                                     {
                                                         Measurements_SaveFileStream(MemoryStream, DeviceID, DeviceFolder, out MeasurementsFolder);
                                                     }
-                                                    catch (ZipAuthenticationException)
+                                                    catch (ZipException)
                                                     {
                                                         TConnection.Connection_WriteDescriptor(Connection, -13);
                                                         throw;
@@ -2637,7 +2637,7 @@ namespace DevicesServer
                                                         Measurement_SaveFileStream(MemoryStream, DeviceID, DeviceFolder, out MeasurementName);
                                                         MeasurementFolder = DeviceFolder + "/" + TMeasurementDevice.MeasurementsFolder + "/" + MeasurementName;
                                                     }
-                                                    catch (ZipAuthenticationException)
+                                                    catch (ZipException)
                                                     {
                                                         TConnection.Connection_WriteDescriptor(Connection, -13);
                                                         throw;

@@ -1,0 +1,5 @@
+namespace EvroVio {
+    // an ECG interpretation server
+    public interface IESNServer {
+    }
+}

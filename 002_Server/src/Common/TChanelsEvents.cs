@@ -1,0 +1,4 @@
+namespace unitChanels {
+    public delegate void TOnAddSelectionsEvent(int[] Selections);
+    public delegate void TOnBeforeAddSelectionsEvent();
+}

@@ -1,0 +1,6 @@
+namespace MeasurementDevices {
+    public enum TMeasurementDeviceRole {
+        Ambulance = 0,
+        Private
+    }
+}

@@ -1,0 +1,115 @@
+using System;
+
+namespace ExpertsServer {
+    public enum TMeasurementProcessPriority {
+        Unknown = -1,
+        Normal = 0,
+        Minor,
+        Major,
+        Critical
+    }
+
+    public enum TMeasurementProcessType {
+        Diagnose = 0,
+        Consultancy
+    }
+
+    public enum TMeasurementProcessResultCode {
+        NotProcessed = 0,
+        Succeeded,
+        CancelledBySender,
+        Cancelled,
+        CancelledByTimeout,
+        Errored,
+        Unknown,
+        Redirected
+    }
+
+    public class TMeasurementProcessResult {
+        public TMeasurementProcessResultCode Code = TMeasurementProcessResultCode.Unknown;
+        public byte[] Data = null;
+    }
+
+    public enum TMeasurementProcessStatus {
+        Dispatched = 0,
+        Processing,
+        SentToExpert,
+        ArrivedToExpert,
+        Completed,
+        Unknown,
+        Dispatching
+    }
+
+    public enum TDispatchExpertPolicy {
+        None = 0,
+        FFEP,
+        FFZEP,
+        Ekaterinburg,
+        Arkhangelsk,
+        Moscow,
+        Unknown,
+        ToAllSites
+    }
+
+    public enum TDispatchExpertOption {
+        None = 0,
+        LocalLevelOnly,
+        ExceptLevel0
+    }
+
+    public enum TExpertWorkMode {
+        Home = 0,
+        WorkNoBillingTransactions
+    }
+
+    public enum TExpertsOrderStatus {
+        SucceededProcessByExpert = 3
+    }
+
+    // message types of the expert's log (elements "MSG" + value)
+    public enum TOperationMessageType {
+        omevLogin = 0,
+        omevLogout,
+        omevSetWorkMode,
+        omevProcessMeasurement,
+        omevProcessMeasurementWithPriority,
+        omevMeasurementProcessIsArrived,
+        omevMeasurementProcessIsProcessing,
+        omevMeasurementProcessIsFinished,
+        omevRequestExpertConsultancy,
+        omevRedirect,
+        omevSendTextMessageToExpert
+    }
+
+    public class TExpertTextMessage {
+        public string SenderID = "";
+        public string Message = "";
+    }
+
+    public class TExpertVoiceMessage {
+        public string SenderID = "";
+        public byte[] Message = null;
+    }
+
+    public class ExpertsServerDefines {
+        public static int CheckMessage(int Message) {
+            if (Message < 0) throw new Exception("Error message is received from expert, errorcode: " + Message.ToString());
+            return Message;
+        }
+    }
+}
+
+namespace MeasurementExperts {
+    public enum TMeasurementExpertRole {
+        Expert = 0,
+        CITOExpert,
+        CITOOnlyExpert,
+        CITOCardiolog,
+        CITOOnlyCardiolog,
+        Redispatcher
+    }
+
+    public enum TExpertPhoneCallAcceptability {
+        CITOOnly = 0
+    }
+}

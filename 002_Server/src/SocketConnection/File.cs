@@ -1,0 +1,7 @@
+namespace Utils {
+    public static class File {
+        public static bool Exists(string Path) {
+            return System.IO.File.Exists(Path);
+        }
+    }
+}
