@@ -35,7 +35,7 @@ namespace MeasurementExperts
   /// <summary>
   /// Карточка эксперта
   /// </summary>
-  public class TMeasurementExpert 
+  public class TMeasurementExpert : IDisposable
 	{
     #region Создание экземпляра 
     public const string LogFolderName = "LOG"; 
@@ -307,6 +307,20 @@ namespace MeasurementExperts
       }       
     }
     #endregion  
+    #region State
+    /// <summary>
+    /// Состояние эксперта: меньше нуля - неактивен
+    /// </summary>
+    public int State
+    {
+      get
+      {
+        XmlNode Node = XmlDoc.DocumentElement.SelectSingleNode("State");
+        if(Node == null) return 0;
+        return Convert.ToInt32(Node.InnerText);
+      }
+    }
+    #endregion
     #region Дополнительные поля 
     public string GetProperty(string PropertyName)
     {

@@ -840,7 +840,7 @@ namespace EvroVio
 
             public void Load()
             {
-                String FileName = Path.GetDirectoryName(Application.ExecutablePath) + "\\..\\CFG\\Plugin.ini";
+                String FileName = Path.GetDirectoryName(Application.ExecutablePath) + "/../CFG/Plugin.ini";
                 if (Utils.File.Exists(FileName))
                 {
                     Utils.IniFile Config = new Utils.IniFile(FileName);

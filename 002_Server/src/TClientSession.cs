@@ -18,13 +18,14 @@ using ExpertsServer;
 using MeasurementDevices;
 using MeasurementExperts;
 using MeasurementObjects;
-using CGMService.MIS;
-using CGMService.MIS.ECP;
+using ElviTro.MIS;
+using ElviTro.MIS.ECP;
 using System.Net.Http;
 using System.Collections;
 using System.Threading.Tasks;
 using System.Net.Http.Headers;
 using File = System.IO.File;
+using TMeasurementExpertStatus = ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus;
 
 namespace ItemsDataServer
 {
@@ -82,7 +83,7 @@ namespace ItemsDataServer
           string url = HttpUtility.UrlDecode(RequestURL.AbsolutePath);
           string APP_PATH = "/miocard";
           if (url.StartsWith(APP_PATH)) url = url.Substring(APP_PATH.Length);
-          string[] F = url.Split("/");
+          string[] F = url.Split('/');
           string S1 = F[1];
           string S2 = F[2];
 
@@ -120,7 +121,7 @@ namespace ItemsDataServer
             {
               url = Directory.GetCurrentDirectory() + "/.." + url;
               var GUID = F[3];
-              FileName = TCGMService.ObjectsFolder + "/" + GUID;
+              FileName = TElviTro.ObjectsFolder + "/" + GUID;
               flPath = true;
             }
             else if (S2.Equals("Programs"))
@@ -183,7 +184,7 @@ namespace ItemsDataServer
             Directory.CreateDirectory(TempMeasurementFolder);
 
             // Записать параметры запроса в файл Request.xml
-            string RequestFileName = TempMeasurementFolder + "\\Request.xml";
+            string RequestFileName = TempMeasurementFolder + "/Request.xml";
             XmlTextWriter RequestWriter = new(RequestFileName, Encoding.GetEncoding(1251));
             try
             {
@@ -205,7 +206,7 @@ namespace ItemsDataServer
             finally { RequestWriter.Close(); }
 
             // Создать файл Progress.xml
-            string ProgressFileName = TempMeasurementFolder + "\\Progress.xml";
+            string ProgressFileName = TempMeasurementFolder + "/Progress.xml";
             RequestWriter = new(ProgressFileName, Encoding.GetEncoding(1251));
             try
             {
@@ -248,7 +249,7 @@ namespace ItemsDataServer
                   {
                     modifyDateTime = DateTime.Now;
                   }
-                  string FileName = Path.GetFileName(TCGMService.FileSystem_Path_Normalize(entry.Name));
+                  string FileName = Path.GetFileName(TElviTro.FileSystem_Path_Normalize(entry.Name));
                   if ((FileName != string.Empty) && (FileName != ""))
                   {
                     string DestFileName = TempMeasurementFolder + "/" + FileName;
@@ -405,7 +406,7 @@ namespace ItemsDataServer
         string url = HttpUtility.UrlDecode(RequestURL.AbsolutePath);
         string APP_PATH = "/myocardsmp";
         if (url.StartsWith(APP_PATH)) url = url.Substring(APP_PATH.Length);
-        string[] F = url.Split("/");
+        string[] F = url.Split('/');
         NameValueCollection Parameters = HttpUtility.ParseQueryString(RequestURL.Query);
 
         Version = Connection.Request.Headers["Accept"];
@@ -588,9 +589,9 @@ namespace ItemsDataServer
                     ZipEntry entry;
                     while ((entry = src.GetNextEntry()) != null)
                     {
-                      origin = Path.GetDirectoryName(EvroVio.TCGMService.FileSystem_Path_Normalize(entry.Name));
-                      sDeviceFolder = EvroVio.TCGMService.DevicesFolder + "/" + origin;
-                      string FileName = Path.GetFileName(EvroVio.TCGMService.FileSystem_Path_Normalize(entry.Name));
+                      origin = Path.GetDirectoryName(EvroVio.TElviTro.FileSystem_Path_Normalize(entry.Name));
+                      sDeviceFolder = EvroVio.TElviTro.DevicesFolder + "/" + origin;
+                      string FileName = Path.GetFileName(EvroVio.TElviTro.FileSystem_Path_Normalize(entry.Name));
                       if ((FileName != string.Empty) && (FileName != ""))
                       {
                         if (!flLocked)
@@ -665,7 +666,7 @@ namespace ItemsDataServer
                 string C = F[3];
                 if (C.Equals("Descriptor"))
                 {
-                  string DevicePath = EvroVio.TCGMService.DevicesFolder + "/" + DeviceID;
+                  string DevicePath = EvroVio.TElviTro.DevicesFolder + "/" + DeviceID;
                   string descFileName = DevicePath + "/" + TMeasurementDevice.DeviceFileName;
                   byte[] descFile;
                   TNamedLock Lock = TNamedLock.Lock(DevicePath);
@@ -717,9 +718,9 @@ namespace ItemsDataServer
                     ZipEntry entry;
                     while ((entry = src.GetNextEntry()) != null)
                     {
-                      origin = Path.GetDirectoryName(EvroVio.TCGMService.FileSystem_Path_Normalize(entry.Name));
-                      sExpertFolder = EvroVio.TCGMService.ExpertsFolder + "/" + origin;
-                      string FileName = Path.GetFileName(EvroVio.TCGMService.FileSystem_Path_Normalize(entry.Name));
+                      origin = Path.GetDirectoryName(EvroVio.TElviTro.FileSystem_Path_Normalize(entry.Name));
+                      sExpertFolder = EvroVio.TElviTro.ExpertsFolder + "/" + origin;
+                      string FileName = Path.GetFileName(EvroVio.TElviTro.FileSystem_Path_Normalize(entry.Name));
                       if ((FileName != string.Empty) && (FileName != ""))
                       {
                         if (!flLocked)
@@ -795,7 +796,7 @@ namespace ItemsDataServer
                 string exS = F[3];
                 if (exS.Equals("Descriptor"))
                 {
-                  string ExpertPath = EvroVio.TCGMService.ExpertsFolder + "/" + ExpertID;
+                  string ExpertPath = EvroVio.TElviTro.ExpertsFolder + "/" + ExpertID;
                   string descFileName = ExpertPath + "/" + TMeasurementExpert.ExpertFileName;
                   byte[] descFile;
                   TNamedLock Lock = TNamedLock.Lock(ExpertPath);
@@ -1048,7 +1049,7 @@ namespace ItemsDataServer
                     else ObjectID = Convert.ToInt32(ObjectIDString);
                     int MeasurementType = Convert.ToInt32(Parameters.Get("MeasurementType"));
 
-                    string OFolder = EvroVio.TCGMService.ObjectsFolder + "/" + ObjectIDString;
+                    string OFolder = EvroVio.TElviTro.ObjectsFolder + "/" + ObjectIDString;
                     string result;
                     TNamedLock Lock = TNamedLock.Lock(OFolder);
                     try
@@ -1142,7 +1143,7 @@ namespace ItemsDataServer
                   int oid;
                   Server.DevicesServer.ESNServer.GetMeasurementObject(id, out oid, ref flCancel);
                   string objid = Convert.ToString(oid);
-                  string objpath = EvroVio.TCGMService.ObjectsFolder + "/" + objid;
+                  string objpath = EvroVio.TElviTro.ObjectsFolder + "/" + objid;
                   string sObjFilePath = objpath + "/" + TMeasurementObject.MeasurementsFolder + "/" + ohex;
                   string sObjFileDesc = objid + "/" + TMeasurementObject.MeasurementsFolder + "/" + ohex;
                   MemoryStream dst = new MemoryStream();
@@ -1258,11 +1259,11 @@ namespace ItemsDataServer
                 }
 
                 // Проверить блокировку ресурса DeviceID (если есть - вернуть HTTP 423 "Locked")
-                string path = EvroVio.TCGMService.DevicesFolder + "/" + DeviceItem.DeviceID;
+                string path = EvroVio.TElviTro.DevicesFolder + "/" + DeviceItem.DeviceID;
                 TNamedLock Lock = TNamedLock.TryLock(path, 60000);
                 if (Lock == null)
                 {
-                  SendError(HttpStatusCode.Locked, "Device is busy: " + DeviceItem.DeviceID);
+                  SendError((HttpStatusCode)423, "Device is busy: " + DeviceItem.DeviceID);
                   return true;
                 }
                 try
@@ -1307,7 +1308,7 @@ namespace ItemsDataServer
                                 {
                                   modifyDateTime = DateTime.Now;
                                 }
-                                FileName = Path.GetFileName(TCGMService.FileSystem_Path_Normalize(entry.Name));
+                                FileName = Path.GetFileName(TElviTro.FileSystem_Path_Normalize(entry.Name));
                                 if ((FileName != string.Empty) && (FileName != ""))
                                 {
                                   string DestFileName = TempMeasurementFolder + "/" + FileName;
@@ -1584,14 +1585,14 @@ namespace ItemsDataServer
         }
         else if (ECP_Method.Equals("Directions"))
         {
-          if (CGMService.MIS.TMISProcessor.ECPProcessor == null)
+          if (ElviTro.MIS.TMISProcessor.ECPProcessor == null)
           {
             SendError(HttpStatusCode.NoContent, "ECPProcessor is null");
             return true;
           }
           string Lpu_id = Parameters.Get("Lpu_id");
           string Person_id = Parameters.Get("Person_id");
-          string result = CGMService.MIS.TMISProcessor.ECPProcessor.Directions_Search(Lpu_id, Person_id);
+          string result = ElviTro.MIS.TMISProcessor.ECPProcessor.Directions_Search(Lpu_id, Person_id);
           byte[] byresult = Encoding.UTF8.GetBytes(result);
           Connection.Response.Headers.Add("Access-Control-Allow-Origin", "*");
           Connection.Response.Headers.Add("Access-Control-Allow-Headers", "Authorization, Origin, X-Requested-With, Content-Type, Accept, Type, ResponseType");
@@ -1607,7 +1608,7 @@ namespace ItemsDataServer
         {
           using (var httpClient = new HttpClient())
           {
-            string MIS_URL = ServerAddress + "/" + String.Join('/', Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
+            string MIS_URL = ServerAddress + "/" + String.Join("/", Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
 
             if (Connection.Request.HttpMethod == HttpMethod.Get.Method)
             {
@@ -1672,7 +1673,7 @@ namespace ItemsDataServer
         using (var httpClient = new HttpClient())
         {
           httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("N3", UserToken);
-          string MIS_URL = ServerAddress + "/" + String.Join('/', Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
+          string MIS_URL = ServerAddress + "/" + String.Join("/", Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
           EvroVio.TLog.Instance.WriteTrace("ItemsDataHTTPServer", "MIS.ODII request: " + MIS_URL);
 
           if (Connection.Request.HttpMethod == HttpMethod.Get.Method)
@@ -1752,7 +1753,7 @@ namespace ItemsDataServer
           string sesToken = jsonRoot.ToString();
 
           httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sesToken);
-          string MIS_URL = ServerAddress + "/" + String.Join('/', Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
+          string MIS_URL = ServerAddress + "/" + String.Join("/", Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
 
           if (Connection.Request.HttpMethod == HttpMethod.Get.Method)
           {
@@ -1830,7 +1831,7 @@ namespace ItemsDataServer
           string sesToken = jsonRoot.ToString();
 
           httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sesToken);
-          string MIS_URL = ServerAddress + "/" + String.Join('/', Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
+          string MIS_URL = ServerAddress + "/" + String.Join("/", Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
 
           if (Connection.Request.HttpMethod == HttpMethod.Get.Method)
           {
@@ -1907,7 +1908,7 @@ namespace ItemsDataServer
           string sesToken = jsonRoot.ToString();
 
           httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sesToken);
-          string MIS_URL = ServerAddress + "/" + String.Join('/', Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
+          string MIS_URL = ServerAddress + "/" + String.Join("/", Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
 
           if (Connection.Request.HttpMethod == HttpMethod.Get.Method)
           {
@@ -1967,7 +1968,7 @@ namespace ItemsDataServer
         using (var httpClient = new HttpClient())
         {
           httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(cliss_UserToken);
-          string MIS_URL = cliss_ServerAddress + "/" + String.Join('/', Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
+          string MIS_URL = cliss_ServerAddress + "/" + String.Join("/", Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
 
           if (Connection.Request.HttpMethod == HttpMethod.Get.Method)
           {
@@ -2065,7 +2066,7 @@ namespace ItemsDataServer
         {
           using (var httpClient = new HttpClient())
           {
-            string MIS_URL = ServerAddress + "/" + String.Join('/', Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
+            string MIS_URL = ServerAddress + "/" + String.Join("/", Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
 
             if (Connection.Request.HttpMethod == HttpMethod.Get.Method)
             {
@@ -2164,7 +2165,7 @@ namespace ItemsDataServer
           {
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", auth);
             httpClient.DefaultRequestHeaders.Add("X-Request-ID", Guid.NewGuid().ToString());
-            string MIS_URL = ServerAddress + "/" + String.Join('/', Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
+            string MIS_URL = ServerAddress + "/" + String.Join("/", Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
 
             string response;
             if (Connection.Request.HttpMethod == HttpMethod.Get.Method)
@@ -2223,7 +2224,7 @@ namespace ItemsDataServer
 
         using (var httpClient = new HttpClient())
         {
-          string MIS_URL = ServerAddress + "/" + String.Join('/', Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
+          string MIS_URL = ServerAddress + "/" + String.Join("/", Addresses, 3, Addresses.Length - 3) + RequestURL.Query;
 
           if (Connection.Request.HttpMethod == HttpMethod.Get.Method)
           {
@@ -2311,8 +2312,8 @@ namespace ItemsDataServer
           {
             modifyDateTime = DateTime.Now;
           }
-          Measurement = Path.GetDirectoryName(TCGMService.FileSystem_Path_Normalize(entry.Name));
-          string FileName = Path.GetFileName(TCGMService.FileSystem_Path_Normalize(entry.Name));
+          Measurement = Path.GetDirectoryName(TElviTro.FileSystem_Path_Normalize(entry.Name));
+          string FileName = Path.GetFileName(TElviTro.FileSystem_Path_Normalize(entry.Name));
           if ((FileName != string.Empty) && (FileName != ""))
           {
             if (!flLocked)
@@ -2404,14 +2405,14 @@ namespace ItemsDataServer
             ObjectID = 0;
           }
 
-          string OFolder = TCGMService.ObjectsFolder + "/" + sObjectID;
+          string OFolder = TElviTro.ObjectsFolder + "/" + sObjectID;
           TNamedLock Lock = TNamedLock.Lock(OFolder);
           try
           {
             Server.DevicesServer.ESNServer.UpdatePatientFolder(OFolder, true, false, ref DeviceItem.DeviceSession.Connection.flCancel);
             if (!TMeasurementObject.IsInstanceExists(OFolder))
               throw new Exception("пациент для данной ЭКГ не найден.");
-            ObjectMeasurementInfo.SupplySelfWithObjectDATA(TCGMService.ObjectsFolder);
+            ObjectMeasurementInfo.SupplySelfWithObjectDATA(TElviTro.ObjectsFolder);
           }
           finally { Lock.Unlock(); }
           if (Utils.File.Exists(MeasurementFolder + "/" + TObjectMeasurement.DefaultProcessedResultFileName))

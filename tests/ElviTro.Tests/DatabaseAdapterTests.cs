@@ -5,12 +5,12 @@ using EvroVio;
 using Xunit;
 
 namespace ElviTro.Tests {
-    [Collection("MariaDB")]
+    [Collection("ElviTro")]
     public class DatabaseAdapterTests {
         private readonly TMariaDB DB;
 
-        public DatabaseAdapterTests(TMariaDB pDB) {
-            DB = pDB;
+        public DatabaseAdapterTests(TElviTroHost Host) {
+            DB = Host.DB;
             TMariaDB.WriteSettings(DB.Port);
         }
 

@@ -90,7 +90,7 @@ namespace ElviTro.Tests {
         }
     }
 
-    [CollectionDefinition("MariaDB")]
-    public class TMariaDBCollection : ICollectionFixture<TMariaDB> {
+    [CollectionDefinition("ElviTro")]
+    public class TElviTroCollection : ICollectionFixture<TElviTroHost> {
     }
 }

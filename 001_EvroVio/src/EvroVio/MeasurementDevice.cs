@@ -7,7 +7,7 @@ using Utils;
 
 namespace MeasurementDevices
 {
-    public class TMeasurementDevice
+    public class TMeasurementDevice : IDisposable
     {
         public const string LogFolderName = "LOG";
         public static string CreateInstance(string pDevicesFolder)

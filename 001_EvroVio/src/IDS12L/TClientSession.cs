@@ -20,6 +20,7 @@ using MeasurementExperts;
 using MeasurementObjects;
 using ExpertsServer;
 using DevicesServer;
+using TMeasurementExpertStatus = ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus;
 
 
 namespace ItemsDataServer
@@ -395,7 +396,7 @@ public class TClientSession
                         }
                         Item.ObjectID = ExpertProcessQueue[j].ObjectID;
                         string ObjectFam, ObjectName, ObjectPName;
-                        Server.DevicesServer.ESNServer.GetPatientInfo(ExpertProcessQueue[j].MeasurementID, out ObjectFam, out ObjectName, out ObjectPName);
+                        Server.DevicesServer.ESNServer.GetPatientInfo(ExpertProcessQueue[j].MeasurementID, out ObjectFam, out ObjectName, out ObjectPName, ref Connection.flCancel);
                         Item.ObjectName = ObjectFam + " " + ObjectName + " " + ObjectPName;
                         Item.MeasurementID = ExpertProcessQueue[j].MeasurementID;
                         Item.ProcessType = (int)ExpertProcessQueue[j].ProcessType;
@@ -607,7 +608,7 @@ public class TClientSession
                     }
                     Item.ObjectID = ExpertProcessQueue[j].ObjectID;
                     string ObjectFam, ObjectName, ObjectPName;
-                    Server.DevicesServer.ESNServer.GetPatientInfo(ExpertProcessQueue[j].MeasurementID, out ObjectFam, out ObjectName, out ObjectPName);
+                    Server.DevicesServer.ESNServer.GetPatientInfo(ExpertProcessQueue[j].MeasurementID, out ObjectFam, out ObjectName, out ObjectPName, ref Connection.flCancel);
                     Item.ObjectName = ObjectFam + " " + ObjectName + " " + ObjectPName;
                     Item.MeasurementType = (int)ExpertProcessQueue[j].MeasurementType;
                     Item.MeasurementID = ExpertProcessQueue[j].MeasurementID;
@@ -814,7 +815,7 @@ public class TClientSession
                     DeviceExtra = BuildExtraInfo(DevicePhoneNumber, DeviceTextDescription);
 
                   string ObjectFam, ObjectName, ObjectPName;
-                  Server.DevicesServer.ESNServer.GetPatientInfo(Item.MeasurementID, out ObjectFam, out ObjectName, out ObjectPName);
+                  Server.DevicesServer.ESNServer.GetPatientInfo(Item.MeasurementID, out ObjectFam, out ObjectName, out ObjectPName, ref Connection.flCancel);
                   string ObjectFIO = ObjectFam + " " + ObjectName + " " + ObjectPName;
 
                   Encoding enc = Encoding.GetEncoding(1251);
@@ -875,7 +876,7 @@ public class TClientSession
                   }
 
                   string ObjectFam, ObjectName, ObjectPName;
-                  Server.DevicesServer.ESNServer.GetPatientInfo(Item.MeasurementID, out ObjectFam, out ObjectName, out ObjectPName);
+                  Server.DevicesServer.ESNServer.GetPatientInfo(Item.MeasurementID, out ObjectFam, out ObjectName, out ObjectPName, ref Connection.flCancel);
                   string ObjectFIO = ObjectFam + " " + ObjectName + " " + ObjectPName;
 
                   Encoding enc = Encoding.GetEncoding(1251);
@@ -937,7 +938,7 @@ public class TClientSession
             case 11:
               {
                 string ObjectID = ReadDecryptedText(Encoding.ASCII, Password);
-                string ObjectLocation = TEvroVio.ObjectsFolder + "/" + ObjectID;
+                string ObjectLocation = TElviTro.ObjectsFolder + "/" + ObjectID;
                 MemoryStream result = new MemoryStream();
                 try
                 {
@@ -948,7 +949,7 @@ public class TClientSession
                     TNamedLock ObjectLockID = TNamedLock.Lock(ObjectLocation);
                     try
                     {
-                      Server.DevicesServer.ESNServer.UpdatePatientFolder(ObjectLocation, true, false);
+                      Server.DevicesServer.ESNServer.UpdatePatientFolder(ObjectLocation, true, false, ref Connection.flCancel);
                       if (TMeasurementObject.IsInstanceExists(ObjectLocation))
                       {
                         try
@@ -995,7 +996,7 @@ public class TClientSession
               {
                 Encoding enc = Encoding.ASCII;
                 string ObjectID = ReadDecryptedText(enc, Password);
-                string ObjectLocation = TEvroVio.ObjectsFolder + "/" + ObjectID;
+                string ObjectLocation = TElviTro.ObjectsFolder + "/" + ObjectID;
 
                 string ListString;
                 TNamedLock ObjectLockID = TNamedLock.Lock(ObjectLocation);
@@ -1004,7 +1005,7 @@ public class TClientSession
                   try
                   {
                     string ItemDomains = GetAccessDomains(ExpertGUID);
-                    ListString = Server.DevicesServer.ESNServer.GetObjectMeasurementsList1(Convert.ToInt32(ObjectID), ItemDomains);
+                    ListString = Server.DevicesServer.ESNServer.GetObjectMeasurementsList1(Convert.ToInt32(ObjectID), ItemDomains, ref Connection.flCancel);
                   }
                   catch
                   {
@@ -1034,7 +1035,7 @@ public class TClientSession
               {
                 Encoding enc = Encoding.ASCII;
                 string ObjectID = ReadDecryptedText(enc, Password);
-                string ObjectLocation = TEvroVio.ObjectsFolder + "/" + ObjectID;
+                string ObjectLocation = TElviTro.ObjectsFolder + "/" + ObjectID;
 
                 int MeasurementType = TConnection.Connection_ReadDescriptor(Connection);
 
@@ -1045,7 +1046,7 @@ public class TClientSession
                   try
                   {
                     string ItemDomains = GetAccessDomains(ExpertGUID);
-                    ListString = Server.DevicesServer.ESNServer.GetObjectMeasurementsList2(Convert.ToInt32(ObjectID), MeasurementType, ItemDomains);
+                    ListString = Server.DevicesServer.ESNServer.GetObjectMeasurementsList2(Convert.ToInt32(ObjectID), MeasurementType, ItemDomains, ref Connection.flCancel);
                   }
                   catch
                   {
@@ -1084,7 +1085,7 @@ public class TClientSession
                 RootNode.AppendChild(DomainsNode);
                 RequestData = Request.OuterXml;
 
-                string ResultString = Server.DevicesServer.ESNServer.GetObjectMeasurementsList3(RequestData);
+                string ResultString = Server.DevicesServer.ESNServer.GetObjectMeasurementsList3(RequestData, ref Connection.flCancel);
                 if (ResultString != null && ResultString != "")
                 {
                   Byte[] ResultBytes = System.Text.Encoding.UTF8.GetBytes(ResultString);
@@ -1106,7 +1107,7 @@ public class TClientSession
                 try
                 {
                   string ItemDomains = GetAccessDomains(ExpertGUID);
-                  ListString = Server.DevicesServer.ESNServer.GetMeasurementsList(QueryStruct, ItemDomains);
+                  ListString = Server.DevicesServer.ESNServer.GetMeasurementsList(QueryStruct, ItemDomains, ref Connection.flCancel);
                 }
                 catch
                 {
@@ -1130,11 +1131,11 @@ public class TClientSession
               {
                 // Measurement UID: <object>/<folder>/<measurement>
                 string MeasurementUID = ReadDecryptedText(Encoding.ASCII, Password);
-                string MeasurementLocation = TEvroVio.ObjectsFolder + "/" + MeasurementUID;
+                string MeasurementLocation = TElviTro.ObjectsFolder + "/" + MeasurementUID;
                 string[] Words = MeasurementUID.Split('/');
                 string ObjectIDStr = Words[0];
                 string MeasurementIDStr = Words[2];
-                string ObjectLocation = TEvroVio.ObjectsFolder + "/" + ObjectIDStr;
+                string ObjectLocation = TElviTro.ObjectsFolder + "/" + ObjectIDStr;
 
                 MemoryStream result = new MemoryStream();
                 try
@@ -1146,7 +1147,7 @@ public class TClientSession
                     TNamedLock ObjectLockID = TNamedLock.Lock(ObjectLocation);
                     try
                     {
-                      Server.DevicesServer.ESNServer.UpdateObjectMeasurementFolder(ObjectLocation, MeasurementIDStr);
+                      Server.DevicesServer.ESNServer.UpdateObjectMeasurementFolder(ObjectLocation, MeasurementIDStr, ref Connection.flCancel);
                       if (TObjectMeasurement.IsInstanceExists(MeasurementLocation))
                       {
                         try
@@ -1203,13 +1204,13 @@ public class TClientSession
                   string MeasurementIDStr = Words[2];
 
                   string TimeItemsString;
-                  Server.DevicesServer.ESNServer.ConvertMeasurementUIDToTimeID(MeasurementIDStr, out TimeItemsString);
+                  Server.DevicesServer.ESNServer.ConvertMeasurementUIDToTimeID(MeasurementIDStr, out TimeItemsString, ref Connection.flCancel);
 
                   if (ObjectIDStr.Equals("0"))
                   {
                     int MeasurementID = Convert.ToInt32(MeasurementIDStr);
                     Int32 ObjectIndex;
-                    Server.DevicesServer.ESNServer.GetMeasurementObject(MeasurementID, out ObjectIndex);
+                    Server.DevicesServer.ESNServer.GetMeasurementObject(MeasurementID, out ObjectIndex, ref Connection.flCancel);
                     ObjectIDStr = Convert.ToString(ObjectIndex);
                   }
 
@@ -1220,7 +1221,7 @@ public class TClientSession
                     break;
                   }
                   // Get time location directory
-                  string ObjectLocation = TEvroVio.ObjectsFolder + "/" + ObjectIDStr;
+                  string ObjectLocation = TElviTro.ObjectsFolder + "/" + ObjectIDStr;
                   string TimeIDLocation = ObjectLocation + "/" + TMeasurementObject.MeasurementsFolder + "/" + TimeItemsString;
                   string TimeIDLocation1 = ObjectIDStr + "/" + TMeasurementObject.MeasurementsFolder + "/" + TimeItemsString;
 
@@ -1251,7 +1252,7 @@ public class TClientSession
                       TNamedLock ObjectLockID = TNamedLock.Lock(ObjectLocation);
                       try
                       {
-                        Server.DevicesServer.ESNServer.UpdatePatientFolder(ObjectLocation, true, true);
+                        Server.DevicesServer.ESNServer.UpdatePatientFolder(ObjectLocation, true, true, ref Connection.flCancel);
                         if (TObjectMeasurement.IsInstanceExists(TimeIDLocation))
                         {
                           try
@@ -1337,13 +1338,13 @@ public class TClientSession
                 string MeasurementIDStr = Words[2];
 
                 string TimeItemsString;
-                Server.DevicesServer.ESNServer.ConvertMeasurementUIDToTimeID(MeasurementIDStr, out TimeItemsString);
+                Server.DevicesServer.ESNServer.ConvertMeasurementUIDToTimeID(MeasurementIDStr, out TimeItemsString, ref Connection.flCancel);
 
                 if (ObjectIDStr.Equals("0"))
                 {
                   int MeasurementID = Convert.ToInt32(MeasurementIDStr);
                   Int32 ObjectIndex;
-                  Server.DevicesServer.ESNServer.GetMeasurementObject(MeasurementID, out ObjectIndex);
+                  Server.DevicesServer.ESNServer.GetMeasurementObject(MeasurementID, out ObjectIndex, ref Connection.flCancel);
                   ObjectIDStr = Convert.ToString(ObjectIndex);
                 }
 
@@ -1354,7 +1355,7 @@ public class TClientSession
                   break;
                 }
 
-                string ObjectLocation = TEvroVio.ObjectsFolder + "/" + ObjectIDStr;
+                string ObjectLocation = TElviTro.ObjectsFolder + "/" + ObjectIDStr;
                 string TimeIDLocation = ObjectLocation + "/" + TMeasurementObject.MeasurementsFolder + "/" + TimeItemsString;
                 string TimeIDLocation1 = ObjectIDStr + "/" + TMeasurementObject.MeasurementsFolder + "/" + TimeItemsString;
 
@@ -1498,7 +1499,7 @@ public class TClientSession
                 string ReportStyle = ReadDecryptedOptionalText(enc, Password);
                 try
                 {
-                  Server.DevicesServer.ESNServer.SetMeasurementDiagnosys1(MeasurementID, ReportText, ReportType, ReportStyle, ExpertGUID);
+                  Server.DevicesServer.ESNServer.SetMeasurementDiagnosys1(MeasurementID, ReportText, ReportType, ReportStyle, ExpertGUID, ref Connection.flCancel);
                   TConnection.Connection_WriteDescriptor(Connection, 1);
                   // Do notify plugins about the standard measurement result
                   TPlugin Plugin = TPlugin.Instance;
@@ -1531,7 +1532,7 @@ public class TClientSession
                 string ResultObjectUID = ReadDecryptedOptionalText(enc, Password);
                 try
                 {
-                  Server.DevicesServer.ESNServer.SetMeasurementHolterDiagnosys(MeasurementID, ReportDataBytes, HolterReportText, ResultObjectUID);
+                  Server.DevicesServer.ESNServer.SetMeasurementHolterDiagnosys(MeasurementID, ReportDataBytes, HolterReportText, ResultObjectUID, ref Connection.flCancel);
                   TConnection.Connection_WriteDescriptor(Connection, 1);
                   TConnection.Connection_WriteDescriptor(Connection, 1);
                   TConnection.Connection_WriteDescriptor(Connection, 1);
@@ -1563,8 +1564,8 @@ public class TClientSession
                 int ProcessType = TConnection.Connection_ReadDescriptor(Connection);
 
                 Int32 ObjectIndex;
-                Server.DevicesServer.ESNServer.GetMeasurementObject(MeasurementID, out ObjectIndex);
-                string ObjectLocation = TEvroVio.ObjectsFolder + "/" + ObjectIndex.ToString();
+                Server.DevicesServer.ESNServer.GetMeasurementObject(MeasurementID, out ObjectIndex, ref Connection.flCancel);
+                string ObjectLocation = TElviTro.ObjectsFolder + "/" + ObjectIndex.ToString();
 
                 TNamedLock LockID = TNamedLock.Lock(ObjectLocation);
                 try
@@ -1572,7 +1573,7 @@ public class TClientSession
                   try
                   {
                     // Do processing
-                    byte[] NewProcessResults = (byte[])Server.DevicesServer.ESNServer.ProcessMeasurementSpecifically(MeasurementID, ProcessType);
+                    byte[] NewProcessResults = (byte[])Server.DevicesServer.ESNServer.ProcessMeasurementSpecifically(MeasurementID, ProcessType, ref Connection.flCancel);
                     TConnection.Connection_WriteDescriptor(Connection, 1);
                     int ProcessResultPayloadLength = 0;
                     if (NewProcessResults != null)
@@ -1661,10 +1662,10 @@ public class TClientSession
                 {
                   double OADate = BitConverter.ToDouble(DayBytes, 0);
 
-                  TNamedLock LockID = TNamedLock.Lock(TEvroVio.ExpertsFolder);
+                  TNamedLock LockID = TNamedLock.Lock(TElviTro.ExpertsFolder);
                   try
                   {
-                    string ItemLocation = TEvroVio.ExpertsFolder + "/" + LogExpertID;
+                    string ItemLocation = TElviTro.ExpertsFolder + "/" + LogExpertID;
                     TNamedLock ItemID = TNamedLock.Lock(ItemLocation);
                     try
                     {
@@ -1704,7 +1705,7 @@ public class TClientSession
                 string Statistic = ReadDecryptedText(Encoding.GetEncoding(1251), Password);
                 try
                 {
-                  Server.DevicesServer.ESNServer.AddExpertStatistic(Statistic);
+                  Server.DevicesServer.ESNServer.AddExpertStatistic(Statistic, ref Connection.flCancel);
                   TConnection.Connection_WriteDescriptor(Connection, 1);
                 }
                 catch
@@ -1844,7 +1845,7 @@ public class TClientSession
                   try
                   {
                     string Diagnosys;
-                    Server.DevicesServer.ESNServer.GetMeasurementDiagnosys(MeasurementID, out Diagnosys);
+                    Server.DevicesServer.ESNServer.GetMeasurementDiagnosys(MeasurementID, out Diagnosys, ref Connection.flCancel);
                     WriteEncryptedText(Encoding.GetEncoding(1251), Diagnosys, Password);
                   }
                   catch (Exception)
@@ -1859,7 +1860,7 @@ public class TClientSession
               {
                 int MeasurementID = TConnection.Connection_ReadDescriptor(Connection);
                 string ObjectFam, ObjectName, ObjectPName;
-                Server.DevicesServer.ESNServer.GetPatientInfo(MeasurementID, out ObjectFam, out ObjectName, out ObjectPName);
+                Server.DevicesServer.ESNServer.GetPatientInfo(MeasurementID, out ObjectFam, out ObjectName, out ObjectPName, ref Connection.flCancel);
                 string ObjectFIO = ObjectFam + " " + ObjectName + " " + ObjectPName;
                 WriteEncryptedText(Encoding.GetEncoding(1251), ObjectFIO, Password);
               }
@@ -1896,7 +1897,7 @@ public class TClientSession
                 try
                 {
                   bool flProcessing;
-                  bool flCancelled = Server.ExpertsServer.ExpertsDispatcher.CancelMeasurementProcessing(ExpertGUID, MeasurementID, out flProcessing);
+                  bool flCancelled = Server.ExpertsServer.ExpertsDispatcher.CancelMeasurementProcessing(ExpertGUID, MeasurementID, out flProcessing, ref Connection.flCancel);
                   TConnection.Connection_WriteDescriptor(Connection, flCancelled ? 1 : -1);
                 }
                 catch
@@ -1951,7 +1952,7 @@ public class TClientSession
                   // Reading target expert
                   string TargetExpertID = ReadDecryptedText(Encoding.ASCII, Password);
 
-                  TExpertMeasurementProcess Process = Server.ExpertsServer.ExpertsDispatcher.RedirectProcess(CallerID, ProcessID, TargetExpertID);
+                  TExpertMeasurementProcess Process = Server.ExpertsServer.ExpertsDispatcher.RedirectProcess(CallerID, ProcessID, TargetExpertID, ref Connection.flCancel);
                   if (Process != null)
                   {
                     // Process redirected - write answer to client
@@ -2006,10 +2007,10 @@ public class TClientSession
                 {
                   double OADate = BitConverter.ToDouble(DayBytes, 0);
 
-                  TNamedLock LockID = TNamedLock.Lock(TEvroVio.DevicesFolder);
+                  TNamedLock LockID = TNamedLock.Lock(TElviTro.DevicesFolder);
                   try
                   {
-                    string ItemLocation = TEvroVio.DevicesFolder + "/" + LogDeviceID;
+                    string ItemLocation = TElviTro.DevicesFolder + "/" + LogDeviceID;
                     TNamedLock ItemID = TNamedLock.Lock(ItemLocation);
                     try
                     {
@@ -2077,7 +2078,7 @@ public class TClientSession
                 string ResultString;
                 try
                 {
-                  ResultString = Server.DevicesServer.ESNServer.GetMeasurementDatabaseStatistics(StartDateTime);
+                  ResultString = Server.DevicesServer.ESNServer.GetMeasurementDatabaseStatistics(StartDateTime, ref Connection.flCancel);
                 }
                 catch
                 {
@@ -2102,26 +2103,26 @@ public class TClientSession
                 // Package request
                 ItemsDataServerDefines.TProgramPackage FileType = (ItemsDataServerDefines.TProgramPackage)TConnection.Connection_ReadDescriptor(Connection);
                 // Find package
-                string CommonAppDir = TEvroVio.ProgramsFolder;
+                string CommonAppDir = TElviTro.ProgramsFolder;
                 string vFilename = null;
                 switch (FileType)
                 {
-                  case ItemsDataServerDefines.TProgramPackage.Mitavik12:
+                  case ItemsDataServerDefines.TProgramPackage.Miocard12:
                     vFilename = CommonAppDir + "/Mitavik12.zip";
                     break;
-                  case ItemsDataServerDefines.TProgramPackage.Mitavik12_2:
+                  case ItemsDataServerDefines.TProgramPackage.Miocard12_2:
                     vFilename = CommonAppDir + "/M12_2.zip";
                     break;
                   case ItemsDataServerDefines.TProgramPackage.Holter:
                     vFilename = CommonAppDir + "/Holter.zip";
                     break;
-                  case ItemsDataServerDefines.TProgramPackage.MitavikAD:  
+                  case ItemsDataServerDefines.TProgramPackage.MiocardAD:  
                     vFilename = CommonAppDir + "/MitavikAD.zip";
                     break;
                   case ItemsDataServerDefines.TProgramPackage.CardioAndroidRegistrator:
                     vFilename = CommonAppDir + "/CardioAndroidRegistrator.zip";
                     break;
-                  case ItemsDataServerDefines.TProgramPackage.MitavikConsultant:
+                  case ItemsDataServerDefines.TProgramPackage.MiocardConsultant:
                     vFilename = CommonAppDir + "/Consultant.zip";
                     break;
                 }
@@ -2148,7 +2149,7 @@ public class TClientSession
             case 51:
               { 
                 string FileName = ReadDecryptedText(Encoding.GetEncoding(1251), Password);
-                string vFilename = TEvroVio.ProgramsFolder + "/" + FileName;
+                string vFilename = TElviTro.ProgramsFolder + "/" + FileName;
                 if (!File.Exists(vFilename))
                 {
                   TConnection.Connection_WriteDescriptor(Connection, -10);
@@ -2190,7 +2191,7 @@ public class TClientSession
                   if (Response != null)
                     ResultString = Response.OuterXml;
                   else
-                    ResultString = Server.DevicesServer.ESNServer.ProcessRequest(Request.OuterXml);
+                    ResultString = Server.DevicesServer.ESNServer.ProcessRequest(Request.OuterXml, ref Connection.flCancel);
                 }
                 catch (Exception)
                 {
@@ -2463,7 +2464,7 @@ public class TClientSession
 
 public void GetObjectsByDescription(string Description, out string Result)
 {
-  Result = Server.DevicesServer.ESNServer.GetPatientIDsList(Description);
+  Result = Server.DevicesServer.ESNServer.GetPatientIDsList(Description, ref Connection.flCancel);
 }
 
 private List<TExpertDispatchingItem> MeasurementState_Dospatching_Queue()
@@ -2488,7 +2489,7 @@ private List<TExpertDispatchingItem> MeasurementState_Dospatching_Queue()
   Request.AppendChild(RequestData);
 
   XmlDocument Response = new XmlDocument();
-  Response.LoadXml(Server.DevicesServer.ESNServer.ProcessRequest(Request.OuterXml));
+  Response.LoadXml(Server.DevicesServer.ESNServer.ProcessRequest(Request.OuterXml, ref Connection.flCancel));
   
   RequestData = Response.DocumentElement;
   XmlNode ItemsNode = RequestData.SelectSingleNode("Items");
@@ -2539,7 +2540,7 @@ private List<TExpertMeasurementProcess> MeasurementState_Dispatched_Queue(string
   Request.AppendChild(RequestData);
 
   XmlDocument Response = new XmlDocument();
-  Response.LoadXml(Server.DevicesServer.ESNServer.ProcessRequest(Request.OuterXml));
+  Response.LoadXml(Server.DevicesServer.ESNServer.ProcessRequest(Request.OuterXml, ref Connection.flCancel));
 
   RequestData = Response.DocumentElement;
   XmlNode ItemsNode = RequestData.SelectSingleNode("Items");
@@ -2788,7 +2789,7 @@ private struct TExpertQueueItem
   public int ProcessResultCode;
 }
 
-private struct TExpertQueueItem1
+internal struct TExpertQueueItem1
 {
   public int ID;
   public double TimeStamp;
@@ -2837,9 +2838,11 @@ private struct TExpertStatusItem1
   public TExpertQueueItem[] QueueItems;
 }
 
-private struct TExpertStatusItem2
+internal struct TExpertStatusItem2
 {
   public string ExpertID;
+  public int ExpertState;
+  public string ExpertZone;
   public string ExpertName;
   public TMeasurementExpertRole ExpertRole;
   public string ExpertPhoneNumber;

@@ -558,7 +558,7 @@ namespace ItemsDataServer
 
 								if (FileName != String.Empty)
 								{
-									string[] parts = DirName.Split('\\');
+									string[] parts = DirName.Split('\\', '/');
 									if (parts.Length == 3 && parts[1] == TMeasurementObject.MeasurementsFolder
 										&& MeasurementFolder == "")
 										MeasurementFolder = ObjectsFolder + @"/" + DirName;

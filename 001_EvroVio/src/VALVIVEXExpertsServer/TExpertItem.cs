@@ -7,6 +7,7 @@ using System.Timers;
 using System.Xml;
 using Utils;
 using EvroVio;
+using TMeasurementExpertStatus = ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus;
 
 namespace ExpertsServer
 {
@@ -29,6 +30,7 @@ namespace ExpertsServer
         public string ExpertTextDescription;
         public string ExpertPhone; // "номер" или "номер,допустимость звонков"
         public TMeasurementExpertRole ExpertRole;
+        public int ExpertState; // меньше нуля - эксперт неактивен
         public double OnlineStatusTimestamp;
         public double OfflineStatusTimestamp;
         public double StandbyStatusTimestamp;

@@ -273,6 +273,20 @@ public class ItemsDataServerDefines
         return BitConverter.ToInt32(bData, 0);
     }
     
+    public static int Connection_ReadDescriptor(Socket Connection, int WaitingInterval, ref bool flCancel)
+    {
+        // WaitingInterval, ms
+        DateTime Deadline = DateTime.Now.AddMilliseconds(WaitingInterval);
+        while (Connection.Available < DescriptorSize)
+        {
+            if (flCancel) throw new Exception("Connection_ReadDescriptor: operation is cancelled");
+            if (DateTime.Now > Deadline) throw new TimeoutException("Connection_ReadDescriptor: timeout is expired");
+            if (Connection.Poll(100000, SelectMode.SelectRead) && Connection.Available == 0)
+                throw new Exception("Connection_ReadDescriptor: connection is closed unexpectedly");
+        }
+        return Connection_ReadDescriptor(Connection);
+    }
+
     public static void Connection_WriteDescriptor(Socket Connection, int Descriptor)
     {
         byte[] bData = BitConverter.GetBytes(Descriptor);

@@ -832,7 +832,7 @@ namespace EvroVio
 					{
 						TLog.Instance.WriteInfo("ESNServer.ServerPool.Item:" + Name, "processor is starting ...");
 						Process = new Process();
-						Process.StartInfo.FileName = Folder + "/" + (TCGMService.IsOnLinux ? TESNServer.TServerPool.TItem.Process_Name : TESNServer.TServerPool.TItem.Process_ExeName);
+						Process.StartInfo.FileName = Folder + "/" + (TElviTro.IsOnLinux ? TESNServer.TServerPool.TItem.Process_Name : TESNServer.TServerPool.TItem.Process_ExeName);
 						Process.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;
 						Process.Start();
 						try

@@ -203,7 +203,7 @@ namespace ExpertsServer
 				int k = 0;
 				while (k < Experts.Count)
 				{
-					if (Experts[k].Status == MeasurementExperts.TMeasurementExpertStatus.Offline)
+					if (Experts[k].Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Offline)
 					{
 						string dir = ExpertsFolder + "/" + Experts[k].ExpertID;
 
@@ -286,7 +286,7 @@ namespace ExpertsServer
 						if (item.ExpertRole != MeasurementExperts.TMeasurementExpertRole.Redispatcher)
 						{
 							if (!item.ProcessIsExist(MeasurementID, ProcessType, Priority))
-								if (item.Status == MeasurementExperts.TMeasurementExpertStatus.Online && (item.ProcessQueue.Count < ExpertsServer.Configuration.Dispatcher_ExpertQueueMaxLength || TMeasurementProcessPriorityClass.IsCITOPriority(Priority)))
+								if (item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online && (item.ProcessQueue.Count < ExpertsServer.Configuration.Dispatcher_ExpertQueueMaxLength || TMeasurementProcessPriorityClass.IsCITOPriority(Priority)))
 								{
 									selected_expert = item;
 									MeasurementProcess = selected_expert.EnqueueProcess(TDispatchExpertPolicy.FFEP, MeasurementDevice.DeviceID, ObjectID, MeasurementID, MeasurementType, Order, ProcessType, Priority);
@@ -294,7 +294,7 @@ namespace ExpertsServer
 								}
 						}
 						else
-							if (item.Status == MeasurementExperts.TMeasurementExpertStatus.Online) redispatcher_expert = item;
+							if (item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online) redispatcher_expert = item;
 					}
 				}
 			}
@@ -330,12 +330,12 @@ namespace ExpertsServer
 						{
 							if (!item.ProcessIsExist(MeasurementID, ProcessType, Priority) &&
 								item.ExpertDomains_CheckAccess(device_doms, Option == TDispatchExpertOption.LocalLevelOnly) &&
-								item.Status == MeasurementExperts.TMeasurementExpertStatus.Online &&
+								item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online &&
 								(item.ProcessQueue.Count < ExpertsServer.Configuration.Dispatcher_ExpertQueueMaxLength || TMeasurementProcessPriorityClass.IsCITOPriority(Priority))
 								) appropriated_experts.Add(item);
 						}
 						else
-							if (item.Status == MeasurementExperts.TMeasurementExpertStatus.Online) redispatcher_expert = item;
+							if (item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online) redispatcher_expert = item;
 					}
 				}
 			}
@@ -390,21 +390,21 @@ namespace ExpertsServer
 										{
 											if ((item.ExpertZone == "" || item.ExpertDomains_CheckAccess(dev_zone, true)) &&
 												MeasurementExperts.TMeasurementExpertRoleClass.IsCITO(item.ExpertRole) &&
-												item.Status == MeasurementExperts.TMeasurementExpertStatus.Online
+												item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online
 												) appropriated_experts.Add(item);
 										}
 										else
 										{
 											if (!MeasurementExperts.TMeasurementExpertRoleClass.IsCardiolog(item.GetExpertRole()))
 												if ((item.ExpertZone == "" || item.ExpertDomains_CheckAccess(dev_zone, true)) &&
-													(item.Status == MeasurementExperts.TMeasurementExpertStatus.Online || item.flStandby) &&
+													(item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online || item.flStandby) &&
 													(item.ProcessQueue.Count < ExpertsServer.Configuration.Dispatcher_ExpertQueueMaxLength)
 													) appropriated_experts.Add(item);
 										}
 									}
 								}
 								else
-									if (item.Status == MeasurementExperts.TMeasurementExpertStatus.Online) redispatcher_expert = item;
+									if (item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online) redispatcher_expert = item;
 							}
 						}
 				}
@@ -448,7 +448,7 @@ namespace ExpertsServer
 									if (item.ExpertRole != MeasurementExperts.TMeasurementExpertRole.Redispatcher)
 									{
 										if (!item.ProcessIsExist(MeasurementID, ProcessType, Priority))
-											if (item.Status == MeasurementExperts.TMeasurementExpertStatus.Online)
+											if (item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online)
 												appropriated_experts.Add(item);
 									}
 								}
@@ -568,13 +568,13 @@ namespace ExpertsServer
 								{
 									if (!item.ProcessIsExist(MeasurementID, ProcessType, Priority))
 										if ((item.ExpertZone == "" || item.ExpertDomains_CheckAccess(dev_zone, false)) &&
-											(item.Status == MeasurementExperts.TMeasurementExpertStatus.Online || item.flStandby) &&
+											(item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online || item.flStandby) &&
 											(item.ProcessQueue.Count < ExpertsServer.Configuration.Dispatcher_ExpertQueueMaxLength)
 											)
 											appropriated_experts.Add(item);
 								}
 								else
-									if (item.Status == MeasurementExperts.TMeasurementExpertStatus.Online) redispatcher_expert = item;
+									if (item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online) redispatcher_expert = item;
 							}
 						}
 				}
@@ -619,7 +619,7 @@ namespace ExpertsServer
 									{
 										if (!item.ProcessIsExist(MeasurementID, ProcessType, Priority))
 											if ((item.ExpertZone == "" || item.ExpertDomains_CheckAccess(dev_zone, false)) &&
-												(item.Status == MeasurementExperts.TMeasurementExpertStatus.Online || item.flStandby) &&
+												(item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online || item.flStandby) &&
 												(item.ProcessQueue.Count < ExpertsServer.Configuration.Dispatcher_ExpertQueueMaxLength)
 												) appropriated_experts.Add(item);
 									}
@@ -643,7 +643,7 @@ namespace ExpertsServer
 									if (item.ExpertRole != MeasurementExperts.TMeasurementExpertRole.Redispatcher)
 									{
 										if (!item.ProcessIsExist(MeasurementID, ProcessType, Priority))
-											if (item.Status == MeasurementExperts.TMeasurementExpertStatus.Online)
+											if (item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online)
 												appropriated_experts.Add(item);
 									}
 								}
@@ -724,13 +724,13 @@ namespace ExpertsServer
 								{
 									if (!item.ProcessIsExist(MeasurementID, ProcessType, Priority))
 										if ((item.ExpertZone == "" || item.ExpertDomains_CheckAccess(dev_zone, true)) &&
-											item.Status == MeasurementExperts.TMeasurementExpertStatus.Online &&
+											item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online &&
 											(item.ProcessQueue.Count < ExpertsServer.Configuration.Dispatcher_ExpertQueueMaxLength)
 											)
 											appropriated_experts.Add(item);
 								}
 								else
-									if (item.Status == MeasurementExperts.TMeasurementExpertStatus.Online) redispatcher_expert = item;
+									if (item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online) redispatcher_expert = item;
 							}
 						}
 				}
@@ -877,7 +877,7 @@ namespace ExpertsServer
 					if (DoOnExpertIsDispatched != null)
 					{
 						TExpertItem expert = new TExpertItem();
-						MeasurementExperts.TMeasurementExpertStatus expert_status;
+						ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus expert_status;
 						lock (DispatchedExpertItem)
 						{
 							expert.ExpertID = DispatchedExpertItem.ExpertID;
@@ -927,7 +927,7 @@ namespace ExpertsServer
 
                 lock (item)
                 {
-                    if (item.ExpertState >= 0 && item.ExpertID.Equals(ExpertID) && (!flOnlyOnline || item.Status == MeasurementExperts.TMeasurementExpertStatus.Online))
+                    if (item.ExpertState >= 0 && item.ExpertID.Equals(ExpertID) && (!flOnlyOnline || item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online))
                     {
                         DispatchedExpert = item;
                         TExpertMeasurementProcess MP;
@@ -957,7 +957,7 @@ namespace ExpertsServer
 
 				lock (item)
 				{
-					if (item.ExpertState >= 0 && item.ExpertID.Equals(ExpertID) && (!flOnlyOnline || item.Status == MeasurementExperts.TMeasurementExpertStatus.Online))
+					if (item.ExpertState >= 0 && item.ExpertID.Equals(ExpertID) && (!flOnlyOnline || item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online))
 					{
 						DispatchedExpert = item;
 						if (DispatchedExpert.ProcessIsExist(MeasurementID, ProcessType, Priority, out MeasurementProcess))
@@ -1016,7 +1016,7 @@ namespace ExpertsServer
                 if (DoOnExpertIsDispatched != null)
                 {
                     TExpertItem expert = new TExpertItem();
-                    MeasurementExperts.TMeasurementExpertStatus expert_status;
+                    ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus expert_status;
                     lock (ResNewDispatchedExpert)
                     {
                         expert.ExpertID = ResNewDispatchedExpert.ExpertID;
@@ -1054,7 +1054,7 @@ namespace ExpertsServer
                 ResNewDispatchedExpert = DispatchedExpertItem;
                 MeasurementProcess = ExistentMeasurementProcess;
                 TExpertItem expert = new TExpertItem();
-                MeasurementExperts.TMeasurementExpertStatus expert_status;
+                ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus expert_status;
                 lock (ResNewDispatchedExpert)
                 {
                     expert.ExpertID = ResNewDispatchedExpert.ExpertID;
@@ -1136,7 +1136,7 @@ namespace ExpertsServer
                 if (DoOnExpertIsDispatched != null)
                 {
                     TExpertItem expert = new TExpertItem();
-                    MeasurementExperts.TMeasurementExpertStatus expert_status;
+                    ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus expert_status;
                     lock (ResNewDispatchedExpert)
                     {
                         expert.ExpertID = ResNewDispatchedExpert.ExpertID;
@@ -1174,7 +1174,7 @@ namespace ExpertsServer
                 ResNewDispatchedExpert = DispatchedExpertItem;
                 MeasurementProcess = ExistentMeasurementProcess;
                 TExpertItem expert = new TExpertItem();
-                MeasurementExperts.TMeasurementExpertStatus expert_status;
+                ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus expert_status;
                 lock (ResNewDispatchedExpert)
                 {
                     expert.ExpertID = ResNewDispatchedExpert.ExpertID;
@@ -1238,21 +1238,21 @@ namespace ExpertsServer
 										{
 											if ((item.ExpertZone == "" || item.ExpertDomains_CheckAccess(Domains[r], true)) &&
 												MeasurementExperts.TMeasurementExpertRoleClass.IsCITO(item.ExpertRole) &&
-												item.Status == MeasurementExperts.TMeasurementExpertStatus.Online
+												item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online
 												) appropriated_experts.Add(item);
 										}
 										else
 										{
 											if (!MeasurementExperts.TMeasurementExpertRoleClass.IsCardiolog(item.GetExpertRole()))
 												if ((item.ExpertZone == "" || item.ExpertDomains_CheckAccess(Domains[r], true)) &&
-													item.Status == MeasurementExperts.TMeasurementExpertStatus.Online &&
+													item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online &&
 													(item.ProcessQueue.Count < ExpertsServer.Configuration.Dispatcher_ExpertQueueMaxLength)
 													) appropriated_experts.Add(item);
 										}
 									}
 								}
 								else
-									if (item.Status == MeasurementExperts.TMeasurementExpertStatus.Online) redispatcher_expert = item;
+									if (item.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online) redispatcher_expert = item;
 							}
 						}
 				}
@@ -1384,7 +1384,7 @@ namespace ExpertsServer
 					if (DoOnExpertIsDispatched != null)
 					{
 						TExpertItem expert = new TExpertItem();
-						MeasurementExperts.TMeasurementExpertStatus expert_status;
+						ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus expert_status;
 						lock (ProcessingExpert)
 						{
 							expert.ExpertID = ProcessingExpert.ExpertID;
@@ -1569,7 +1569,7 @@ namespace ExpertsServer
                     if (DoOnExpertIsDispatched != null)
                     {
                         TExpertItem expert = new TExpertItem();
-                        MeasurementExperts.TMeasurementExpertStatus expert_status;
+                        ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus expert_status;
                         lock (ProcessingExpert2)
                         {
                             expert.ExpertID = ProcessingExpert2.ExpertID;
@@ -1607,7 +1607,7 @@ namespace ExpertsServer
                     ProcessingExpert2 = ProcessingExpert;
                     MeasurementProcess2 = MeasurementProcess;
                     TExpertItem expert = new TExpertItem();
-                    MeasurementExperts.TMeasurementExpertStatus expert_status;
+                    ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus expert_status;
                     lock (ProcessingExpert2)
                     {
                         expert.ExpertID = ProcessingExpert2.ExpertID;
@@ -2001,7 +2001,7 @@ namespace ExpertsServer
 			}
 		}
 
-		public delegate void TDoOnExpertIsDispatchedDelegate(TExpertItem Expert, MeasurementExperts.TMeasurementExpertStatus ExpertStatus);
+		public delegate void TDoOnExpertIsDispatchedDelegate(TExpertItem Expert, ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus ExpertStatus);
 		public delegate void TDoOnMeasurementIsArrivedDelegate(TExpertItem Expert);
 		public delegate void TDoOnExpertIsProcessingDelegate(TExpertItem Expert);
 	}

@@ -1,8 +1,6 @@
 using System;
 using SocketConnection;
 using System.Threading;
-using Http;
-using ManagersMessages;
 
 
 namespace ManagersServer
@@ -64,6 +62,7 @@ private void Listen() {
       socket.Bind(LocalEP);
 
       socket.Listen(Configuration.MaxConnections);
+      EvroVio.TLog.Instance.WriteInfo("ManagersServer", "server is listening, port: " + Configuration.ListeningPort.ToString());
 
       while (true)
         {

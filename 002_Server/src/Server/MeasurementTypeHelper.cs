@@ -1,9 +1,9 @@
 namespace EvroVio
 {
     //-----------------------------------------------------------------------------
-    public class TMeasurementTypeHelper
+    public static class TMeasurementTypeHelper
     {
-        public static bool Expert_KeepProcessing(TMeasurementType MeasurementType)
+        public static bool Expert_KeepProcessing(this TMeasurementType MeasurementType)
         {
             switch (MeasurementType)
             {

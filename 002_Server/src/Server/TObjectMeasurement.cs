@@ -10,7 +10,7 @@ using Utils;
 namespace EvroVio
 {
     //-----------------------------------------------------------------------------
-    public class TObjectMeasurement
+    public class TObjectMeasurement : IDisposable
     {
         //---------------------------------------------------------------------
         public static string ObjectMeasurementFileName = "data.xml";

@@ -52,6 +52,11 @@ namespace SiteAdminServer {
     public TSiteAdminServerConfiguration Configuration;
     private Thread Listening;
     public TDatabaseAdapter DatabaseAdapter = null;
+    public TfmSiteAdminServer Form = null;
+
+    public TSiteAdminServer(TfmSiteAdminServer pForm, DevicesServer.TDevicesServer pDevicesServer, ExpertsServer.TExpertsServer pExpertsServer) : this(pDevicesServer, pExpertsServer) {
+      Form = pForm;
+    }
 
     public TSiteAdminServer(DevicesServer.TDevicesServer pDevicesServer, ExpertsServer.TExpertsServer pExpertsServer) {
       this.DevicesServer = pDevicesServer;
@@ -101,6 +106,7 @@ namespace SiteAdminServer {
         try {
 					listenSocket.Bind(localEP);
 					listenSocket.Listen(Configuration.MaxConnections);
+					TLog.Instance.WriteInfo("SiteAdminServer", "server is listening, port: " + Configuration.ListeningPort.ToString());
 					
 					while (true) {
 						// Wait for the client's request

@@ -21,7 +21,14 @@ namespace ExpertsServer
 			this.Expert = pExpert;
 		}
 
-		~TExpertLog()
+		private string _LogFolder = null;
+
+		public TExpertLog(string pLogFolder)
+		{
+			this._LogFolder = pLogFolder;
+		}
+
+		public void Finalize()
 		{
 			MoveDayLogToFile();
 		}
@@ -33,7 +40,7 @@ namespace ExpertsServer
 
 		public string LogFolder()
 		{
-			string Result = EvroVio.TEvroVio.ExpertsFolder + "/" + this.Expert.ExpertID + "/LOG";
+			string Result = _LogFolder ?? EvroVio.TElviTro.ExpertsFolder + "/" + this.Expert.ExpertID + "/LOG";
 
 			if(!Directory.Exists(Result))
 				Directory.CreateDirectory(Result);
@@ -99,7 +106,7 @@ namespace ExpertsServer
 	
 					DayLog.Save(TmpFileName);
 	
-					File.Move(TmpFileName, fileName, true);
+					File.Copy(TmpFileName, fileName, true); File.Delete(TmpFileName);
 	
 					DayLog = null;
 					_OperationsLogNode = null;
@@ -116,7 +123,7 @@ namespace ExpertsServer
 					string FileName = LogFolder() + "/" + DayLogFileName;
 					string TmpFileName = FileName + ".tmp";
 					DayLog.Save(TmpFileName);
-					File.Move(TmpFileName, FileName, true);
+					File.Copy(TmpFileName, FileName, true); File.Delete(TmpFileName);
 				}
 			}
 		}
@@ -233,7 +240,7 @@ namespace ExpertsServer
 			return true;
 		}
 
-		public void WriteLoginEvent()
+		public void WriteLoginEvent(string Address)
 		{
 			System.Xml.XmlNode Records = OperationsLogNode();
 			
@@ -243,6 +250,10 @@ namespace ExpertsServer
 				Record_Time.InnerText = DateTime.Now.ToOADate().ToString();
 
 			MSG.AppendChild(Record_Time);
+
+				System.Xml.XmlNode Record_Address = Records.OwnerDocument.CreateElement("", "Address", "");
+				Record_Address.InnerText = Address;
+			MSG.AppendChild(Record_Address);
 
 			Records.AppendChild(MSG);
 		}

@@ -11,6 +11,7 @@ namespace ExpertsServer
         public string ExpertTextDescription;
 		public string ExpertPhone;
         public MeasurementExperts.TMeasurementExpertRole ExpertRole;
+        public int ExpertState;
         public TExpertWorkMode WorkMode;
         public bool flStandby;
 

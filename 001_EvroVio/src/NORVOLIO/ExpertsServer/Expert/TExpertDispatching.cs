@@ -16,6 +16,7 @@ namespace ExpertsServer
         private TExpertsDispatcher Dispatcher;
         private Thread ProcessThread = null;
         private ArrayList Items = new ArrayList();
+        private AutoResetEvent Processing_Signal = new AutoResetEvent(false);
         public TExpertDispatching(TExpertsDispatcher pDispatcher)
         {
             Dispatcher = pDispatcher;
@@ -291,8 +292,14 @@ namespace ExpertsServer
                 {
                     TLog.Instance.WriteError("ExpertDispatching", "error: " + e.Message, e);
                 }
-                System.Threading.Thread.Sleep(dt);
+                Processing_Signal.WaitOne(dt);
             }
+        }
+
+        // начать следующий проход очереди сразу (например, эксперт вошёл)
+        public void Processing_Iteration_Start()
+        {
+            Processing_Signal.Set();
         }
     }
 }

@@ -112,7 +112,7 @@ namespace DevicesServer
                     Encoding codepage = System.Text.Encoding.ASCII;
                     DeviceID = codepage.GetString(IDData);
 
-                    string DeviceFolder = TEvroVio.DevicesFolder + "/" + DeviceID;
+                    string DeviceFolder = TElviTro.DevicesFolder + "/" + DeviceID;
                     DeviceItem = Server.Devices.Devices_GetItem(DeviceID);
                     if (DeviceItem == null)
                     {
@@ -288,7 +288,7 @@ namespace DevicesServer
                                             TConnection.DecryptDataV1(B, MeasurementDevice.Password);
                                             Encoding EncodingWin = Encoding.GetEncoding(1251);
                                             string ObjectID = EncodingWin.GetString(B, 0, B.Length);
-                                            string ObjectFolder = TEvroVio.ObjectsFolder + "/" + ObjectID;
+                                            string ObjectFolder = TElviTro.ObjectsFolder + "/" + ObjectID;
                                             int RC;
                                             TNamedLock L0 = TNamedLock.Lock(ObjectFolder);
                                             try
@@ -313,11 +313,11 @@ namespace DevicesServer
                                             TConnection.DecryptDataV1(B, MeasurementDevice.Password);
                                             Encoding EncodingWin = Encoding.GetEncoding(1251);
                                             string MID = EncodingWin.GetString(B, 0, B.Length);
-                                            string MeasurementFolder = TEvroVio.ObjectsFolder + "/" + MID;
+                                            string MeasurementFolder = TElviTro.ObjectsFolder + "/" + MID;
                                             string[] v = MID.Split('/');
                                             string PID = v[0];
                                             string MeasurementName = v[v.Length - 1];
-                                            string PatientFolder = TEvroVio.ObjectsFolder + "/" + PID;
+                                            string PatientFolder = TElviTro.ObjectsFolder + "/" + PID;
                                             TMeasurementDeviceRole oper = DeviceItem.DeviceRole;
                                             switch (oper)
                                             {
@@ -339,7 +339,7 @@ namespace DevicesServer
                                                                 {
                                                                     try
                                                                     {
-                                                                        this.Server.ESNServer.UpdateObjectMeasurementFolder(PatientFolder, MeasurementName);
+                                                                        this.Server.ESNServer.UpdateObjectMeasurementFolder(PatientFolder, MeasurementName, ref Connection.flCancel);
                                                                     }
                                                                     catch
                                                                     {
@@ -459,10 +459,10 @@ namespace DevicesServer
                                                 ExistingContent = new TFolderExistingContent(S);
                                             }
 
-                                            string MeasurementFolder = TEvroVio.ObjectsFolder + "/" + MID;
+                                            string MeasurementFolder = TElviTro.ObjectsFolder + "/" + MID;
                                             string[] v = MID.Split('/');
                                             string PID = v[0];
-                                            string PatientFolder = TEvroVio.ObjectsFolder + "/" + PID;
+                                            string PatientFolder = TElviTro.ObjectsFolder + "/" + PID;
                                             TMeasurementDeviceRole oper = DeviceItem.DeviceRole;
                                             switch (oper)
                                             {
@@ -617,10 +617,10 @@ namespace DevicesServer
                                                 }
                                             }
 
-                                            string MeasurementFolder = TEvroVio.ObjectsFolder + "/" + MID;
+                                            string MeasurementFolder = TElviTro.ObjectsFolder + "/" + MID;
                                             string[] v = MID.Split('/');
                                             string PID = v[0];
-                                            string PatientFolder = TEvroVio.ObjectsFolder + "/" + PID;
+                                            string PatientFolder = TElviTro.ObjectsFolder + "/" + PID;
                                             TMeasurementDeviceRole oper = DeviceItem.DeviceRole;
                                             switch (oper)
                                             {
@@ -775,10 +775,10 @@ namespace DevicesServer
                                             TConnection.DecryptDataV1(B, MeasurementDevice.Password);
                                             Encoding EncodingWin = Encoding.GetEncoding(1251);
                                             string MID = EncodingWin.GetString(B, 0, B.Length);
-                                            string MeasurementFolder = TEvroVio.ObjectsFolder + "/" + MID;
+                                            string MeasurementFolder = TElviTro.ObjectsFolder + "/" + MID;
                                             string[] v = MID.Split('/');
                                             string PID = v[0];
-                                            string PatientFolder = TEvroVio.ObjectsFolder + "/" + PID;
+                                            string PatientFolder = TElviTro.ObjectsFolder + "/" + PID;
                                             TMeasurementDeviceRole oper = DeviceItem.DeviceRole;
                                             switch (oper)
                                             {
@@ -877,7 +877,7 @@ namespace DevicesServer
                                             TConnection.DecryptDataV1(B, MeasurementDevice.Password);
                                             Encoding EncodingWin = Encoding.GetEncoding(1251);
                                             string ObjectID = EncodingWin.GetString(B, 0, B.Length);
-                                            string ObjectFolder = TEvroVio.ObjectsFolder + "/" + ObjectID;
+                                            string ObjectFolder = TElviTro.ObjectsFolder + "/" + ObjectID;
 
                                             if (DeviceItem.DeviceRole == TMeasurementDeviceRole.Private)
                                             {
@@ -892,7 +892,7 @@ namespace DevicesServer
                                                 string UserDomains = Server.ItemsDataServer.Provider.GetItemDomains(DeviceID);
                                                 try
                                                 {
-                                                    Result = Server.ESNServer.GetObjectMeasurementsList1(Convert.ToInt32(ObjectID), UserDomains);
+                                                    Result = Server.ESNServer.GetObjectMeasurementsList1(Convert.ToInt32(ObjectID), UserDomains, ref Connection.flCancel);
                                                 }
                                                 catch
                                                 {
@@ -925,7 +925,7 @@ namespace DevicesServer
                                             TConnection.DecryptDataV1(B, MeasurementDevice.Password);
                                             Encoding EncodingWin = Encoding.GetEncoding(1251);
                                             string ObjectID = EncodingWin.GetString(B, 0, B.Length);
-                                            string ObjectFolder = TEvroVio.ObjectsFolder + "/" + ObjectID;
+                                            string ObjectFolder = TElviTro.ObjectsFolder + "/" + ObjectID;
                                             int ListFlags = TConnection.Connection_ReadDescriptor(Connection);
 
                                             if (DeviceItem.DeviceRole == TMeasurementDeviceRole.Private)
@@ -941,7 +941,7 @@ namespace DevicesServer
                                                 string UserDomains = Server.ItemsDataServer.Provider.GetItemDomains(DeviceID);
                                                 try
                                                 {
-                                                    Result = Server.ESNServer.GetObjectMeasurementsList2(Convert.ToInt32(ObjectID), ListFlags, UserDomains);
+                                                    Result = Server.ESNServer.GetObjectMeasurementsList2(Convert.ToInt32(ObjectID), ListFlags, UserDomains, ref Connection.flCancel);
                                                 }
                                                 catch
                                                 {
@@ -990,7 +990,7 @@ namespace DevicesServer
                                             TConnection.DecryptDataV1(B, MeasurementDevice.Password);
                                             Encoding EncodingWin = Encoding.GetEncoding(1251);
                                             string ObjectID = EncodingWin.GetString(B, 0, B.Length);
-                                            string ObjectFolder = TEvroVio.ObjectsFolder + "/" + ObjectID;
+                                            string ObjectFolder = TElviTro.ObjectsFolder + "/" + ObjectID;
                                             int ListFlags = TConnection.Connection_ReadDescriptor(Connection);
 
                                             if (DeviceItem.DeviceRole == TMeasurementDeviceRole.Private)
@@ -1006,7 +1006,7 @@ namespace DevicesServer
                                                 string UserDomains = Server.ItemsDataServer.Provider.GetItemDomains(DeviceID);
                                                 try
                                                 {
-                                                    Result = Server.ESNServer.GetObjectMeasurementsList2(Convert.ToInt32(ObjectID), ListFlags, UserDomains);
+                                                    Result = Server.ESNServer.GetObjectMeasurementsList2(Convert.ToInt32(ObjectID), ListFlags, UserDomains, ref Connection.flCancel);
                                                 }
                                                 catch
                                                 {
@@ -1057,7 +1057,7 @@ namespace DevicesServer
 
                                             RequestContext = Doc.OuterXml;
 
-                                            string Result = Server.ESNServer.GetObjectMeasurementsList3(RequestContext);
+                                            string Result = Server.ESNServer.GetObjectMeasurementsList3(RequestContext, ref Connection.flCancel);
 
                                             if (Result != null && Result != "")
                                             {
@@ -1132,7 +1132,7 @@ namespace DevicesServer
                                             TConnection.DecryptDataV1(B, MeasurementDevice.Password);
                                             Encoding EncodingWin = Encoding.GetEncoding(1251);
                                             string ObjectID = EncodingWin.GetString(B, 0, B.Length);
-                                            string ObjectFolder = TEvroVio.ObjectsFolder + "/" + ObjectID;
+                                            string ObjectFolder = TElviTro.ObjectsFolder + "/" + ObjectID;
                                             MemoryStream MS = new MemoryStream();
                                             try
                                             {
@@ -1143,7 +1143,7 @@ namespace DevicesServer
                                                     TNamedLock L1 = TNamedLock.Lock(ObjectFolder);
                                                     try
                                                     {
-                                                        Server.ESNServer.UpdatePatientFolder(ObjectFolder, true, true);
+                                                        Server.ESNServer.UpdatePatientFolder(ObjectFolder, true, true, ref Connection.flCancel);
                                                         if (MeasurementObjects.TMeasurementObject.IsInstanceExists(ObjectFolder))
                                                         {
                                                             // Формирование содержимого архива
@@ -2036,7 +2036,7 @@ namespace DevicesServer
                                             int Format = TConnection.Connection_ReadDescriptor(Connection);
 
                                             int Number;
-                                            Server.ESNServer.CheckCreateMeasurement(ObjectID, (int)MeasurementType, TTimeStamp, Format, out Number);
+                                            Server.ESNServer.CheckCreateMeasurement(ObjectID, (int)MeasurementType, TTimeStamp, Format, out Number, ref Connection.flCancel);
 
                                             TDispatchExpertItem DispatchedExpert = null;
                                             TExpertMeasurementProcess DispatchedExpertMeasurementProcess = null;
@@ -2128,7 +2128,7 @@ namespace DevicesServer
                                                     {
                                                         // Portion Data Interval
                                                         case 1:
-                                                            string ProcessDataResult = Server.ESNServer.ProcessMeasurementFragment(Number, PortionData);
+                                                            string ProcessDataResult = Server.ESNServer.ProcessMeasurementFragment(Number, PortionData, ref Connection.flCancel);
                                                             int NextInterval = 0;
                                                             try
                                                             {
@@ -2137,7 +2137,7 @@ namespace DevicesServer
                                                             catch (FormatException)
                                                             {
                                                             }
-                                                            if (DispatchedExpert.Status == MeasurementExperts.TMeasurementExpertStatus.Online)
+                                                            if (DispatchedExpert.Status == ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online)
                                                             {
                                                                 bool flIsFilled = false;
                                                                 int retryCounter = 7;
@@ -2661,13 +2661,13 @@ namespace DevicesServer
                                                             {
                                                                 OID = 0;
                                                             }
-                                                            string OFolder = TEvroVio.ObjectsFolder + "/" + S;
+                                                            string OFolder = TElviTro.ObjectsFolder + "/" + S;
                                                             TNamedLock L1 = TNamedLock.Lock(OFolder);
                                                             try
                                                             {
-                                                                Server.ESNServer.UpdatePatientFolder(OFolder, true, false);
+                                                                Server.ESNServer.UpdatePatientFolder(OFolder, true, false, ref Connection.flCancel);
                                                                 if (MeasurementObjects.TMeasurementObject.IsInstanceExists(OFolder))
-                                                                    Measurement.SupplySelfWithObjectDATA(TEvroVio.ObjectsFolder);
+                                                                    Measurement.SupplySelfWithObjectDATA(TElviTro.ObjectsFolder);
                                                                 else
                                                                     throw new Exception("пациент для данной ЭКГ не найден.");
                                                             }
@@ -2765,7 +2765,7 @@ namespace DevicesServer
                                             {
                                                 int RC;
                                                 bool flCancelled;
-                                                bool flFound = Server.ExpertsServer.ExpertsDispatcher.CancelMeasurementProcessing(DeviceID, Number, out flCancelled);
+                                                bool flFound = Server.ExpertsServer.ExpertsDispatcher.CancelMeasurementProcessing(DeviceID, Number, out flCancelled, ref Connection.flCancel);
                                                 if (!flFound)
                                                     RC = -19;
                                                 else if (!flCancelled)
@@ -2844,7 +2844,7 @@ namespace DevicesServer
 
         private int EvroVio_ProcessMeasurement(string MeasurementFolder, bool flWriteMeasurementID, out bool flExpertProcessed)
         {
-            int Result = Server.ESNServer.ProcessMeasurementFolder(MeasurementFolder, out flExpertProcessed);
+            int Result = Server.ESNServer.ProcessMeasurementFolder(MeasurementFolder, out flExpertProcessed, ref Connection.flCancel);
             if (flWriteMeasurementID)
                 TConnection.Connection_WriteDescriptor(Connection, Result);
             byte[] FileArray;
@@ -2872,7 +2872,7 @@ namespace DevicesServer
         private int EvroVio_ProcessMeasurementPortion(string MeasurementPortionFolder, bool flWriteMeasurementID, out string ProcessResult, out bool flExpertProcessed)
         {
             flExpertProcessed = false;
-            int Result = Server.ESNServer.ProcessMeasurementFragmentFolder(MeasurementPortionFolder, out ProcessResult);
+            int Result = Server.ESNServer.ProcessMeasurementFragmentFolder(MeasurementPortionFolder, out ProcessResult, ref Connection.flCancel);
             if (flWriteMeasurementID)
                 TConnection.Connection_WriteDescriptor(Connection, Result);
             byte[] FileArray;
@@ -2902,7 +2902,7 @@ namespace DevicesServer
             int Result;
             bool flExpertProcessed;
 
-            Result = Server.ESNServer.ProcessMeasurementFolder(MeasurementFolder, out flExpertProcessed);
+            Result = Server.ESNServer.ProcessMeasurementFolder(MeasurementFolder, out flExpertProcessed, ref Connection.flCancel);
             return Result;
         }
 
@@ -2993,7 +2993,7 @@ namespace DevicesServer
             SendMeasurementProcessTypedMessage(v);
         }
 
-        private void DoOnExpertIsDispatched(TExpertItem Expert, MeasurementExperts.TMeasurementExpertStatus ExpertStatus)
+        private void DoOnExpertIsDispatched(TExpertItem Expert, ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus ExpertStatus)
         {
             DispatchedExpert = Expert;
 
@@ -3137,13 +3137,13 @@ namespace DevicesServer
                     {
                         OID = 0;
                     }
-                    string OFolder = TEvroVio.ObjectsFolder + "/" + S;
+                    string OFolder = TElviTro.ObjectsFolder + "/" + S;
                     TNamedLock Lock = TNamedLock.Lock(OFolder);
                     try
                     {
-                        Server.ESNServer.UpdatePatientFolder(OFolder, true, false);
+                        Server.ESNServer.UpdatePatientFolder(OFolder, true, false, ref Connection.flCancel);
                         if (MeasurementObjects.TMeasurementObject.IsInstanceExists(OFolder))
-                            Measurement.SupplySelfWithObjectDATA(TEvroVio.ObjectsFolder);
+                            Measurement.SupplySelfWithObjectDATA(TElviTro.ObjectsFolder);
                         else
                             throw new Exception("пациент для данной ЭКГ не найден.");
                     }
@@ -3210,7 +3210,7 @@ namespace DevicesServer
                         if (ProcessPriority == TMeasurementProcessPriority.Unknown)
                         {
                             string MeasurementInfo;
-                            Server.ESNServer.GetMeasurementInfo(MeasurementID, 1, out MeasurementInfo);
+                            Server.ESNServer.GetMeasurementInfo(MeasurementID, 1, out MeasurementInfo, ref Connection.flCancel);
                             XmlDocument XDoc = new XmlDocument();
                             XDoc.LoadXml(MeasurementInfo);
                             XmlNode root = XDoc.DocumentElement;
@@ -3324,13 +3324,13 @@ namespace DevicesServer
                     {
                         OID = 0;
                     }
-                    string OFolder = TEvroVio.ObjectsFolder + "/" + S;
+                    string OFolder = TElviTro.ObjectsFolder + "/" + S;
                     TNamedLock Lock = TNamedLock.Lock(OFolder);
                     try
                     {
-                        Server.ESNServer.UpdatePatientFolder(OFolder, true, false);
+                        Server.ESNServer.UpdatePatientFolder(OFolder, true, false, ref Connection.flCancel);
                         if (MeasurementObjects.TMeasurementObject.IsInstanceExists(OFolder))
-                            Measurement.SupplySelfWithObjectDATA(TEvroVio.ObjectsFolder);
+                            Measurement.SupplySelfWithObjectDATA(TElviTro.ObjectsFolder);
                         else
                             throw new Exception("пациент для данной ЭКГ не найден.");
                     }
@@ -3509,7 +3509,7 @@ namespace DevicesServer
                         if (ProcessPriority == TMeasurementProcessPriority.Unknown)
                         {
                             string MeasurementInfo;
-                            Server.ESNServer.GetMeasurementInfo(MeasurementID, 1, out MeasurementInfo);
+                            Server.ESNServer.GetMeasurementInfo(MeasurementID, 1, out MeasurementInfo, ref Connection.flCancel);
                             XmlDocument XDoc = new XmlDocument();
                             XDoc.LoadXml(MeasurementInfo);
                             root = XDoc.DocumentElement;
@@ -3683,19 +3683,19 @@ namespace DevicesServer
         
         private void UploadMeasurements(string MeasurementsFolder)
         {
-            Server.ESNServer.UploadNewCGMs(MeasurementsFolder);
+            Server.ESNServer.UploadNewCGMs(MeasurementsFolder, ref Connection.flCancel);
         }
         private string UploadMeasurements1(string MeasurementsFolder)
         {
-            return Server.ESNServer.UploadNewCGMs1(MeasurementsFolder);
+            return Server.ESNServer.UploadNewCGMs1(MeasurementsFolder, ref Connection.flCancel);
         }
         private void UploadObjectsMeasurements(string MeasurementsFolder)
         {
-            Server.ESNServer.UploadPacientsCGMs(MeasurementsFolder);
+            Server.ESNServer.UploadPacientsCGMs(MeasurementsFolder, ref Connection.flCancel);
         }
         private string UploadObjectsMeasurements1(string MeasurementsFolder)
         {
-            return Server.ESNServer.UploadPacientsCGMs1(MeasurementsFolder);
+            return Server.ESNServer.UploadPacientsCGMs1(MeasurementsFolder, ref Connection.flCancel);
         }
 
         private bool FetchMeasurementFile(string FileName, out byte[] FileArray)
@@ -3846,7 +3846,7 @@ namespace DevicesServer
                     while ((entry = zS.GetNextEntry()) != null)
                     {
                         Pid = Path.GetDirectoryName(entry.Name);
-                        FolderPath = TEvroVio.ObjectsFolder + "/" + Pid;
+                        FolderPath = TElviTro.ObjectsFolder + "/" + Pid;
                         string FileName = Path.GetFileName(entry.Name);
                         if (FileName != string.Empty && FileName != "")
                         {
@@ -3890,19 +3890,19 @@ namespace DevicesServer
 
         public void GetObjectsByDescription(string Description, out string Result)
         {
-            Result = Server.ESNServer.GetPatientIDsList(Description);
+            Result = Server.ESNServer.GetPatientIDsList(Description, ref Connection.flCancel);
         }
         public void CreateNewObjectByDescription(string Description, out string Result)
         {
-            Result = Server.ESNServer.CreatePatient(Description);
+            Result = Server.ESNServer.CreatePatient(Description, ref Connection.flCancel);
         }
         public void GetHolterMeasurementsList(int Count, out string Result)
         {
-            Result = Server.ESNServer.GetHolterMeasurementsList(Count);
+            Result = Server.ESNServer.GetHolterMeasurementsList(Count, ref Connection.flCancel);
         }
         public void GetHolterMeasurementsListByObjectName(string NameContext, string UserDomains, out string Result)
         {
-            Result = Server.ESNServer.GetHolterMeasurementsListByObjectName1(NameContext, UserDomains);
+            Result = Server.ESNServer.GetHolterMeasurementsListByObjectName1(NameContext, UserDomains, ref Connection.flCancel);
         }
     }
 

@@ -68,6 +68,7 @@ namespace EvroVio {
         }
 
         public void Initialize() {
+            foreach (String Folder in new String[] { ObjectsFolder, DevicesFolder, ExpertsFolder, DomainsFolder, ManagersFolder, ProgramsFolder, MISFolder }) Directory.CreateDirectory(Folder);
 
             ItemsDataServer = new ItemsDataServer.TItemsDataServer();
             ItemsDataSecureServer = new ItemsDataServer.TItemsDataSecureServer(ItemsDataServer.Provider);

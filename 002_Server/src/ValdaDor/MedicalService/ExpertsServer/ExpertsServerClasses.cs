@@ -271,7 +271,7 @@ namespace ExpertsServer
     {
       if (!ExpertsDispatcher.Experts_SetItemStandbyStatus(ExpertGUID, flStandby)) return;
 
-      String ExpertFolder = TCGMService.ExpertsFolder + "/" + ExpertGUID;
+      String ExpertFolder = TElviTro.ExpertsFolder + "/" + ExpertGUID;
       DirectoryInfo dir = new DirectoryInfo(ExpertFolder);
       TNamedLock Locking = TNamedLock.Lock(ExpertFolder);
       try
@@ -296,7 +296,7 @@ namespace ExpertsServer
     {
       if (!ExpertsDispatcher.Experts_SetItemRole(ExpertGUID, ExpertRole)) return;
 
-      String ExpertFolder = TCGMService.ExpertsFolder + "/" + ExpertGUID;
+      String ExpertFolder = TElviTro.ExpertsFolder + "/" + ExpertGUID;
       DirectoryInfo dir = new DirectoryInfo(ExpertFolder);
       TNamedLock Locking = TNamedLock.Lock(ExpertFolder);
       try

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Threading;
 
 using SocketConnection;
-using ExpertDispatching;
 using DevicesServer;
 using EvroVio;
 
@@ -156,7 +155,7 @@ namespace ExpertsServer
                                 {
                                     ExpertItem.Session = this;
 
-                                    ExpertItem.Status = MeasurementExperts.TMeasurementExpertStatus.Online;
+                                    ExpertItem.Status = ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online;
                                     ExpertItem.OnlineStatusTimestamp = DateTime.Now.ToOADate();
 
                                     //Log login event
@@ -963,7 +962,7 @@ namespace ExpertsServer
                             };
 
                             //Logout Expert
-                            ExpertItem.Status = MeasurementExperts.TMeasurementExpertStatus.Offline;
+                            ExpertItem.Status = ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Offline;
                             ExpertItem.OfflineStatusTimestamp = DateTime.Now.ToOADate();
                             ExpertItem.Session = null;
 

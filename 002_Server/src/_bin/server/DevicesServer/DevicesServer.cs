@@ -11,7 +11,6 @@ using ItemsDataServer;
 
 using EvroVio;
 using SocketConnection;
-using CommandsQueue;
 using MeasurementObjects;
 using System.Globalization;
 
@@ -178,13 +177,13 @@ public class TDevicesServer
 	/// <param name="stateObject"></param>
 	private void RemoveOldMeasurementObjects(Object stateObject)
 	{
-		string ObjectsFolderName = TCGMService.ObjectsFolder;
+		string ObjectsFolderName = TElviTro.ObjectsFolder;
 		DateTime dtCheckTime = DateTime.Now.AddDays(-Configuration.MeasurementObjectLifeTime);
 		DirectoryInfo objectsFolder = new DirectoryInfo(ObjectsFolderName);
 		DirectoryInfo[] objectDirs = objectsFolder.GetDirectories("*.*");
 		foreach (DirectoryInfo objectDir in objectDirs)
 		{
-			string PatientGUIDFolderName = TCGMService.ObjectsFolder + "/" + objectDir.Name;
+			string PatientGUIDFolderName = TElviTro.ObjectsFolder + "/" + objectDir.Name;
 			try
 			{
 				// блокирование папки пациентов

@@ -1,0 +1,71 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using EvroVio;
+
+namespace ElviTro.Tests {
+    // the program as Main starts it, in the tests' own layout: CFG/ beside the tests' binaries with the shipped
+    // settings on free loopback ports, its own MariaDB and TLS certificate, DATA/ made by the program
+    public class TElviTroHost : IDisposable {
+        public readonly TMariaDB DB = new TMariaDB();
+        public TElviTro Program;
+        public int ExpertsPort, ManagersPort, DevicesPort, DevicesSecurePort, ItemsDataPort, ItemsDataSecurePort, HTTPPort, HTTPSPort, SiteAdminPort;
+
+        public TElviTroHost() {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            foreach (string F in Directory.GetFiles(TMariaDB.RepoFolder + "/CFG", "*.ini"))
+                File.Copy(F, TMariaDB.CfgFolder + "/" + Path.GetFileName(F), true);
+            TMariaDB.WriteSettings(DB.Port);
+            Set("ExpertsServer", "ListeningPort", ExpertsPort = TMariaDB.FreePort());
+            Set("ManagersServer", "ListeningPort", ManagersPort = TMariaDB.FreePort());
+            Set("SiteAdminServer", "ListeningPort", SiteAdminPort = TMariaDB.FreePort());
+            Set("DevicesServer", "ListeningPort", DevicesPort = TMariaDB.FreePort());
+            Set("DevicesServer", "ListeningSecurePort", DevicesSecurePort = TMariaDB.FreePort());
+            Set("ItemsDataServer", "ListeningPort", ItemsDataPort = TMariaDB.FreePort());
+            Set("ItemsDataServer", "ListeningSecurePort", ItemsDataSecurePort = TMariaDB.FreePort());
+            Set("ItemsDataServer", "HTTPListeningPort", HTTPPort = TMariaDB.FreePort());
+            Set("ItemsDataServer", "HTTPSListeningPort", HTTPSPort = TMariaDB.FreePort());
+            if (!File.Exists(TMariaDB.CfgFolder + "/ElviTro.pfx")) {
+                Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout ElviTro.key -out ElviTro.crt -days 3650 -subj /CN=localhost");
+                Run("openssl", "pkcs12 -export -legacy -out ElviTro.pfx -inkey ElviTro.key -in ElviTro.crt -passout pass:elvitro");
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) + "/ESNServer/INSTANCEs/0");
+
+            Program = new TElviTro();
+            Program.Initialize();
+            foreach (int Port in new[] { ExpertsPort, ManagersPort, SiteAdminPort, DevicesPort, DevicesSecurePort, ItemsDataPort, ItemsDataSecurePort, HTTPPort, HTTPSPort })
+                WaitForPort(Port);
+        }
+
+        private static void Set(string Server, string Key, int Value) {
+            new Utils.IniFile(TMariaDB.CfgFolder + "/" + Server + ".ini").IniWriteValue("START", Key, Value.ToString());
+        }
+
+        private static void Run(string Program, string Arguments) {
+            var P = Process.Start(new ProcessStartInfo(Program, Arguments) { UseShellExecute = false, WorkingDirectory = TMariaDB.CfgFolder, RedirectStandardError = true, RedirectStandardOutput = true });
+            P.StandardError.ReadToEnd();
+            P.WaitForExit();
+            if (P.ExitCode != 0) throw new Exception(Program + " " + Arguments + " failed");
+        }
+
+        public static bool CanConnect(int Port) {
+            try {
+                using (var C = new TcpClient()) { C.Connect("127.0.0.1", Port); return true; }
+            } catch (SocketException) {
+                return false;
+            }
+        }
+
+        private static void WaitForPort(int Port) {
+            for (int i = 0; i < 100 && !CanConnect(Port); i++) Thread.Sleep(100);
+        }
+
+        public void Dispose() {
+            try { Program.Finalize(); } catch (Exception) { }
+            DB.Dispose();
+        }
+    }
+}
