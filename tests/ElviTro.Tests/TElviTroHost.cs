@@ -32,7 +32,12 @@ namespace ElviTro.Tests {
                 Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout ElviTro.key -out ElviTro.crt -days 3650 -subj /CN=localhost");
                 Run("openssl", "pkcs12 -export -legacy -out ElviTro.pfx -inkey ElviTro.key -in ElviTro.crt -passout pass:elvitro");
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) + "/ESNServer/INSTANCEs/0");
+            // the ESN pool as the build lays it out: the prototype 0 and one worker
+            foreach (string Item in new[] { "0", "1" }) {
+                string Folder = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) + "/ESNServer/INSTANCEs/" + Item;
+                Directory.CreateDirectory(Folder);
+                foreach (string F in Directory.GetFiles(TMariaDB.RepoFolder + "/bin/ESNServer/INSTANCEs/0")) File.Copy(F, Folder + "/" + Path.GetFileName(F), true);
+            }
 
             Program = new TElviTro();
             Program.Initialize();

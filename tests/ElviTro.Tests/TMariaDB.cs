@@ -19,6 +19,8 @@ namespace ElviTro.Tests {
         private Process Server;
 
         public TMariaDB() {
+            // the test runner's collections hold pool threads; the program's socket work needs some of its own
+            ThreadPool.SetMinThreads(64, 64);
             Port = FreePort();
             Directory.CreateDirectory(Folder);
             Run("mariadb-install-db", "--no-defaults --datadir=" + Folder + "/data --auth-root-authentication-method=normal --skip-test-db --user=root", null);
