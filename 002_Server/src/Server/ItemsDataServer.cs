@@ -228,6 +228,7 @@ namespace ItemsDataServer
     public void Stop()
     {
       TcpListener L = Listener;
+      Listener = null;
       if (L != null) L.Stop();
     }
 
@@ -253,18 +254,19 @@ namespace ItemsDataServer
       try
       {
         Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture("en-US");
-        Listener = new TcpListener(IPAddress.Any, ListeningPort());
-        Listener.Start(Configuration.MaxConnections);
+        TcpListener L = new TcpListener(IPAddress.Any, ListeningPort());
+        Listener = L;
+        L.Start(Configuration.MaxConnections);
         TLog.Instance.WriteInfo(Name, "server is listening, port: " + ListeningPort().ToString());
         while (true)
         {
-          TcpClient Client = Listener.AcceptTcpClient();
+          TcpClient Client = L.AcceptTcpClient();
           new TClientSession(this, new TSocketConnection(ClientSocket(Client)));
         }
       }
       catch (Exception E)
       {
-        if (Listener != null && Listener.Server != null && !Listener.Server.IsBound) TLog.Instance.WriteInfo(Name, "server is stopped");
+        if (Listener == null) TLog.Instance.WriteInfo(Name, "server is stopped");
         else TLog.Instance.WriteError(Name, "server listening error, " + E.Message, E);
       }
     }
