@@ -144,3 +144,10 @@ int64_t WritePrivateProfileString(const char *section, const char *key, const ch
     ini_free(&ini);
     return 1;
 }
+
+/* System.Text.Encoding.CodePages asks kernel32 for the system's ANSI code page: there is none here (FALSE),
+   so the default encoding stays Mono's own */
+int GetCPInfoExW(unsigned int CodePage, unsigned int Flags, void *CPInfoEx) {
+    (void)CodePage; (void)Flags; (void)CPInfoEx;
+    return 0;
+}

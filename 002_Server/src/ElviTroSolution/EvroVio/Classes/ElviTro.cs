@@ -80,6 +80,7 @@ namespace EvroVio {
 
             DevicesServer = new DevicesServer.TDevicesServer(ExpertsServer, ItemsDataServer, null);
             DevicesSecureServer = new DevicesServer.TDevicesSecureServer(ExpertsServer, ItemsDataServer, DevicesServer.Devices);
+            DevicesSecureServer.ESNServer = DevicesServer.ESNServer;
 
             ManagersServer = new ManagersServer.TManagersServer(DevicesServer, ExpertsServer);
 

@@ -1,0 +1,149 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Xml;
+using EvroVio;
+using ICSharpCode.SharpZipLib.Zip;
+using MeasurementDevices;
+using Xunit;
+
+namespace ElviTro.Tests {
+    [Collection("ElviTro")]
+    public class DevicesServerTests {
+        private readonly TElviTroHost Host;
+
+        public DevicesServerTests(TElviTroHost pHost) {
+            Host = pHost;
+        }
+
+        private TDeviceClient Login(string DeviceID, string Name, string Password, bool flSecure = false) {
+            var C = new TDeviceClient(flSecure ? Host.DevicesSecurePort : Host.DevicesPort, flSecure, DeviceID, Name, Password);
+            Assert.Equal(0, C.IdentificationCode);
+            Assert.Equal(0, C.AuthenticationCode);
+            return C;
+        }
+
+        // a measurement zip as a device makes it: <TimeID>/data.xml and <TimeID>/data.bin
+        public static byte[] MeasurementZip(int PatientID, string TimeID, int Samples) {
+            var MS = new MemoryStream();
+            using (var Zip = new ZipOutputStream(MS)) {
+                Zip.IsStreamOwner = false;
+                foreach (var File in new[] {
+                    Tuple.Create("data.xml", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><ROOT><DATAFile>data.bin</DATAFile><Type>0</Type><TimeID>" + TimeID +
+                        "</TimeID><Channels>1</Channels><SampleRate>500</SampleRate><AudioDescriptionFile>data.wav</AudioDescriptionFile><TextDescription/><Object><ID>" + PatientID + "</ID></Object></ROOT>")),
+                    Tuple.Create("data.bin", new byte[Samples * 2]) }) {
+                    Zip.PutNextEntry(new ZipEntry(TimeID + "/" + File.Item1));
+                    Zip.Write(File.Item2, 0, File.Item2.Length);
+                }
+            }
+            return MS.ToArray();
+        }
+
+        private int CreatePatient(string DeviceID, string Name, string Domains) {
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(10);
+                C.WriteText("<ROOT><Name>" + Name + "</Name><Domains>" + Domains + "</Domains></ROOT>");
+                return Convert.ToInt32(C.ReadText(C.ReadInt()));
+            }
+        }
+
+        [Fact]
+        public void Device_LogIn_RefusesUnknownDeviceAndWrongPassword() {
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.MOW", TMeasurementDeviceRole.Ambulance);
+            using (var C = new TDeviceClient(Host.DevicesPort, false, "NO-SUCH-DEVICE", "Device", "dpass")) Assert.Equal(-10, C.IdentificationCode);
+            using (var C = new TDeviceClient(Host.DevicesPort, false, DeviceID, "Device", "wrong")) Assert.Equal(-13, C.AuthenticationCode);
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(999);
+                Assert.True(C.IsClosed());
+            }
+        }
+
+        [Fact]
+        public void Device_CreatesChecksFindsAndDownloadsPatients() {
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.MOW", TMeasurementDeviceRole.Ambulance);
+            string Name = "Sidorov" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            int PatientID = CreatePatient(DeviceID, Name + " Ivan", "RU.MOW");
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(5); C.WriteText(PatientID.ToString());
+                Assert.Equal(0, C.ReadInt());
+            }
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(5); C.WriteText("999999");
+                Assert.Equal(-1, C.ReadInt());
+            }
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(8); C.WriteText("<ROOT><Name>" + Name + "</Name></ROOT>");
+                Assert.Equal(PatientID.ToString(), Encoding.UTF8.GetString(C.ReadBlock(C.ReadInt())));
+            }
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(9); C.WriteText(PatientID.ToString());
+                var Zip = new ZipInputStream(new MemoryStream(C.ReadBlock(C.ReadInt())));
+                bool flData = false;
+                for (ZipEntry E; (E = Zip.GetNextEntry()) != null;) flData |= E.Name == PatientID + "/DATA.xml";
+                Assert.True(flData);
+            }
+            var Log = Host.Program.DevicesServer.Devices.Devices_GetItem(DeviceID).Log;
+            Assert.True(Log.GetSpecifiedDayLogData(DateTime.Now.ToOADate(), out byte[] Day));
+            Assert.Contains(PatientID.ToString(), Encoding.UTF8.GetString(Day));
+        }
+
+        [Fact]
+        public void Device_UploadsAMeasurementForTheComputerOverTLSAndReadsItBack() {
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.MOW", TMeasurementDeviceRole.Ambulance);
+            int PatientID = CreatePatient(DeviceID, "Kozlov Petr", "RU.MOW");
+            string TimeID = "2026121011" + new Random().Next(10000000, 99999999);
+            using (var C = Login(DeviceID, "Device", "dpass", true)) {
+                C.WriteInt(13);
+                C.WriteBlock(Encoding.ASCII.GetBytes("COMPUTER"));
+                C.WriteInt(0);      // priority Normal
+                C.WriteInt(60);     // dispatch time-out
+                C.WriteBlock(MeasurementZip(PatientID, TimeID, 5000));
+                Assert.Equal(0, C.ReadInt());
+                var Result = new XmlDocument();
+                string Text = C.ReadResult(out string Messages);
+                Assert.True(Text != null, Messages);
+                Result.LoadXml(Text);
+                Assert.Equal("5000", Result.SelectSingleNode("/ROOT/SamplesCount").InnerText);
+                Assert.Equal("10", Result.SelectSingleNode("/ROOT/Duration").InnerText);
+            }
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(6); C.WriteText(PatientID.ToString());
+                Assert.Equal(TimeID, C.ReadText(C.ReadInt()));
+            }
+            using (var C = Login(DeviceID, "Device", "dpass", true)) {
+                C.WriteInt(7); C.WriteText(PatientID + "/Measurements/" + TimeID);
+                var Zip = new ZipInputStream(new MemoryStream(C.ReadBlock(C.ReadInt())));
+                long Size = -1;
+                for (ZipEntry E; (E = Zip.GetNextEntry()) != null;) if (E.Name.EndsWith("data.bin")) Size = E.Size;
+                Assert.Equal(10000, Size);
+            }
+        }
+
+        [Fact]
+        public void Device_UploadForExperts_GetsTheComputerResultWhenNoExpertIsThere() {
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.NOEXPERTS", TMeasurementDeviceRole.Ambulance);
+            int PatientID = CreatePatient(DeviceID, "Orlov Oleg", "RU.NOEXPERTS");
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(1);
+                C.WriteBlock(MeasurementZip(PatientID, "20261210120000000", 1000));
+                Assert.Equal(0, C.ReadInt());
+                Assert.NotNull(C.ReadResult(out string Messages));
+                var Second = C.ReadResult(out Messages);
+                Assert.Contains("недоступен", Messages);
+                Assert.Contains("<SamplesCount>1000</SamplesCount>", Second);
+            }
+        }
+
+        [Fact]
+        public void Device_PrivateRole_IsRefusedTheReadCommands() {
+            string DeviceID = TDeviceClient.Register(Host, "Private", "ppass", "RU.MOW", TMeasurementDeviceRole.Private);
+            foreach (int Command in new[] { 6, 7, 8 }) {
+                using (var C = new TDeviceClient(Host.DevicesPort, false, DeviceID, "Private", "ppass")) {
+                    C.WriteInt(Command);
+                    C.WriteText(Command == 8 ? "<ROOT/>" : Command == 7 ? "1/Measurements/1" : "1");
+                    Assert.Equal(-14, C.ReadInt());
+                }
+            }
+        }
+    }
+}
