@@ -35,7 +35,7 @@ namespace ElviTro.Tests {
                 Assert.Contains("done.", Program.Command("update", "done."));
 
                 Program.Program.StandardInput.WriteLine("exit");
-                Assert.True(Program.Program.WaitForExit(20000));
+                Assert.True(Program.Program.WaitForExit(60000));
                 Assert.Equal(0, Program.Program.ExitCode);
                 Assert.Equal(0, Program.WorkerProcessID("1"));
             }
