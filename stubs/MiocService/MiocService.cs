@@ -362,6 +362,7 @@ namespace MiocService
                 Add("PacientName", Field(P, "Name"));
                 Add("TimeID", M.GetAttribute("TimeID"));
                 Add("HolterType", M.GetAttribute("Type"));
+                Add("MeasurementType", M.GetAttribute("Type"));
                 Add("Time", M.GetAttribute("Time"));
                 Add("State", M.GetAttribute("State") == "" ? "0" : M.GetAttribute("State"));
                 Add("StateTimestamp", M.GetAttribute("StateTimestamp") == "" ? M.GetAttribute("Time") : M.GetAttribute("StateTimestamp"));
@@ -666,11 +667,13 @@ namespace MiocService
                 case "GetObjectMeasurementsList1":
                 case "GetObjectMeasurementsList2":
                     {
+                        // the patient's measurements: TimeIDs by commas; ...2 (of one type) as an XML list
                         int PID = Int(R, "ObjectID");
                         string Domains = R.ContainsKey("UserDomains") ? Text(R, "UserDomains") : "";
                         bool flAllowed = PatientAllowed(PID, Domains);
-                        A["Result"] = B64(String.Join(",", Measurements().Where(m => flAllowed && m.GetAttribute("PID") == PID.ToString()
-                            && (!R.ContainsKey("MeasurementType") || m.GetAttribute("Type") == Convert.ToString(R["MeasurementType"]))).Select(m => m.GetAttribute("TimeID")))); break;
+                        IEnumerable<XmlElement> Items = Measurements().Where(m => flAllowed && m.GetAttribute("PID") == PID.ToString()
+                            && (!R.ContainsKey("MeasurementType") || m.GetAttribute("Type") == Convert.ToString(R["MeasurementType"])));
+                        A["Result"] = B64(Type == "GetObjectMeasurementsList2" ? List(Items).OuterXml : String.Join(",", Items.Select(m => m.GetAttribute("TimeID")))); break;
                     }
                 case "GetObjectMeasurementsList3":
                     {

@@ -135,6 +135,52 @@ namespace ElviTro.Tests {
         }
 
         [Fact]
+        public void Device_UploadsRawSamplesAndBatches_AndListsThem() {
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.BATCH", TMeasurementDeviceRole.Ambulance);
+            int PatientID = CreatePatient(DeviceID, "Belov Boris", "RU.BATCH");
+            // 16: raw samples, zlib-compressed
+            var Raw = new MemoryStream();
+            Raw.WriteByte(0x78); Raw.WriteByte(0x9C);
+            using (var Deflate = new System.IO.Compression.DeflateStream(Raw, System.IO.Compression.CompressionMode.Compress, true)) Deflate.Write(new byte[3000], 0, 3000);
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(16);
+                C.WriteBlock(Encoding.ASCII.GetBytes("COMPUTER"));
+                C.WriteInt(0); C.WriteInt(60); C.WriteInt(PatientID);
+                C.Write(BitConverter.GetBytes(new DateTime(2026, 12, 10, 13, 0, 0).ToOADate()));
+                C.WriteBlock(Raw.ToArray());
+                Assert.Equal(0, C.ReadInt());
+                Assert.Contains("<DataSize>3000</DataSize>", C.ReadResult(out string Messages));
+            }
+            // 27: a batch of measurements; the answer lists their IDs
+            var Batch = new MemoryStream();
+            using (var Zip = new ZipOutputStream(Batch)) {
+                Zip.IsStreamOwner = false;
+                foreach (string TimeID in new[] { "20261210140000000", "20261210140500000" })
+                    foreach (ZipEntry E in new ZipFile(new MemoryStream(MeasurementZip(PatientID, TimeID, 100)))) {
+                        Zip.PutNextEntry(new ZipEntry(E.Name));
+                        var Data = new byte[E.Size];
+                        new ZipFile(new MemoryStream(MeasurementZip(PatientID, TimeID, 100))).GetInputStream(E).Read(Data, 0, Data.Length);
+                        Zip.Write(Data, 0, Data.Length);
+                    }
+            }
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(27);
+                C.WriteBlock(Batch.ToArray());
+                Assert.Equal(2, C.ReadText(C.ReadInt()).Split(',').Length);
+            }
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(29); C.WriteText(PatientID.ToString()); C.WriteInt(0);
+                Assert.Equal(3, C.ReadText(C.ReadInt()).Split(',').Length);
+            }
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(36); C.WriteText("<ROOT><ObjectID>" + PatientID + "</ObjectID><UserDomains>RU.BATCH</UserDomains></ROOT>");
+                var List = new XmlDocument();
+                List.LoadXml(Encoding.UTF8.GetString(C.ReadBlock(C.ReadInt())));
+                Assert.Equal(3, List.SelectNodes("/ROOT/Items/*").Count);
+            }
+        }
+
+        [Fact]
         public void Device_PrivateRole_IsRefusedTheReadCommands() {
             string DeviceID = TDeviceClient.Register(Host, "Private", "ppass", "RU.MOW", TMeasurementDeviceRole.Private);
             foreach (int Command in new[] { 6, 7, 8 }) {

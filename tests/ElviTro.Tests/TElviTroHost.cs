@@ -16,6 +16,8 @@ namespace ElviTro.Tests {
 
         public TElviTroHost() {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            // the program's log, for a look when a test fails
+            Console.SetOut(new StreamWriter(TMariaDB.CfgFolder + "/../ElviTro.log", false) { AutoFlush = true });
             foreach (string F in Directory.GetFiles(TMariaDB.RepoFolder + "/CFG", "*.ini"))
                 File.Copy(F, TMariaDB.CfgFolder + "/" + Path.GetFileName(F), true);
             TMariaDB.WriteSettings(DB.Port);

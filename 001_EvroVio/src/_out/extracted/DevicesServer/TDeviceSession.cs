@@ -1540,7 +1540,7 @@ namespace DevicesServer
                                             try
                                             {
                                                 Directory.CreateDirectory(dFolder);
-                                                using (FileStream FS = new FileStream(dFolder + "/Data.bin", FileMode.Create))
+                                                using (FileStream FS = new FileStream(dFolder + "/data.bin", FileMode.Create))
                                                 {
                                                     if (Data != null)
                                                     {
@@ -1943,7 +1943,7 @@ namespace DevicesServer
                                             try
                                             {
                                                 Directory.CreateDirectory(dFolder);
-                                                using (FileStream FS = new FileStream(dFolder + "/Data.bin", FileMode.Create))
+                                                using (FileStream FS = new FileStream(dFolder + "/data.bin", FileMode.Create))
                                                 {
                                                     if (PortionData != null)
                                                     {
@@ -1952,7 +1952,7 @@ namespace DevicesServer
                                                         BW.Flush();
                                                     }
                                                 }
-                                                XmlTextWriter xmlData = new XmlTextWriter(dFolder + "/Data.xml", System.Text.Encoding.UTF8);
+                                                XmlTextWriter xmlData = new XmlTextWriter(dFolder + "/data.xml", System.Text.Encoding.UTF8);
                                                 try
                                                 {
                                                     xmlData.WriteStartDocument();
@@ -2291,7 +2291,7 @@ namespace DevicesServer
                                             try
                                             {
                                                 Directory.CreateDirectory(dFolder);
-                                                using (FileStream FS = new FileStream(dFolder + "/Data.bin", FileMode.Create))
+                                                using (FileStream FS = new FileStream(dFolder + "/data.bin", FileMode.Create))
                                                 {
                                                     if (PortionData != null)
                                                     {
@@ -2300,7 +2300,7 @@ namespace DevicesServer
                                                         BW.Flush();
                                                     }
                                                 }
-                                                XmlTextWriter xmlData = new XmlTextWriter(dFolder + "/Data.xml", System.Text.Encoding.UTF8);
+                                                XmlTextWriter xmlData = new XmlTextWriter(dFolder + "/data.xml", System.Text.Encoding.UTF8);
                                                 try
                                                 {
                                                     xmlData.WriteStartDocument();
