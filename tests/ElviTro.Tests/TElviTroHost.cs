@@ -18,7 +18,7 @@ namespace ElviTro.Tests {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // the program's log, for a look when a test fails
             Console.SetOut(new StreamWriter(TMariaDB.CfgFolder + "/../ElviTro.log", false) { AutoFlush = true });
-            foreach (string F in Directory.GetFiles(TMariaDB.RepoFolder + "/CFG", "*.ini"))
+            foreach (string F in Directory.GetFiles(TMariaDB.RepoFolder + "/CFG", "*.*"))
                 File.Copy(F, TMariaDB.CfgFolder + "/" + Path.GetFileName(F), true);
             TMariaDB.WriteSettings(DB.Port);
             Set("ExpertsServer", "ListeningPort", ExpertsPort = TMariaDB.FreePort());
