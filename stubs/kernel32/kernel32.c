@@ -127,18 +127,18 @@ int64_t WritePrivateProfileString(const char *section, const char *key, const ch
     for (int i = 0; i < ini.count; i++) {
         if (key == NULL && start >= 0 && i >= start && i < end) continue;      /* the section is deleted */
         if (i == found) {
-            if (value != NULL) fprintf(f, "%s=%s\r\n", key, value);           /* a NULL value deletes the key */
+            if (value != NULL) fprintf(f, "%s=%s\n", key, value);           /* a NULL value deletes the key */
             continue;
         }
         if (i == end && start >= 0 && found < 0 && key && value) {
-            fprintf(f, "%s=%s\r\n", key, value);
+            fprintf(f, "%s=%s\n", key, value);
             found = -2;
         }
-        fprintf(f, "%s\r\n", ini.lines[i]);
+        fprintf(f, "%s\n", ini.lines[i]);
     }
     if (key && value && found == -1) {
-        if (start < 0) fprintf(f, "[%s]\r\n", section);
-        fprintf(f, "%s=%s\r\n", key, value);
+        if (start < 0) fprintf(f, "[%s]\n", section);
+        fprintf(f, "%s=%s\n", key, value);
     }
     fclose(f);
     ini_free(&ini);

@@ -42,3 +42,21 @@ namespace ElviTro.Tests {
         }
     }
 }
+
+namespace ElviTro.Tests {
+    [Collection("ElviTro console")]
+    public class SiteAdminScreensTests {
+        [Fact]
+        public void Screens_OpenUnderXvfb_TheCheckBoxSavesTheSettingAndThePanelReturnsTheText() {
+            var P = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xvfb-run", "-a mono " + TMariaDB.RepoFolder + "/bin/SiteAdminScreens.exe \"Petrov P.P.\"") {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            P.ErrorDataReceived += (s, e) => { };
+            P.BeginErrorReadLine();
+            string Output = P.StandardOutput.ReadToEnd();
+            Assert.True(P.WaitForExit(60000));
+            Assert.Contains("checked: False, ServerIsActive=0", Output);
+            Assert.Contains("checked: True, ServerIsActive=1", Output);
+            Assert.Contains("accepted: True, typed: Petrov P.P.", Output);
+        }
+    }
+}
