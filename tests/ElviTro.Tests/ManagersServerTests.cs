@@ -153,6 +153,68 @@ namespace ElviTro.Tests {
         }
 
         [Fact]
+        public void SiteAdmin_ListsExpertsSetsTheirTariffAndRemovesServices_AndAnswersMinusOneWithoutDatabase() {
+            var Server = Host.Program.DevicesServer.ExpertsServer;
+            string ExpertID = Guid.NewGuid().ToString().ToUpper();
+            Server.DatabaseAdapter.RegisterExpert(ExpertID, "Admin" + ExpertID, "p", "RU", "", "");
+            int UID = Server.DatabaseAdapter.GetUIDByGUID(ExpertID);
+            int ServiceID = Server.DatabaseAdapter.Expert_ChangeService(UID, 0, "ECG", 100m, 50m, 0, 0, 0, 0);
+            using (var C = new TScrambledClient(Host.SiteAdminPort, Host.Program.SiteAdminServer.Configuration.SiteAdminPassword)) {
+                var Doc = new XmlDocument();
+                C.WriteInt(14); C.WriteText("<ROOT><ExpertID>" + UID + "</ExpertID><Tariff_ID>5</Tariff_ID></ROOT>", Win);
+                Doc.LoadXml(C.ReadText(Win));
+                C.WriteInt(5); C.WriteText("Admin" + ExpertID, Win);
+                Doc.LoadXml(C.ReadText(Win));
+                Assert.Equal("5", Doc.SelectSingleNode("/ROOT/Experts/Item/tariff_id").InnerText);
+                Assert.Equal(ServiceID + ":ECG:100.00;", Doc.SelectSingleNode("/ROOT/Experts/Item/services").InnerText);
+                C.WriteInt(7); C.WriteText("<ROOT><ID>" + ServiceID + "</ID></ROOT>", Win);
+                Doc.LoadXml(C.ReadText(Win));
+                C.WriteInt(5); C.WriteText("Admin" + ExpertID, Win);
+                Doc.LoadXml(C.ReadText(Win));
+                Assert.Equal("", Doc.SelectSingleNode("/ROOT/Experts/Item/services").InnerText);
+
+                // the database goes away
+                var Adapter = Server.DatabaseAdapter;
+                TMariaDB.WriteSettings(TMariaDB.FreePort());
+                Server.DatabaseAdapter = new TDatabaseAdapter();
+                try {
+                    C.WriteInt(13); C.WriteText("", Win);
+                    Assert.Equal(-1, C.ReadInt());
+                    C.WriteInt(9); C.WriteText("<ROOT><ID>" + UID + "</ID></ROOT>", Win);
+                    Assert.Equal(-1, C.ReadInt());
+                } finally {
+                    Server.DatabaseAdapter = Adapter;
+                    TMariaDB.WriteSettings(Host.DB.Port);
+                }
+                C.WriteInt(4);
+            }
+        }
+
+        [Fact]
+        public void Manager_ReadsExpertLogsAndListsAndEditsExperts() {
+            string ExpertID = Guid.NewGuid().ToString().ToUpper();
+            using (var C = Manager()) {
+                C.WriteInt(7); C.WriteBlock(ItemZip(ExpertID, "Petrova", "epass", "RU.MOW"));
+                Assert.Equal(1, C.ReadInt());
+                C.WriteInt(18); C.WriteText(ExpertID, Encoding.ASCII); C.WriteText("<ROOT><PhoneNumber>+7222,1</PhoneNumber><Zone>RU.SPB</Zone></ROOT>", Win);
+                Assert.Equal(1, C.ReadInt());
+                C.WriteInt(15);
+                int Count = C.ReadInt();
+                bool flListed = false;
+                for (int i = 0; i < Count; i++) {
+                    string ID = ReadPlain(C), Name = ReadPlain(C), Zone = ReadPlain(C), Phone = ReadPlain(C), Description = ReadPlain(C);
+                    flListed |= ID == ExpertID && Zone == "RU.SPB" && Phone == "+7222,1";
+                }
+                Assert.True(flListed);
+                Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts.List().Find(E => E.ExpertID == ExpertID).Log.WriteLogoutEvent();
+                C.WriteInt(9); C.WriteText(ExpertID, Encoding.ASCII); C.WriteBlock(BitConverter.GetBytes(DateTime.Now.ToOADate()));
+                Assert.Contains("<MSG1>", C.ReadText(Encoding.UTF8));
+                C.WriteInt(8); C.WriteText(ExpertID, Encoding.ASCII);
+                Assert.Equal(1, C.ReadInt());
+            }
+        }
+
+        [Fact]
         public void InactiveServers_CloseTheConnection() {
             Host.Program.SiteAdminServer.Configuration.ServerIsActive = false;
             try {
