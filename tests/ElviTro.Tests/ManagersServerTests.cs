@@ -60,6 +60,15 @@ namespace ElviTro.Tests {
                 }
                 Assert.True(flListed);
 
+                C.WriteInt(16);
+                Count = C.ReadInt();
+                flListed = false;
+                for (int i = 0; i < Count; i++) {
+                    string ID = ReadPlain(C), Name = ReadPlain(C), Zone = ReadPlain(C), Phone = ReadPlain(C), Description = ReadPlain(C);
+                    flListed |= ID == DeviceID && Phone == "+7111" && Description == "added by a manager";
+                }
+                Assert.True(flListed);
+
                 C.WriteInt(7); C.WriteBlock(ItemZip(ExpertID, "Ivanov", "epass", "RU"));
                 Assert.Equal(1, C.ReadInt());
                 C.WriteInt(10);
@@ -108,6 +117,16 @@ namespace ElviTro.Tests {
                 C.WriteInt(24);
                 string Status = C.ReadText(Encoding.UTF8);
                 Assert.Contains(Worker + ",1,1,0,", Status);
+                foreach (int Command in new[] { 21, 23 }) {
+                    C.WriteInt(Command); C.WritePlain(Encoding.ASCII.GetBytes(C.Password)); C.WriteText(Worker, Encoding.UTF8);
+                    Assert.Equal(1, C.ReadInt());
+                }
+                C.WriteInt(24);
+                Assert.Contains(Worker + ",0,0,", C.ReadText(Encoding.UTF8));
+                C.WriteInt(25); C.WritePlain(Encoding.ASCII.GetBytes(C.Password));
+                Assert.Equal(1, C.ReadInt());
+                C.WriteInt(24);
+                Assert.Contains(Worker + ",1,1,", C.ReadText(Encoding.UTF8));
                 C.WriteInt(20); C.WritePlain(Encoding.ASCII.GetBytes(C.Password)); C.WriteText(Worker, Encoding.UTF8);
                 Assert.Equal(1, C.ReadInt());
                 C.WriteInt(24);
