@@ -1,0 +1,164 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using EvroVio;
+using ItemsDataServer;
+using MeasurementDevices;
+using Xunit;
+
+namespace ElviTro.Tests {
+    // a client program on the items-data server (TCP or TLS), for the commands TItemsDataServerClient does not have
+    public class TItemsDataRawClient : IDisposable {
+        private readonly TcpClient Client;
+        private readonly Stream Stream;
+        public readonly string Password;
+
+        public TItemsDataRawClient(int Port, bool flSecure, string ItemID, string Name, string pPassword) {
+            Password = pPassword;
+            Client = new TcpClient("127.0.0.1", Port);
+            Client.ReceiveTimeout = 60000;
+            Stream = Client.GetStream();
+            if (flSecure) {
+                var Ssl = new System.Net.Security.SslStream(Stream, false, (s, c, ch, e) => true);
+                Ssl.AuthenticateAsClient("localhost");
+                Stream = Ssl;
+            }
+            ReadInt();
+            Write(Encoding.ASCII.GetBytes(ItemID));
+            Write(SocketConnection.TConnection.EncryptDataV1(TDeviceClient.Win.GetBytes(Name), Password));
+            int Answer = ReadInt();
+            if (Answer != 1) throw new Exception("log-in: " + Answer);
+            WriteInt(3);
+            if (ReadInt() != 1) throw new Exception("no session");
+        }
+
+        public void WriteInt(int Value) { Stream.Write(BitConverter.GetBytes(Value), 0, 4); }
+        public void Write(byte[] Data) { WriteInt(Data.Length); Stream.Write(Data, 0, Data.Length); }
+        public void WriteText(string Text, Encoding E) { Write(SocketConnection.TConnection.EncryptDataV1(E.GetBytes(Text), Password)); }
+
+        public byte[] Read(int Count) {
+            byte[] B = new byte[Count];
+            for (int Done = 0; Done < Count;) {
+                int R = Stream.Read(B, Done, Count - Done);
+                if (R <= 0) throw new IOException("connection is closed");
+                Done += R;
+            }
+            return B;
+        }
+
+        public int ReadInt() { return BitConverter.ToInt32(Read(4), 0); }
+        public string ReadText(Encoding E, bool flScrambled = true) {
+            int Length = ReadInt();
+            if (Length < 0) throw new Exception("error " + Length);
+            byte[] Data = Read(Length);
+            return E.GetString(flScrambled ? SocketConnection.TConnection.DecryptDataV1(Data, Password) : Data);
+        }
+
+        public void Dispose() {
+            try { WriteInt(4); } catch (Exception) { }
+            Client.Close();
+        }
+    }
+
+    [Collection("ElviTro")]
+    public class ItemsDataServerTests {
+        private readonly TElviTroHost Host;
+
+        public ItemsDataServerTests(TElviTroHost pHost) {
+            Host = pHost;
+        }
+
+        // a patient of the device with one measurement taken in for the computer
+        private int PatientWithMeasurement(string DeviceID, string Domains, string TimeID, out int MeasurementID) {
+            bool flCancel = false;
+            var ESN = Host.Program.DevicesServer.ESNServer;
+            int PatientID = Convert.ToInt32(ESN.CreatePatient("<ROOT><Name>Smirnov Sergey</Name><Domains>" + Domains + "</Domains></ROOT>", ref flCancel));
+            string Folder = ESNServerTests.DeviceMeasurement(DeviceID, PatientID, TimeID, 500);
+            MeasurementID = ESN.ProcessMeasurementFolder(Folder, out bool flExpertProcessed, ref flCancel);
+            Directory.Delete(Folder, true);
+            return PatientID;
+        }
+
+        [Fact]
+        public void Client_LogsIn_ReadsItems_AndIsRefusedWhenUnknownOrWrong() {
+            string DeviceID = TDeviceClient.Register(Host, "Station", "spass", "RU.MOW", TMeasurementDeviceRole.Ambulance);
+            var Client = new TItemsDataServerClient("127.0.0.1", Host.ItemsDataPort, DeviceID, "Station", "spass");
+            try {
+                Client.Item_GetInfo(DeviceID, out string Name, out string Zone, out string Description, out string Phone);
+                Assert.Equal("Station", Name.Trim());
+                Assert.Equal("RU.MOW", Zone);
+            } finally {
+                Client.Destroy();
+            }
+            var E = Assert.ThrowsAny<Exception>(() => new TItemsDataServerClient("127.0.0.1", Host.ItemsDataPort, "NO-SUCH-ITEM", "Station", "spass"));
+            Assert.Contains("-3", E.Message);
+            E = Assert.ThrowsAny<Exception>(() => new TItemsDataServerClient("127.0.0.1", Host.ItemsDataPort, DeviceID, "Station", "wrong"));
+            Assert.Contains("-4", E.Message);
+        }
+
+        [Fact]
+        public void Client_OverTLS_ReadsItsCard_DeviceList_Statistics_ProgramsAndServerInfo() {
+            string DeviceID = TDeviceClient.Register(Host, "Station", "spass", "RU.MOW", TMeasurementDeviceRole.Ambulance);
+            File.WriteAllText(TElviTro.ProgramsFolder + "/Readme.txt", "program files");
+            using (var C = new TItemsDataRawClient(Host.ItemsDataSecurePort, true, DeviceID, "Station", "spass")) {
+                C.WriteInt(55);
+                Assert.Equal("Station", C.ReadText(TDeviceClient.Win));
+                Assert.Equal("RU.MOW", C.ReadText(TDeviceClient.Win));
+                C.ReadText(TDeviceClient.Win); C.ReadText(TDeviceClient.Win);
+                C.WriteInt(43);
+                int Count = C.ReadInt();
+                bool flListed = false;
+                for (int i = 0; i < Count; i++) {
+                    string ID = C.ReadText(TDeviceClient.Win), Name = C.ReadText(TDeviceClient.Win);
+                    C.ReadText(TDeviceClient.Win); C.ReadText(TDeviceClient.Win); C.ReadText(TDeviceClient.Win);
+                    flListed |= ID == DeviceID && Name == "Station";
+                }
+                Assert.True(flListed);
+                C.WriteInt(44); C.WriteText("<Request><Version>5</Version></Request>", TDeviceClient.Win);
+                Assert.Contains("<PatientsCount>", C.ReadText(TDeviceClient.Win));
+                C.WriteInt(51); C.WriteText("Readme.txt", TDeviceClient.Win);
+                Assert.Equal("program files", C.ReadText(Encoding.ASCII, false));
+                C.WriteInt(56);
+                Assert.Contains("\"Name\": \"ElviTro\"", C.ReadText(Encoding.UTF8, false));
+                int PatientID = PatientWithMeasurement(DeviceID, "RU.MOW", "20261210160000000", out int MeasurementID);
+                C.WriteInt(52); C.WriteText("<ROOT><Version>1</Version><Type>Patient.ID.Convert</Type><ID>" + PatientID + "</ID></ROOT>", Encoding.UTF8);
+                Assert.Contains("<ID>" + PatientID + "</ID>", C.ReadText(Encoding.UTF8));
+                C.WriteInt(99);
+                Assert.Equal(-2, C.ReadInt());
+            }
+        }
+
+        [Fact]
+        public void Client_ListsAndDownloadsPatientsAndMeasurements_WithinItsDomains_AndSetsADiagnosis() {
+            string DeviceID = TDeviceClient.Register(Host, "Station", "spass", "RU.KZN", TMeasurementDeviceRole.Ambulance);
+            int PatientID = PatientWithMeasurement(DeviceID, "RU.KZN", "20261210150000000", out int MeasurementID);
+            string Folder = Path.Combine(Path.GetTempPath(), "elvitro-client-" + Guid.NewGuid().ToString("N"));
+            var Client = new TItemsDataServerClient("127.0.0.1", Host.ItemsDataPort, DeviceID, "Station", "spass");
+            try {
+                Client.Object_GetMeasurementsList(PatientID.ToString(), out string[] List);
+                Assert.Equal(new[] { "20261210150000000" }, List);
+                Client.Object_Download(PatientID.ToString(), Folder);
+                Assert.True(File.Exists(Folder + "/" + PatientID + "/DATA.xml"));
+                Client.Object_DownloadMeasurement(PatientID.ToString(), "20261210150000000", Folder);
+                Assert.True(File.Exists(Folder + "/" + PatientID + "/Measurements/20261210150000000/data.bin"));
+                Client.Object_SetMeasurementDiagnosys(PatientID.ToString(), MeasurementID, "Norm", "Ivanov", "sign");
+                bool flCancel = false;
+                Host.Program.DevicesServer.ESNServer.GetMeasurementDiagnosys(MeasurementID, out string Diagnosys, ref flCancel);
+                Assert.Equal("Norm", Diagnosys);
+            } finally {
+                Client.Destroy();
+                if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+            }
+            // another domain sees none of it
+            string OtherID = TDeviceClient.Register(Host, "Other", "opass", "RU.OMS", TMeasurementDeviceRole.Ambulance);
+            var Other = new TItemsDataServerClient("127.0.0.1", Host.ItemsDataPort, OtherID, "Other", "opass");
+            try {
+                Other.Object_GetMeasurementsList(PatientID.ToString(), out string[] None);
+                Assert.Null(None);
+            } finally {
+                Other.Destroy();
+            }
+        }
+    }
+}
