@@ -1,0 +1,80 @@
+using System;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using EvroVio;
+using MeasurementDevices;
+using Xunit;
+
+namespace ElviTro.Tests {
+    [Collection("ElviTro")]
+    public class ExpertsServerTests {
+        private readonly TElviTroHost Host;
+
+        public ExpertsServerTests(TElviTroHost pHost) {
+            Host = pHost;
+        }
+
+        [Fact]
+        public void Expert_LogIn_RefusesUnknownAndWrongPassword_AndGetsTheSettings() {
+            string ExpertID = TExpertClient.Register(Host, "Ivanov", "epass", "RU.LOGIN");
+            using (var E = new TExpertClient(Host.ExpertsPort, "NO-SUCH-EXPERT", "Ivanov", "epass")) Assert.Equal(-3, E.LoginCode);
+            using (var E = new TExpertClient(Host.ExpertsPort, ExpertID, "Ivanov", "wrong")) Assert.Equal(-4, E.LoginCode);
+            using (var First = new TExpertClient(Host.ExpertsPort, ExpertID, "Ivanov", "epass"))
+            using (var E = new TExpertClient(Host.ExpertsPort, ExpertID, "Ivanov", "epass")) {
+                // the second log-in takes over: the first session is told to end (8)
+                Assert.Equal(8, First.ReadCommand());
+                Assert.Equal(1, E.SessionCode);
+                Assert.Contains("<DBName>" + TMariaDB.DBName + "</DBName>", E.DatabaseInfo);
+                Assert.Equal(Host.ItemsDataPort, E.ItemsDataPort);
+                for (int i = 0; i < 50 && Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(ExpertID).Session == null; i++) Thread.Sleep(100);
+                Assert.Equal(ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online, Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(ExpertID).Status);
+            }
+        }
+
+        [Fact]
+        public void Expert_Inactive_IsRefused() {
+            string ExpertID = TExpertClient.Register(Host, "Sleeping", "epass", "RU");
+            string File = TElviTro.ExpertsFolder + "/" + ExpertID + "/DATA.xml";
+            System.IO.File.WriteAllText(File, System.IO.File.ReadAllText(File).Replace("</ROOT>", "<State>-1</State></ROOT>"));
+            Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.UpdateExperts();
+            using (var E = new TExpertClient(Host.ExpertsPort, ExpertID, "Sleeping", "epass")) Assert.Equal(-9, E.LoginCode);
+        }
+
+        [Fact]
+        public void Expert_ProcessesADevicesMeasurement_AndTheDeviceGetsTheConclusion() {
+            string ExpertID = TExpertClient.Register(Host, "Petrov", "epass", "RU.EXP");
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.EXP.Clinic", TMeasurementDeviceRole.Ambulance);
+            bool flCancel = false;
+            int PatientID = Convert.ToInt32(Host.Program.DevicesServer.ESNServer.CreatePatient("<ROOT><Name>Frolov Fedor</Name><Domains>RU.EXP.Clinic</Domains></ROOT>", ref flCancel));
+            using (var Expert = new TExpertClient(Host.ExpertsPort, ExpertID, "Petrov", "epass")) {
+                Assert.Equal(1, Expert.SessionCode);
+                var Upload = Task.Run(() => {
+                    using (var C = new TDeviceClient(Host.DevicesPort, false, DeviceID, "Device", "dpass")) {
+                        C.WriteInt(1);
+                        C.WriteBlock(DevicesServerTests.MeasurementZip(PatientID, "20261210170000000", 1000));
+                        Assert.Equal(0, C.ReadInt());
+                        C.ReadResult(out string Messages);
+                        string Final = C.ReadResult(out Messages);
+                        return Final + "\n" + Messages;
+                    }
+                });
+                Assert.Equal(6, Expert.ReadCommand());
+                int ProcessID = Expert.ReadInt();
+                Assert.Equal(DeviceID, Expert.ReadText(Encoding.ASCII));
+                Assert.Equal(PatientID, Expert.ReadInt());
+                int MeasurementID = Expert.ReadInt();
+                Expert.ReadInt(); Expert.ReadInt();
+                Expert.WriteInt(19); Expert.WriteInt(ProcessID);
+                Expert.WriteInt(15); Expert.WriteInt(ProcessID);
+                Host.Program.DevicesServer.ESNServer.SetMeasurementDiagnosys1(MeasurementID, "Sinus rhythm, norm", "Petrov", "sign", ExpertID, ref flCancel);
+                Expert.WriteInt(7); Expert.WriteInt(ProcessID); Expert.WriteInt((int)ExpertsServer.TMeasurementProcessResultCode.Succeeded); Expert.WriteInt(0);
+                Assert.True(Upload.Wait(60000));
+                Assert.Contains("Sinus rhythm, norm", Upload.Result);
+                // the order of the device is kept and committed
+                Host.Program.DevicesServer.ExpertsServer.DatabaseAdapter.GetDeviceExpertOrders(DeviceID, out TDeviceExpertOrder[] Orders);
+                Assert.Contains(Orders, O => O.ExpertID == ExpertID);
+            }
+        }
+    }
+}
