@@ -119,14 +119,14 @@ namespace ItemsDataServer
           {
             if (S2.Equals("Objects"))
             {
-              url = Directory.GetCurrentDirectory() + "/.." + url;
+              url = TElviTro.RootFolder + "/.." + url;
               var GUID = F[3];
               FileName = TElviTro.ObjectsFolder + "/" + GUID;
               flPath = true;
             }
             else if (S2.Equals("Programs"))
             {
-              url = Directory.GetCurrentDirectory() + "/.." + url;
+              url = TElviTro.RootFolder + "/.." + url;
               FileName = url;
               flPath = true;
             }
@@ -441,7 +441,7 @@ namespace ItemsDataServer
 
           if (S.Equals("CFG"))
           {
-            string cFile = Directory.GetCurrentDirectory() + "/.." + HttpUtility.UrlDecode(RequestURL.AbsolutePath);
+            string cFile = TElviTro.RootFolder + "/.." + HttpUtility.UrlDecode(RequestURL.AbsolutePath);
             string FileName = cFile;
             if (Connection.Request.HttpMethod == HttpMethod.Get.Method)        //client доступен только на получение
             {
@@ -471,7 +471,7 @@ namespace ItemsDataServer
 
           if (S.Equals("DATA"))
           {
-            string cFile = Directory.GetCurrentDirectory() + "/.." + HttpUtility.UrlDecode(RequestURL.AbsolutePath);
+            string cFile = TElviTro.RootFolder + "/.." + HttpUtility.UrlDecode(RequestURL.AbsolutePath);
             string FileName = cFile;
             if (Connection.Request.HttpMethod == HttpMethod.Post.Method)       //client только передаёт
             {
@@ -1364,7 +1364,7 @@ namespace ItemsDataServer
                       try
                       {
                         ProcessMeasurement(DeviceItem, MeasurementFolder, MeasurementType, Operation, Cito,
-                          DispatchExpertPolicy, DispatchExpertTimeout, flIgnoreExpertProcessed, ref flContinue);
+                          DispatchExpertPolicy, DispatchExpertTimeout, flIgnoreExpertProcessed, ref flCancel);
                       }
                       catch (CancelException) { }
                     }
@@ -1490,7 +1490,7 @@ namespace ItemsDataServer
           }
           else if (S.Equals("LOG"))
           {
-            string cFile = Directory.GetCurrentDirectory() + "/.." + HttpUtility.UrlDecode(RequestURL.AbsolutePath);
+            string cFile = TElviTro.RootFolder + "/.." + HttpUtility.UrlDecode(RequestURL.AbsolutePath);
             string FileName = cFile;
             if (Connection.Request.HttpMethod == HttpMethod.Get.Method)        //client доступен только на получение
             {
@@ -2409,7 +2409,7 @@ namespace ItemsDataServer
           TNamedLock Lock = TNamedLock.Lock(OFolder);
           try
           {
-            Server.DevicesServer.ESNServer.UpdatePatientFolder(OFolder, true, false, ref DeviceItem.DeviceSession.Connection.flCancel);
+            Server.DevicesServer.ESNServer.UpdatePatientFolder(OFolder, true, false, ref flCancel);
             if (!TMeasurementObject.IsInstanceExists(OFolder))
               throw new Exception("пациент для данной ЭКГ не найден.");
             ObjectMeasurementInfo.SupplySelfWithObjectDATA(TElviTro.ObjectsFolder);

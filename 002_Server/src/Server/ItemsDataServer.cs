@@ -322,8 +322,20 @@ namespace ItemsDataServer
       return "http://*:" + Configuration.HTTPListeningPort.ToString() + "/";
     }
 
+    protected virtual void Certificate_Install()
+    {
+    }
+
     public void Start()
     {
+      try
+      {
+        Certificate_Install();
+      }
+      catch (Exception E)
+      {
+        TLog.Instance.WriteError(GetType().Name.Substring(1), "certificate is not installed: " + E.Message, E);
+      }
       Listener = new HttpListener();
       Listener.Prefixes.Add(Prefix());
       Listener.AuthenticationSchemeSelectorDelegate = Request =>
@@ -377,6 +389,22 @@ namespace ItemsDataServer
     protected override string Prefix()
     {
       return "https://*:" + Configuration.HTTPSListeningPort.ToString() + "/";
+    }
+
+    // Mono's HttpListener takes the certificate of a port from <application data>/.mono/httplistener/<port>.cer and .pvk
+    protected override void Certificate_Install()
+    {
+      X509Certificate2 Certificate = Configuration.Certificate();
+      string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+      Directory.CreateDirectory(Folder);
+      File.WriteAllBytes(Path.Combine(Folder, Configuration.HTTPSListeningPort + ".cer"), Certificate.Export(X509ContentType.Cert));
+      byte[] Key = ((System.Security.Cryptography.RSACryptoServiceProvider)Certificate.PrivateKey).ExportCspBlob(true);
+      using (BinaryWriter PVK = new BinaryWriter(File.Create(Path.Combine(Folder, Configuration.HTTPSListeningPort + ".pvk"))))
+      {
+        // PVK header: magic, reserved, key type (exchange), not encrypted, no salt, key blob length
+        foreach (uint Value in new uint[] { 0xb0b5f11e, 0, 1, 0, 0, (uint)Key.Length }) PVK.Write(Value);
+        PVK.Write(Key);
+      }
     }
   }
 
