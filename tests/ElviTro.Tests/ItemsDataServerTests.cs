@@ -130,6 +130,31 @@ namespace ElviTro.Tests {
         }
 
         [Fact]
+        public void Client_SendsADICOMFileToThePACS() {
+            string DeviceID = TDeviceClient.Register(Host, "Station", "spass", "RU.MOW", TMeasurementDeviceRole.Ambulance);
+            string Folder = Path.Combine(Path.GetTempPath(), "elvitro-pacs-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder + "/in");
+            File.WriteAllText(Folder + "/ecg.dump", "(0008,0016) UI =SecondaryCaptureImageStorage\n(0008,0018) UI [1.2.826.0.1.3680043.2.1125.7.1]\n(0010,0010) PN [Test^Patient]\n(0020,000d) UI [1.2.826.0.1.3680043.2.1125.7.2]\n");
+            System.Diagnostics.Process.Start("dump2dcm", "-g " + Folder + "/ecg.dump " + Folder + "/ecg.dcm").WaitForExit();
+            int Port = TMariaDB.FreePort();
+            // dcmtk's storescp stands in for the PACS
+            var PACS = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("storescp", "-od " + Folder + "/in -aet PACS " + Port) { UseShellExecute = false });
+            try {
+                for (int i = 0; i < 50 && !TElviTroHost.CanConnect(Port); i++) System.Threading.Thread.Sleep(100);
+                using (var C = new TItemsDataRawClient(Host.ItemsDataPort, false, DeviceID, "Station", "spass")) {
+                    C.WriteInt(52);
+                    C.WriteText("<ROOT><Type>DICOM.File.Transmit</Type><File><Name>ecg.dcm</Name><Data>" + Convert.ToBase64String(File.ReadAllBytes(Folder + "/ecg.dcm")) +
+                        "</Data></File><Host>127.0.0.1</Host><Port>" + Port + "</Port><CAE>ELVITRO</CAE><SAE>PACS</SAE><Timeout>30000</Timeout></ROOT>", TDeviceClient.Win);
+                    Assert.DoesNotContain("<Result>", C.ReadText(TDeviceClient.Win));
+                }
+                Assert.Single(Directory.GetFiles(Folder + "/in"));
+            } finally {
+                PACS.Kill();
+                Directory.Delete(Folder, true);
+            }
+        }
+
+        [Fact]
         public void Client_ListsAndDownloadsPatientsAndMeasurements_WithinItsDomains_AndSetsADiagnosis() {
             string DeviceID = TDeviceClient.Register(Host, "Station", "spass", "RU.KZN", TMeasurementDeviceRole.Ambulance);
             int PatientID = PatientWithMeasurement(DeviceID, "RU.KZN", "20261210150000000", out int MeasurementID);

@@ -12,6 +12,8 @@ namespace ElviTro.Tests {
     public class TElviTroHost : IDisposable {
         public readonly TMariaDB DB = new TMariaDB();
         public TElviTro Program;
+        public Process MIS;
+        public int MISPort;
         public int ExpertsPort, ManagersPort, DevicesPort, DevicesSecurePort, ItemsDataPort, ItemsDataSecurePort, HTTPPort, HTTPSPort, SiteAdminPort;
 
         public TElviTroHost() {
@@ -20,6 +22,15 @@ namespace ElviTro.Tests {
             Console.SetOut(new StreamWriter(TMariaDB.CfgFolder + "/../ElviTro.log", false) { AutoFlush = true });
             foreach (string F in Directory.GetFiles(TMariaDB.RepoFolder + "/CFG", "*.*"))
                 File.Copy(F, TMariaDB.CfgFolder + "/" + Path.GetFileName(F), true);
+            // the MIS systems and the SMS gateway: the stand-in, on a port of the tests
+            MISPort = TMariaDB.FreePort();
+            MIS = Process.Start(new ProcessStartInfo("mono", TMariaDB.RepoFolder + "/bin/MISServer.exe " + MISPort) { UseShellExecute = false, RedirectStandardOutput = true });
+            MIS.OutputDataReceived += (s, e) => { };
+            MIS.BeginOutputReadLine();
+            Directory.CreateDirectory(TMariaDB.CfgFolder + "/MIS");
+            foreach (string F in Directory.GetFiles(TMariaDB.RepoFolder + "/CFG/MIS"))
+                File.WriteAllText(TMariaDB.CfgFolder + "/MIS/" + Path.GetFileName(F), File.ReadAllText(F).Replace("127.0.0.1:5010", "127.0.0.1:" + MISPort));
+            File.WriteAllText(TMariaDB.CfgFolder + "/SMSGate.ini", File.ReadAllText(TMariaDB.RepoFolder + "/CFG/SMSGate.ini").Replace("127.0.0.1:5010", "127.0.0.1:" + MISPort));
             TMariaDB.WriteSettings(DB.Port);
             Set("ExpertsServer", "ListeningPort", ExpertsPort = TMariaDB.FreePort());
             Set("ManagersServer", "ListeningPort", ManagersPort = TMariaDB.FreePort());
@@ -43,6 +54,7 @@ namespace ElviTro.Tests {
 
             Program = new TElviTro();
             Program.Initialize();
+            WaitForPort(MISPort);
             foreach (int Port in new[] { ExpertsPort, ManagersPort, SiteAdminPort, DevicesPort, DevicesSecurePort, ItemsDataPort, ItemsDataSecurePort, HTTPPort, HTTPSPort })
                 WaitForPort(Port);
         }
@@ -72,6 +84,7 @@ namespace ElviTro.Tests {
 
         public void Dispose() {
             try { Program.Finalize(); } catch (Exception) { }
+            try { MIS.Kill(); } catch (Exception) { }
             DB.Dispose();
         }
     }
