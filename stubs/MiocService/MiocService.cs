@@ -238,10 +238,14 @@ namespace MiocService
         }
 
         //--- measurements --------------------------------------------------
+        // a measurement's folder name: its TimeID, else the time stamp that its portions carry, else the folder's own name
         static string MeasurementTimeID(string Folder, XmlDocument Data)
         {
             string TimeID = Field(Data, "TimeID");
-            return TimeID.Length > 0 ? TimeID : Path.GetFileName(Folder);
+            if (TimeID.Length > 0) return TimeID;
+            if (Field(Data, "MeasurementTimeStamp").Length > 0)
+                return DateTime.FromOADate(Convert.ToDouble(Field(Data, "MeasurementTimeStamp"), CultureInfo.InvariantCulture)).ToString("yyyyMMddHHmmssfff");
+            return Path.GetFileName(Folder);
         }
 
         static XmlDocument MeasurementData(string Folder)
@@ -330,8 +334,15 @@ namespace MiocService
             }
             int Type = Field(Data, "Type").Length > 0 ? Convert.ToInt32(Field(Data, "Type")) : 0;
             int ID = Register(PatientID, TimeID, Type, null);
-            Result = Interpret(ID, Target);
-            File.WriteAllText(Folder + "/Result.xml", Result);
+            XmlDocument Interpretation = new XmlDocument();
+            Interpretation.LoadXml(Interpret(ID, Target));
+            File.WriteAllText(Folder + "/Result.xml", Interpretation.OuterXml);
+            // the decision on the portion (version 1): 0 - the measurement is complete, 1 - the next portion in NextPortionInterval seconds
+            XmlDocument Decision = new XmlDocument();
+            Decision.LoadXml("<ROOT><Version>1</Version><ResultCode>" + (Field(Data, "Final") == "1" ? 0 : 1) + "</ResultCode><NextPortionInterval>3</NextPortionInterval></ROOT>");
+            foreach (string Name in new[] { "MeasurementID", "SamplesCount", "Duration" })
+                Decision.DocumentElement.AppendChild(Decision.CreateElement(Name)).InnerText = Field(Interpretation, Name);
+            Result = Decision.OuterXml;
             return ID;
         }
 

@@ -24,12 +24,12 @@ namespace ElviTro.Tests {
         }
 
         // a measurement zip as a device makes it: <TimeID>/data.xml and <TimeID>/data.bin
-        public static byte[] MeasurementZip(int PatientID, string TimeID, int Samples) {
+        public static byte[] MeasurementZip(int PatientID, string TimeID, int Samples, int Type = 0) {
             var MS = new MemoryStream();
             using (var Zip = new ZipOutputStream(MS)) {
                 Zip.IsStreamOwner = false;
                 foreach (var File in new[] {
-                    Tuple.Create("data.xml", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><ROOT><DATAFile>data.bin</DATAFile><Type>0</Type><TimeID>" + TimeID +
+                    Tuple.Create("data.xml", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><ROOT><DATAFile>data.bin</DATAFile><Type>" + Type + "</Type><TimeID>" + TimeID +
                         "</TimeID><Channels>1</Channels><SampleRate>500</SampleRate><AudioDescriptionFile>data.wav</AudioDescriptionFile><TextDescription/><Object><ID>" + PatientID + "</ID></Object></ROOT>")),
                     Tuple.Create("data.bin", new byte[Samples * 2]) }) {
                     Zip.PutNextEntry(new ZipEntry(TimeID + "/" + File.Item1));
@@ -178,6 +178,114 @@ namespace ElviTro.Tests {
                 List.LoadXml(Encoding.UTF8.GetString(C.ReadBlock(C.ReadInt())));
                 Assert.Equal(3, List.SelectNodes("/ROOT/Items/*").Count);
             }
+        }
+
+        [Fact]
+        public void Device_UploadsWithPriorityTypeOptionsAndPolicy() {
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.VARIANTS", TMeasurementDeviceRole.Ambulance);
+            int PatientID = CreatePatient(DeviceID, "Vasiliev Viktor", "RU.VARIANTS");
+            // 11: with a priority; no expert is there, so the computer's result comes twice
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(11); C.WriteInt(0);
+                C.WriteBlock(MeasurementZip(PatientID, "20261210190000000", 400));
+                Assert.Equal(0, C.ReadInt());
+                Assert.Contains("<SamplesCount>400</SamplesCount>", C.ReadResult(out string Messages));
+            }
+            // 23, 26, 33: typed, with options, with a policy: the measurement id comes before the result
+            string[] TimeIDs = { "20261210190100000", "20261210190200000", "20261210190300000" };
+            int[] Commands = { 23, 26, 33 };
+            for (int i = 0; i < Commands.Length; i++)
+                using (var C = Login(DeviceID, "Device", "dpass")) {
+                    C.WriteInt(Commands[i]);
+                    C.WriteInt((int)TMeasurementType.Standard);
+                    // 23 sends the expert and the data as they are, the others scrambled
+                    if (Commands[i] == 23) C.WritePlain(Encoding.ASCII.GetBytes("COMPUTER")); else C.WriteBlock(Encoding.ASCII.GetBytes("COMPUTER"));
+                    C.WriteInt(0);                                   // priority Normal
+                    if (Commands[i] == 33) C.WriteInt((int)ExpertsServer.TDispatchExpertPolicy.FFEP);
+                    C.WriteInt(60);                                  // dispatch time-out
+                    if (Commands[i] != 23) C.WriteInt(0);            // options
+                    if (Commands[i] == 23) C.WritePlain(MeasurementZip(PatientID, TimeIDs[i], 100)); else C.WriteBlock(MeasurementZip(PatientID, TimeIDs[i], 100 * (i + 1)));
+                    Assert.Equal(0, C.ReadInt());
+                    Assert.True(C.ReadInt() > 0);
+                    Assert.Contains("<SamplesCount>" + (Commands[i] == 23 ? 100 : 100 * (i + 1)) + "</SamplesCount>", C.ReadResult(out string Messages));
+                }
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(6); C.WriteText(PatientID.ToString());
+                Assert.Equal(4, C.ReadText(C.ReadInt()).Split(',').Length);
+            }
+        }
+
+        [Fact]
+        public void Device_UploadsHolter_ListsHolters_ReplacesAPatient_AndCancelsNothingUnknown() {
+            string DeviceID = TDeviceClient.Register(Host, "Holter", "hpass", "RU.HOLTER", TMeasurementDeviceRole.Ambulance);
+            string Name = "Holterov" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            int PatientID;
+            using (var C = Login(DeviceID, "Holter", "hpass")) {
+                C.WriteInt(10); C.WriteText("<ROOT><Name>" + Name + "</Name><Domains>RU.HOLTER</Domains></ROOT>");
+                PatientID = Convert.ToInt32(C.ReadText(C.ReadInt()));
+            }
+            using (var C = Login(DeviceID, "Holter", "hpass")) {
+                C.WriteInt(17);
+                C.WritePlain(MeasurementZip(PatientID, "20261210200000000", 2000, (int)TMeasurementType.Holter));
+                Assert.Equal(0, C.ReadInt());
+            }
+            using (var C = Login(DeviceID, "Holter", "hpass")) {
+                C.WriteInt(22); C.WriteText(Name);
+                Assert.Contains("<TimeID>20261210200000000</TimeID>", C.ReadText(C.ReadInt()));
+            }
+            using (var C = Login(DeviceID, "Holter", "hpass")) {
+                C.WriteInt(21); C.WriteInt(1000);
+                Assert.Contains("<HolterType>1</HolterType>", C.ReadText(C.ReadInt()));
+            }
+            // 4: the patient's folder comes back from the device and replaces the server's
+            var Zip = new MemoryStream();
+            using (var Z = new ZipOutputStream(Zip)) {
+                Z.IsStreamOwner = false;
+                byte[] Data = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><ROOT><Name>" + Name + " Renamed</Name><Domains>RU.HOLTER</Domains></ROOT>");
+                Z.PutNextEntry(new ZipEntry(PatientID + "/DATA.xml"));
+                Z.Write(Data, 0, Data.Length);
+            }
+            using (var C = Login(DeviceID, "Holter", "hpass")) {
+                C.WriteInt(4); C.WriteBlock(Zip.ToArray());
+                Assert.Equal(0, C.ReadInt());
+            }
+            Assert.Contains("Renamed", File.ReadAllText(TElviTro.ObjectsFolder + "/" + PatientID + "/DATA.xml"));
+            using (var C = Login(DeviceID, "Holter", "hpass")) {
+                C.WriteInt(24); C.WriteInt(987654);
+                Assert.True(C.ReadInt() < 0);
+            }
+        }
+
+        [Fact]
+        public void Device_SendsAMeasurementInPortions() {
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.STREAM", TMeasurementDeviceRole.Ambulance);
+            int PatientID = CreatePatient(DeviceID, "Potokov Pavel", "RU.STREAM");
+            double Started = new DateTime(2026, 12, 10, 21, 0, 0).ToOADate();
+            for (int Number = 1; Number <= 2; Number++)
+                using (var C = Login(DeviceID, "Device", "dpass")) {
+                    C.WriteInt(30);
+                    C.WriteInt((int)TMeasurementType.Standard);
+                    C.WriteBlock(Encoding.ASCII.GetBytes("COMPUTER"));
+                    C.WriteInt(0); C.WriteInt(60);
+                    C.WriteInt(Number == 2 ? 4 : 0);                 // options: the second portion is the final one
+                    C.WriteInt(PatientID);
+                    C.Write(BitConverter.GetBytes(Started));
+                    C.WriteInt(0); C.WriteInt(Number);               // format, portion number
+                    var Raw = new MemoryStream();
+                    Raw.WriteByte(0x78); Raw.WriteByte(0x9C);
+                    using (var Deflate = new System.IO.Compression.DeflateStream(Raw, System.IO.Compression.CompressionMode.Compress, true)) Deflate.Write(new byte[1000], 0, 1000);
+                    C.WriteBlock(Raw.ToArray());
+                    Assert.Equal(0, C.ReadInt());
+                    if (Number == 1) {
+                        Assert.Equal(7, C.ReadInt());               // the next portion, after the interval
+                        Assert.Equal(3, C.ReadInt());
+                    } else Assert.Equal(6, C.ReadInt());            // complete
+                }
+            bool flCancel = false;
+            Assert.Equal("20261210210000000", Host.Program.DevicesServer.ESNServer.GetObjectMeasurementsList1(PatientID, "", ref flCancel));
+            var Result = new XmlDocument();
+            Result.Load(TElviTro.ObjectsFolder + "/" + PatientID + "/Measurements/20261210210000000/Result.xml");
+            Assert.Equal("2000", Result.SelectSingleNode("/ROOT/DataSize").InnerText);
         }
 
         [Fact]

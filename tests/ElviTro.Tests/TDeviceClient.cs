@@ -51,6 +51,7 @@ namespace ElviTro.Tests {
         public void WriteInt(int Value) { Write(BitConverter.GetBytes(Value)); }
         public void WriteBlock(byte[] Data) { WriteInt(Data.Length); Write(TConnection.EncryptDataV1((byte[])Data.Clone(), Password)); }
         public void WriteText(string Text) { WriteBlock(Win.GetBytes(Text)); }
+        public void WritePlain(byte[] Data) { WriteInt(Data.Length); Write(Data); }
 
         public byte[] Read(int Count) {
             byte[] B = new byte[Count];
