@@ -110,6 +110,22 @@ namespace ElviTro.Tests {
                 C.WriteInt(6); C.WriteText(PatientID.ToString());
                 Assert.Equal(TimeID, C.ReadText(C.ReadInt()));
             }
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(31); C.WriteText(PatientID.ToString()); C.WriteInt(0);
+                Assert.Contains("<TimeID>" + TimeID + "</TimeID>", Encoding.UTF8.GetString(C.ReadBlock(C.ReadInt())));
+            }
+            // 19: what the measurement's folder holds; 20: the files a device does not have yet
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(19); C.WriteText(PatientID + "/Measurements/" + TimeID);
+                Assert.Contains("<Name>data.bin</Name>", C.ReadText(C.ReadInt()));
+            }
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(20); C.WriteText(PatientID + "/Measurements/" + TimeID); C.WriteText("");
+                var Zip = new ZipInputStream(new MemoryStream(C.Read(C.ReadInt())));
+                int Files = 0;
+                for (ZipEntry E; (E = Zip.GetNextEntry()) != null;) Files++;
+                Assert.True(Files >= 3);
+            }
             using (var C = Login(DeviceID, "Device", "dpass", true)) {
                 C.WriteInt(7); C.WriteText(PatientID + "/Measurements/" + TimeID);
                 var Zip = new ZipInputStream(new MemoryStream(C.ReadBlock(C.ReadInt())));
@@ -167,6 +183,23 @@ namespace ElviTro.Tests {
                 C.WriteInt(27);
                 C.WriteBlock(Batch.ToArray());
                 Assert.Equal(2, C.ReadText(C.ReadInt()).Split(',').Length);
+            }
+            // 28: a batch that brings its patient along (Object without an ID)
+            var NewPatient = new MemoryStream();
+            using (var Zip = new ZipOutputStream(NewPatient)) {
+                Zip.IsStreamOwner = false;
+                byte[] Data = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><ROOT><DATAFile>data.bin</DATAFile><Type>0</Type><TimeID>20261210141000000</TimeID><Object><ID/><Name>Novikov Nikolay</Name><Domains>RU.BATCH</Domains></Object></ROOT>");
+                Zip.PutNextEntry(new ZipEntry("20261210141000000/data.xml")); Zip.Write(Data, 0, Data.Length);
+                Zip.PutNextEntry(new ZipEntry("20261210141000000/data.bin")); Zip.Write(new byte[200], 0, 200);
+            }
+            using (var C = Login(DeviceID, "Device", "dpass")) {
+                C.WriteInt(28);
+                C.WriteBlock(NewPatient.ToArray());
+                string IDs = C.ReadText(C.ReadInt());
+                bool flCancel = false;
+                Host.Program.DevicesServer.ESNServer.GetMeasurementObject(Convert.ToInt32(IDs.Split(',')[0]), out int NewPatientID, ref flCancel);
+                Assert.NotEqual(PatientID, NewPatientID);
+                Assert.Contains("Novikov", File.ReadAllText(TElviTro.ObjectsFolder + "/" + NewPatientID + "/DATA.xml"));
             }
             using (var C = Login(DeviceID, "Device", "dpass")) {
                 C.WriteInt(29); C.WriteText(PatientID.ToString()); C.WriteInt(0);
