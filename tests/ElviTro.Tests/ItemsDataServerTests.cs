@@ -130,6 +130,49 @@ namespace ElviTro.Tests {
         }
 
         [Fact]
+        public void ExpertWorkstation_SearchesPatients_ReadsDiagnosesNamesStatesSiteDataAndDomains_SetsStandby_SendsSMS() {
+            var Win = TDeviceClient.Win;
+            string ExpertID = TExpertClient.Register(Host, "Workstation", "wpass", "RU.IDS");
+            string DeviceID = TDeviceClient.Register(Host, "Station", "spass", "RU.IDS.Clinic", TMeasurementDeviceRole.Ambulance);
+            int PatientID = PatientWithMeasurement(DeviceID, "RU.IDS.Clinic", "20261210220000000", out int MeasurementID);
+            bool flCancel = false;
+            Host.Program.DevicesServer.ESNServer.SetMeasurementDiagnosys1(MeasurementID, "Norma", "Workstation", "sign", ExpertID, ref flCancel);
+            using (var C = new TItemsDataRawClient(Host.ItemsDataPort, false, ExpertID, "Workstation", "wpass")) {
+                C.WriteInt(10); C.WriteText("<ROOT><Name>Smirnov</Name></ROOT>", Win);
+                Assert.Contains(PatientID.ToString(), C.ReadText(Encoding.UTF8).Split(','));
+                C.WriteInt(31); C.WriteInt(1); C.WriteInt(MeasurementID);
+                Assert.Equal("Norma", C.ReadText(Win));
+                C.WriteInt(33); C.WriteInt(MeasurementID);
+                Assert.Contains("Smirnov", C.ReadText(Win));
+                C.WriteInt(34); C.WriteInt(MeasurementID);
+                Assert.Equal(-5, C.ReadInt());
+                C.WriteInt(36); C.WriteInt(1);
+                Assert.Equal(1, C.ReadInt());
+                C.WriteInt(38);
+                Assert.Equal(1, C.ReadInt());
+                Assert.Equal(1, C.ReadInt());
+                C.WriteInt(26); C.WriteText(DeviceID, Encoding.ASCII); C.WriteText("RU.IDS.Other", Win);
+                Assert.Equal(1, C.ReadInt());
+                C.WriteInt(28); C.WriteText(DeviceID, Encoding.ASCII);
+                Assert.Equal("RU.IDS.Other", C.ReadText(Win));
+                C.WriteInt(29); C.WriteText(DeviceID, Encoding.ASCII); C.WriteInt(1);
+                Assert.Equal(1, C.ReadInt());
+                C.WriteInt(30); C.WriteText(DeviceID, Encoding.ASCII);
+                Assert.Contains("<billing_flags>1</billing_flags>", C.ReadText(Win));
+                C.WriteInt(25); C.WriteText("<ROOT><GUID>" + DeviceID + "</GUID></ROOT>", Win);
+                Assert.Contains("<guid>" + DeviceID + "</guid>", C.ReadText(Win));
+                C.WriteInt(41); C.WriteText("+79990009999", Encoding.ASCII); C.WriteText("Call the clinic", Win);
+                Assert.Equal(1, C.ReadInt());
+            }
+            for (int i = 0; i < 50; i++) {
+                using (var Client = new System.Net.WebClient())
+                    if (Client.DownloadString("http://127.0.0.1:" + Host.MISPort + "/SMS/sent").Contains("Call the clinic")) return;
+                System.Threading.Thread.Sleep(200);
+            }
+            Assert.True(false, "the SMS did not reach the gateway");
+        }
+
+        [Fact]
         public void Client_SendsADICOMFileToThePACS() {
             string DeviceID = TDeviceClient.Register(Host, "Station", "spass", "RU.MOW", TMeasurementDeviceRole.Ambulance);
             string Folder = Path.Combine(Path.GetTempPath(), "elvitro-pacs-" + Guid.NewGuid().ToString("N"));
