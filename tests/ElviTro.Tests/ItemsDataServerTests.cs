@@ -34,6 +34,7 @@ namespace ElviTro.Tests {
         }
 
         public void WriteInt(int Value) { Stream.Write(BitConverter.GetBytes(Value), 0, 4); }
+        public void WriteRaw(byte[] Data) { Stream.Write(Data, 0, Data.Length); }
         public void Write(byte[] Data) { WriteInt(Data.Length); Stream.Write(Data, 0, Data.Length); }
         public void WriteText(string Text, Encoding E) { Write(SocketConnection.TConnection.EncryptDataV1(E.GetBytes(Text), Password)); }
 
@@ -170,6 +171,39 @@ namespace ElviTro.Tests {
                 System.Threading.Thread.Sleep(200);
             }
             Assert.True(false, "the SMS did not reach the gateway");
+        }
+
+        [Fact]
+        public void Client_ReadsTheExpertStatusBoard_ExpertLogs_AndProgramPackages_AndSendsAConclusion() {
+            string ExpertID = TExpertClient.Register(Host, "Board", "bpass", "RU.BOARD");
+            string DeviceID = TDeviceClient.Register(Host, "Station", "spass", "RU.BOARD.Clinic", TMeasurementDeviceRole.Ambulance);
+            int PatientID = PatientWithMeasurement(DeviceID, "RU.BOARD.Clinic", "20261210230000000", out int MeasurementID);
+            using (var Expert = new TExpertClient(Host.ExpertsPort, ExpertID, "Board", "bpass")) {
+                Assert.Equal(1, Expert.SessionCode);
+                var Client = new TItemsDataServerClient("127.0.0.1", Host.ItemsDataPort, DeviceID, "Station", "spass");
+                try {
+                    Client.Experts_GetStatusList(out ItemsDataServerDefines.TExpertStatus[] Board);
+                    Assert.Contains(Board, E => E.ExpertID == ExpertID && E.Status == ItemsDataServerDefines.TMeasurementExpertStatus.Online);
+                    Client.Expert_GetStatus(ExpertID, out ItemsDataServerDefines.TExpertStatus Status);
+                    Assert.Equal(ItemsDataServerDefines.TMeasurementExpertStatus.Online, Status.Status);
+                } finally {
+                    Client.Destroy();
+                }
+            }
+            File.WriteAllText(TElviTro.ProgramsFolder + "/Mitavik12.zip", "package");
+            using (var C = new TItemsDataRawClient(Host.ItemsDataPort, false, ExpertID, "Board", "bpass")) {
+                C.WriteInt(21); C.WriteText(ExpertID, Encoding.ASCII); C.WriteRaw(BitConverter.GetBytes(DateTime.Now.ToOADate()));
+                Assert.Contains("<MSG0>", C.ReadText(Encoding.UTF8));
+                C.WriteInt(45); C.WriteInt((int)ItemsDataServerDefines.TProgramPackage.Miocard12);
+                Assert.Equal("package", C.ReadText(Encoding.ASCII, false));
+                // 15: the expert's conclusion
+                C.WriteInt(15); C.WriteInt(MeasurementID);
+                C.WriteText("<Report>Sinus rhythm</Report>", TDeviceClient.Win); C.WriteText("Conclusion", TDeviceClient.Win); C.WriteText("Standard", TDeviceClient.Win);
+                Assert.Equal(1, C.ReadInt());
+            }
+            bool flCancel = false;
+            Host.Program.DevicesServer.ESNServer.GetMeasurementDiagnosys(MeasurementID, out string Diagnosys, ref flCancel);
+            Assert.Equal("<Report>Sinus rhythm</Report>", Diagnosys);
         }
 
         [Fact]
