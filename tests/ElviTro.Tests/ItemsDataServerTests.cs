@@ -89,6 +89,10 @@ namespace ElviTro.Tests {
                 Client.Item_GetInfo(DeviceID, out string Name, out string Zone, out string Description, out string Phone);
                 Assert.Equal("Station", Name.Trim());
                 Assert.Equal("RU.MOW", Zone);
+                Client.Items_GetInfos(new[] { "NO-SUCH-ITEM", DeviceID }, out ItemsDataServerDefines.TItemInfo[] Infos);
+                Assert.Equal(-5, Infos[0].ResultCode);
+                Assert.Equal(1, Infos[1].ResultCode);
+                Assert.Equal("RU.MOW", Infos[1].Zone);
             } finally {
                 Client.Destroy();
             }

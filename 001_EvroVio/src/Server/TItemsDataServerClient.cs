@@ -185,7 +185,7 @@ namespace ItemsDataServer
 				for (int i = 0; i < ItemInfos.Length; i++)
 				{
 					Descriptor = ItemsDataServerDefines.Connection_ReadDescriptor(ServerSocket);
-					if (Descriptor > 0)
+					if (Descriptor >= 0)
 					{
 						ItemInfos[i].ResultCode = 1;
 						Length = Descriptor;
