@@ -21,10 +21,11 @@ namespace ElviTro.Tests {
         }
 
         // a request as the clients make it: Basic authentication with the item id, the client version in Accept
-        private HttpWebResponse Request(string Method, string Url, string User, string Password, byte[] Body = null, bool flSecure = false, string MISAuthorization = null) {
+        private HttpWebResponse Request(string Method, string Url, string User, string Password, byte[] Body = null, bool flSecure = false, string MISAuthorization = null, string Accept = "1", string Type = null) {
             var R = (HttpWebRequest)WebRequest.Create((flSecure ? "https" : "http") + "://127.0.0.1:" + (flSecure ? Host.HTTPSPort : Host.HTTPPort) + Url);
             R.Method = Method;
-            R.Accept = "1";
+            R.Accept = Accept;
+            if (Type != null) { R.Headers["Type"] = Type; R.Headers["ResponseType"] = "zip"; }
             R.Timeout = 60000;
             if (MISAuthorization != null) R.Headers["MISAuthorization"] = MISAuthorization;
             if (User != null) R.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(User + ":" + Password));
@@ -57,6 +58,90 @@ namespace ElviTro.Tests {
             List.LoadXml(Text(Request("GET", "/Devices/List", DeviceID, "wpass")));
             Assert.NotNull(List.SelectSingleNode("/ROOT/Items/*[ID='" + DeviceID + "']"));
             using (var R = Request("GET", "/Version", DeviceID, "wrong")) Assert.Equal(HttpStatusCode.InternalServerError, R.StatusCode);
+        }
+
+        // an item's folder as a manager sends it: <ID>/DATA.xml
+        private static byte[] ItemZip(string ID, string Name, string Password, string Zone) {
+            var MS = new MemoryStream();
+            using (var Zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(MS)) {
+                Zip.IsStreamOwner = false;
+                byte[] Data = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><ROOT><Name>" + Name + "</Name><Password>" + Password + "</Password><TextDescription/><Zone>" +
+                    Zone + "</Zone><PhoneNumber/><Role>0</Role></ROOT>");
+                Zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry(ID + "/DATA.xml"));
+                Zip.Write(Data, 0, Data.Length);
+            }
+            return MS.ToArray();
+        }
+
+        [Fact]
+        public void HTTP_RegistersItemsAndDomains_KeepsFiles_AndDescribesDevicesExpertsAndDomains() {
+            string DeviceID = TDeviceClient.Register(Host, "Web", "wpass", "RU.WEB", TMeasurementDeviceRole.Ambulance);
+            string Manager = Host.Program.ManagersServer.Configuration.ManagerPassword;
+            string NewDevice = Guid.NewGuid().ToString().ToUpper(), NewExpert = Guid.NewGuid().ToString().ToUpper();
+            using (var R = Request("POST", "/Devices/Register?Password=wrong", DeviceID, "wpass", ItemZip(NewDevice, "N", "p", "RU"))) Assert.Equal(HttpStatusCode.Unauthorized, R.StatusCode);
+            using (var R = Request("POST", "/Devices/Register?Password=" + Manager, DeviceID, "wpass", ItemZip(NewDevice, "New device", "p", "RU.WEB"))) Assert.Equal(HttpStatusCode.OK, R.StatusCode);
+            Assert.NotNull(Host.Program.DevicesServer.Devices.Devices_GetItem(NewDevice));
+            Assert.Equal(0, Host.Program.DevicesServer.ExpertsServer.DatabaseAdapter.IsDeviceEnabled(NewDevice));
+            using (var R = Request("POST", "/Experts/Register?Password=" + Manager, DeviceID, "wpass", ItemZip(NewExpert, "New expert", "p", "RU.WEB"))) Assert.Equal(HttpStatusCode.OK, R.StatusCode);
+            Assert.NotNull(Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(NewExpert));
+            Assert.Contains("New device", Text(Request("GET", "/Device/" + NewDevice + "/Descriptor", DeviceID, "wpass")));
+            Assert.Contains("New expert", Text(Request("GET", "/Expert/" + NewExpert + "/Descriptor", DeviceID, "wpass")));
+            Assert.Contains(NewExpert, Text(Request("GET", "/Experts/Status", DeviceID, "wpass")));
+            Text(Request("GET", "/Dispatcher/Dispatching/Status", DeviceID, "wpass"));
+
+            using (var R = Request("POST", "/Domains/Register?Name=RU.WEB.Clinic", DeviceID, "wpass", Encoding.UTF8.GetBytes("<ROOT><Title>Clinic</Title></ROOT>"))) Assert.Equal(HttpStatusCode.OK, R.StatusCode);
+            Assert.Contains("<Title>Clinic</Title>", Text(Request("GET", "/Domain/Descriptor?Name=RU.WEB.Clinic", DeviceID, "wpass")));
+            Assert.Contains("FullName=\"RU.WEB.Clinic\"", Text(Request("GET", "/Domains/Tree?Version=1", DeviceID, "wpass")));
+
+            // the file store under DATA
+            using (var R = Request("POST", "/DATA/Store/" + DeviceID + "/note.txt", DeviceID, "wpass", Encoding.UTF8.GetBytes("kept"))) Assert.Equal(HttpStatusCode.OK, R.StatusCode);
+            Assert.Equal("kept", Text(Request("GET", "/DATA/Store/" + DeviceID + "/note.txt", DeviceID, "wpass")));
+            Assert.Contains("note.txt", Text(Request("GET", "/DATA/Store/" + DeviceID + "?Pattern=*.txt", DeviceID, "wpass")));
+            using (var R = Request("DELETE", "/DATA/Store/" + DeviceID + "/note.txt", DeviceID, "wpass")) Assert.Equal(HttpStatusCode.OK, R.StatusCode);
+            using (var R = Request("GET", "/DATA/Store/" + DeviceID + "/note.txt", DeviceID, "wpass")) Assert.Equal(HttpStatusCode.NotFound, R.StatusCode);
+        }
+
+        [Fact]
+        public void HTTP_GetsMeasurementsAndDiagnoses_AndRunsAGenericJob() {
+            string DeviceID = TDeviceClient.Register(Host, "Web", "wpass", "RU.WEB", TMeasurementDeviceRole.Ambulance);
+            bool flCancel = false;
+            var ESN = Host.Program.DevicesServer.ESNServer;
+            int PatientID = Convert.ToInt32(ESN.CreatePatient("<ROOT><Name>Get Patient</Name><Domains>RU.WEB</Domains></ROOT>", ref flCancel));
+            string Folder = ESNServerTests.DeviceMeasurement(DeviceID, PatientID, "20261210235900000", 250);
+            int MeasurementID = ESN.ProcessMeasurementFolder(Folder, out bool flExpertProcessed, ref flCancel);
+            ESN.SetMeasurementDiagnosys1(MeasurementID, "Norm", "Expert", "sign", "E", ref flCancel);
+            Assert.Contains("<ID>" + MeasurementID + "</ID>", Text(Request("GET", "/CGM/Get?ID=" + MeasurementID, DeviceID, "wpass", null, false, null, "2")));
+            using (var R = Request("GET", "/CGM/Get?ID=" + MeasurementID, DeviceID, "wpass")) {
+                var Zip = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(R.GetResponseStream());
+                bool flData = false;
+                for (ICSharpCode.SharpZipLib.Zip.ZipEntry E; (E = Zip.GetNextEntry()) != null;) flData |= E.Name.EndsWith("data.bin");
+                Assert.True(flData);
+            }
+            Assert.Contains("Norm", Text(Request("GET", "/CGM/Diagnosis/" + MeasurementID, DeviceID, "wpass")));
+            Assert.Contains("Norm", Text(Request("GET", "/GUID/20261210235900000", null, null)));
+
+            // any other POST of a zip is a job for the ESN server: progress frames, then the result zip
+            var Job = new MemoryStream();
+            using (var Zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(Job)) {
+                Zip.IsStreamOwner = false;
+                Zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("ecg.bin"));
+                Zip.Write(new byte[123], 0, 123);
+            }
+            using (var R = Request("POST", "/Jobs/Convert", DeviceID, "wpass", Job.ToArray(), false, null, "1", "ECG.Convert")) {
+                var S = R.GetResponseStream();
+                var B = new byte[4];
+                int Frame;
+                do {
+                    for (int Done = 0; Done < 4;) Done += S.Read(B, Done, 4 - Done);
+                    Frame = BitConverter.ToInt32(B, 0);
+                } while (Frame < 0);
+                var Zip = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(S);
+                var E = Zip.GetNextEntry();
+                Assert.Equal("Result.xml", E.Name);
+                string Result = new StreamReader(Zip).ReadToEnd();
+                Assert.Contains("<Type>ECG.Convert</Type>", Result);
+                Assert.Contains("Name=\"ecg.bin\" Size=\"123\"", Result);
+            }
         }
 
         [Fact]
