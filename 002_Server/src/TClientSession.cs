@@ -378,6 +378,7 @@ namespace ItemsDataServer
             Directory.Delete(TempMeasurementFolder, true);
           }
         }
+        else SendError(HttpStatusCode.Unauthorized, "authentication is required");
       }
       catch (Exception E)
       {

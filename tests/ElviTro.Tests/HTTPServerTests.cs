@@ -58,6 +58,8 @@ namespace ElviTro.Tests {
             List.LoadXml(Text(Request("GET", "/Devices/List", DeviceID, "wpass")));
             Assert.NotNull(List.SelectSingleNode("/ROOT/Items/*[ID='" + DeviceID + "']"));
             using (var R = Request("GET", "/Version", DeviceID, "wrong")) Assert.Equal(HttpStatusCode.InternalServerError, R.StatusCode);
+            using (var R = Request("POST", "/CGM/Process", null, null, new byte[] { 1 })) Assert.Equal(HttpStatusCode.Unauthorized, R.StatusCode);
+            using (var R = Request("GET", "/DATA/Objects/0/none.xml", null, null)) Assert.Equal(HttpStatusCode.NotFound, R.StatusCode);
         }
 
         // an item's folder as a manager sends it: <ID>/DATA.xml
