@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Net;
 using EvroVio;
 using MeasurementDevices;
 using Xunit;
@@ -29,6 +30,59 @@ namespace ElviTro.Tests {
                 Assert.Equal(Host.ItemsDataPort, E.ItemsDataPort);
                 for (int i = 0; i < 50 && Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(ExpertID).Session == null; i++) Thread.Sleep(100);
                 Assert.Equal(ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online, Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(ExpertID).Status);
+            }
+        }
+
+        // the HTTP server's answer to an item's GET
+        private string Http(string Url, string User, string Password, out HttpStatusCode Code) {
+            var R = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://127.0.0.1:" + Host.HTTPPort + Url);
+            R.Accept = "1";
+            R.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(User + ":" + Password));
+            System.Net.HttpWebResponse Response;
+            try { Response = (System.Net.HttpWebResponse)R.GetResponse(); }
+            catch (System.Net.WebException E) when (E.Response != null) { Response = (System.Net.HttpWebResponse)E.Response; }
+            using (Response) {
+                Code = Response.StatusCode;
+                return new System.IO.StreamReader(Response.GetResponseStream()).ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void Dispatcher_ShowsTheProcess_RedirectsItToAnotherExpert_AndTheDeviceCancelsIt() {
+            string First = TExpertClient.Register(Host, "First", "fpass", "RU.DISP"), Second = TExpertClient.Register(Host, "Second", "spass", "RU.DISP");
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.DISP.Clinic", TMeasurementDeviceRole.Ambulance);
+            bool flCancel = false;
+            int PatientID = Convert.ToInt32(Host.Program.DevicesServer.ESNServer.CreatePatient("<ROOT><Name>Redirected Roman</Name><Domains>RU.DISP.Clinic</Domains></ROOT>", ref flCancel));
+            using (var A = new TExpertClient(Host.ExpertsPort, First, "First", "fpass")) {
+                var Upload = Task.Run(() => {
+                    using (var C = new TDeviceClient(Host.DevicesPort, false, DeviceID, "Device", "dpass")) {
+                        C.WriteInt(1);
+                        C.WriteBlock(DevicesServerTests.MeasurementZip(PatientID, "20261210235000000", 300));
+                        C.ReadInt();
+                        C.ReadResult(out string Messages);
+                        string Final = C.ReadResult(out Messages);
+                        return Messages;
+                    }
+                });
+                Assert.Equal(6, A.ReadCommand());
+                int ProcessID = A.ReadInt();
+                A.ReadText(Encoding.ASCII); A.ReadInt();
+                int MeasurementID = A.ReadInt();
+                A.ReadInt(); A.ReadInt();
+                A.WriteInt(19); A.WriteInt(ProcessID);
+                Assert.Contains("<Expert><ID>" + First + "</ID>", Http("/CGM/Processing/Status/" + MeasurementID, DeviceID, "dpass", out HttpStatusCode Code));
+                using (var B = new TExpertClient(Host.ExpertsPort, Second, "Second", "spass")) {
+                    // the first expert hands the process to the second
+                    Http("/Expert/" + First + "/Queue/Process/Redirect?Process=" + ProcessID + "&DestinationExpert=" + Second, First, "fpass", out Code);
+                    Assert.Equal(HttpStatusCode.OK, Code);
+                    Assert.Equal(18, A.ReadCommand());
+                    Assert.Equal(6, B.ReadCommand());
+                    B.ReadInt(); B.ReadText(Encoding.ASCII); B.ReadInt();
+                    Assert.Equal(MeasurementID, B.ReadInt());
+                    // the device gives up its measurement
+                    Http("/CGM/Processing/Cancel/" + MeasurementID, DeviceID, "dpass", out Code);
+                    Assert.NotEqual(HttpStatusCode.InternalServerError, Code);
+                }
             }
         }
 

@@ -25,9 +25,10 @@ namespace ExpertsServer {
         Redirected
     }
 
-    public class TMeasurementProcessResult {
-        public TMeasurementProcessResultCode Code = TMeasurementProcessResultCode.Unknown;
-        public byte[] Data = null;
+    // a value: a process holds its own copy (TExpertMeasurementProcess.Reset sets it to default)
+    public struct TMeasurementProcessResult {
+        public TMeasurementProcessResultCode Code;
+        public byte[] Data;
     }
 
     public enum TMeasurementProcessStatus {
