@@ -87,6 +87,32 @@ namespace ElviTro.Tests {
         }
 
         [Fact]
+        public void Experts_SendTextAndVoiceMessages_AndSetTheirWorkMode() {
+            string First = TExpertClient.Register(Host, "Writer", "wpass", "RU.MSG"), Second = TExpertClient.Register(Host, "Reader", "rpass", "RU.MSG");
+            using (var A = new TExpertClient(Host.ExpertsPort, First, "Writer", "wpass"))
+            using (var B = new TExpertClient(Host.ExpertsPort, Second, "Reader", "rpass")) {
+                byte[] To = SocketConnection.TConnection.EncryptDataV1(Encoding.ASCII.GetBytes(Second), "wpass");
+                byte[] Text = SocketConnection.TConnection.EncryptDataV1(TDeviceClient.Win.GetBytes("Посмотрите ЭКГ"), "wpass");
+                A.WriteInt(11); A.WriteInt(To.Length); A.Write(To); A.WriteInt(Text.Length); A.Write(Text);
+                Assert.Equal(12, B.ReadCommand());
+                Assert.Equal(First, B.ReadText(Encoding.ASCII));
+                Assert.Equal("Посмотрите ЭКГ", B.ReadText(TDeviceClient.Win));
+                byte[] Voice = SocketConnection.TConnection.EncryptDataV1(new byte[] { 1, 2, 3, 4 }, "wpass");
+                To = SocketConnection.TConnection.EncryptDataV1(Encoding.ASCII.GetBytes(Second), "wpass");
+                A.WriteInt(13); A.WriteInt(To.Length); A.Write(To); A.WriteInt(Voice.Length); A.Write(Voice);
+                Assert.Equal(14, B.ReadCommand());
+                Assert.Equal(First, B.ReadText(Encoding.ASCII));
+                int Length = B.ReadInt();
+                Assert.Equal(new byte[] { 1, 2, 3, 4 }, SocketConnection.TConnection.DecryptDataV1(B.Read(Length), "rpass"));
+
+                A.WriteInt(16); A.WriteInt((int)ExpertsServer.TExpertWorkMode.WorkNoBillingTransactions);
+                var Item = Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(First);
+                for (int i = 0; i < 50 && Item.WorkMode != ExpertsServer.TExpertWorkMode.WorkNoBillingTransactions; i++) Thread.Sleep(100);
+                Assert.Equal(ExpertsServer.TExpertWorkMode.WorkNoBillingTransactions, Item.WorkMode);
+            }
+        }
+
+        [Fact]
         public void Expert_Inactive_IsRefused() {
             string ExpertID = TExpertClient.Register(Host, "Sleeping", "epass", "RU");
             string File = TElviTro.ExpertsFolder + "/" + ExpertID + "/DATA.xml";
