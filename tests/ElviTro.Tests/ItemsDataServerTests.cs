@@ -35,6 +35,16 @@ namespace ElviTro.Tests {
 
         public void WriteInt(int Value) { Stream.Write(BitConverter.GetBytes(Value), 0, 4); }
         public void WriteRaw(byte[] Data) { Stream.Write(Data, 0, Data.Length); }
+        public void WriteIDs(params string[] IDs) {
+            foreach (string ID in IDs) WriteText(ID, Encoding.ASCII);
+            WriteInt(0);
+        }
+        public byte[] ReadData(bool flScrambled = true) {
+            int Length = ReadInt();
+            if (Length < 0) throw new Exception("error " + Length);
+            byte[] Data = Read(Length);
+            return flScrambled ? SocketConnection.TConnection.DecryptDataV1(Data, Password) : Data;
+        }
         public void Write(byte[] Data) { WriteInt(Data.Length); Stream.Write(Data, 0, Data.Length); }
         public void WriteText(string Text, Encoding E) { Write(SocketConnection.TConnection.EncryptDataV1(E.GetBytes(Text), Password)); }
 
@@ -208,6 +218,65 @@ namespace ElviTro.Tests {
             bool flCancel = false;
             Host.Program.DevicesServer.ESNServer.GetMeasurementDiagnosys(MeasurementID, out string Diagnosys, ref flCancel);
             Assert.Equal("<Report>Sinus rhythm</Report>", Diagnosys);
+        }
+
+        [Fact]
+        public void Client_ReadsCards_Lists_Zips_SiteData_AndReprocessesAndConcludes() {
+            var Win = TDeviceClient.Win;
+            string DeviceID = TDeviceClient.Register(Host, "Sweep", "spass", "RU.SWEEP", TMeasurementDeviceRole.Ambulance);
+            int PatientID = PatientWithMeasurement(DeviceID, "RU.SWEEP", "20261210233000000", out int MeasurementID);
+            string UID = PatientID + "/Measurements/" + MeasurementID;
+            using (var C = new TItemsDataRawClient(Host.ItemsDataPort, false, DeviceID, "Sweep", "spass")) {
+                // item cards: 16 (with the item's type), 23 (with extra data), 40 (with Skype)
+                foreach (int Command in new[] { 16, 23, 40 }) {
+                    C.WriteInt(Command); C.WriteIDs(DeviceID, "NO-SUCH-ITEM");
+                    Assert.Equal(1, C.ReadInt());
+                    Assert.Equal("Sweep", C.ReadText(Win).Trim());
+                    Assert.Equal("RU.SWEEP", C.ReadText(Win));
+                    C.ReadText(Win); C.ReadText(Win);
+                    if (Command == 16) Assert.Equal(ItemsDataServer.TItemsDataProvider.ItemType_Device, C.ReadInt());
+                    if (Command == 23) C.ReadText(Win);
+                    if (Command == 40) { Assert.Equal(ItemsDataServer.TItemsDataProvider.ItemType_Device, C.ReadInt()); C.ReadText(Win); }
+                    Assert.Equal(-5, C.ReadInt());
+                }
+                // measurement lists: 46 (of a type), 49 (by a request), 48 (by a query)
+                C.WriteInt(46); C.WriteText(PatientID.ToString(), Encoding.ASCII); C.WriteInt(0);
+                Assert.Contains("<TimeID>20261210233000000</TimeID>", C.ReadText(Encoding.ASCII));
+                C.WriteInt(49); C.WriteText("<ROOT><ObjectID>" + PatientID + "</ObjectID></ROOT>", Win);
+                Assert.Contains("<TimeID>20261210233000000</TimeID>", Encoding.UTF8.GetString(C.ReadData()));
+                C.WriteInt(48); C.WriteText("<ROOT><HolterType>0</HolterType></ROOT>", Win);
+                Assert.Contains("<ID>" + MeasurementID + "</ID>", C.ReadText(Win));
+                // measurement zips: 13 by the measurement's folder, 14 and 47 (nothing on the client yet) by its ID
+                foreach (int Command in new[] { 13, 14, 47 }) {
+                    C.WriteInt(Command); C.WriteText(Command == 13 ? PatientID + "/Measurements/20261210233000000" : UID, Encoding.ASCII);
+                    if (Command == 47) C.WriteInt(0);
+                    var Zip = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(new MemoryStream(C.ReadData()));
+                    bool flData = false;
+                    for (ICSharpCode.SharpZipLib.Zip.ZipEntry E; (E = Zip.GetNextEntry()) != null;) flData |= E.Name.EndsWith("data.bin");
+                    Assert.True(flData, "command " + Command);
+                }
+                // 17: processed again
+                C.WriteInt(17); C.WriteInt(MeasurementID); C.WriteInt(1);
+                Assert.Equal(1, C.ReadInt());
+                Assert.Contains("<MeasurementID>" + MeasurementID + "</MeasurementID>", Encoding.UTF8.GetString(C.ReadData()));
+                // 32: the Holter conclusion
+                C.WriteInt(32); C.WriteInt(MeasurementID); C.Write(SocketConnection.TConnection.EncryptDataV1(new byte[] { 7, 7 }, "spass")); C.WriteText("Holter report", Win); C.WriteText("Ivanov", Win);
+                Assert.Equal(new[] { 1, 1, 1 }, new[] { C.ReadInt(), C.ReadInt(), C.ReadInt() });
+                // site data: 22 statistic, 27 transactions, 18 orders, 19 site account
+                C.WriteInt(22); C.WriteText("<ROOT><Expert>E</Expert></ROOT>", Win);
+                Assert.Equal(1, C.ReadInt());
+                C.WriteInt(27); C.WriteText(DeviceID, Encoding.ASCII);
+                Assert.Contains("<Transactions", Win.GetString(C.ReadData()));
+                C.WriteInt(18); C.WriteText(DeviceID, Encoding.ASCII);
+                Assert.Equal(0, C.ReadInt());
+                C.WriteInt(19); C.WriteText("<ROOT><Number>Sweep</Number><Password>spass</Password><GUID>" + DeviceID + "</GUID></ROOT>", Win);
+                Assert.Contains("<guid_status>0</guid_status>", Win.GetString(C.ReadData()));
+                // device day log, cancel of nothing
+                C.WriteInt(42); C.WriteText(DeviceID, Encoding.ASCII); C.WriteRaw(BitConverter.GetBytes(DateTime.Now.ToOADate()));
+                Assert.Contains("<ROOT>", C.ReadText(Encoding.UTF8));
+                C.WriteInt(50); C.WriteInt(987654);
+                Assert.Equal(-1, C.ReadInt());
+            }
         }
 
         [Fact]

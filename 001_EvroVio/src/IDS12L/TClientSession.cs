@@ -1464,7 +1464,6 @@ public class TClientSession
                         result.Position = 0;
                         result.Read(Data, 0, Data.Length);
                         TConnection.Connection_WriteData(Connection, TConnection.EncryptDataV1(Data, Password));
-                        TConnection.Connection_WriteData(Connection, Data);
                       }
                     }
                     else
