@@ -71,6 +71,18 @@ namespace ElviTro.Tests {
                 A.ReadInt(); A.ReadInt();
                 A.WriteInt(19); A.WriteInt(ProcessID);
                 Assert.Contains("<Expert><ID>" + First + "</ID>", Http("/CGM/Processing/Status/" + MeasurementID, DeviceID, "dpass", out HttpStatusCode Code));
+                // the expert board of the items-data server (24): the first expert holds one process
+                using (var Board = new TItemsDataRawClient(Host.ItemsDataPort, false, DeviceID, "Device", "dpass")) {
+                    Board.WriteInt(24);
+                    int Count = Board.ReadInt(), Queue = -1;
+                    for (int i = 0; i < Count; i++) {
+                        string ID = Board.ReadText(Encoding.ASCII); Board.ReadText(TDeviceClient.Win);
+                        Board.ReadInt(); Board.ReadInt(); Board.ReadInt(); Board.Read(16);
+                        int Processes = Board.ReadInt(); Board.ReadInt(); Board.ReadInt(); Board.ReadText(TDeviceClient.Win);
+                        if (ID == First) Queue = Processes;
+                    }
+                    Assert.Equal(1, Queue);
+                }
                 using (var B = new TExpertClient(Host.ExpertsPort, Second, "Second", "spass")) {
                     // the first expert hands the process to the second
                     Http("/Expert/" + First + "/Queue/Process/Redirect?Process=" + ProcessID + "&DestinationExpert=" + Second, First, "fpass", out Code);
