@@ -82,6 +82,28 @@ namespace ElviTro.Tests {
                         if (ID == First) Queue = Processes;
                     }
                     Assert.Equal(1, Queue);
+                    // 20 and 35: the board with each expert's queue; 37: with the standby flag
+                    foreach (int Command in new[] { 20, 35, 37 }) {
+                        Board.WriteInt(Command);
+                        Count = Board.ReadInt();
+                        int Found = 0;
+                        for (int i = 0; i < Count; i++) {
+                            string ID = Board.ReadText(Encoding.ASCII); Board.ReadText(TDeviceClient.Win);
+                            Board.ReadInt(); Board.ReadInt(); Board.ReadInt(); if (Command == 37) Board.ReadInt(); Board.Read(16);
+                            int Processes = Board.ReadInt(); Board.ReadInt(); Board.ReadInt(); Board.ReadText(TDeviceClient.Win);
+                            if (Command == 37) continue;
+                            for (int j = 0; j < Processes; j++) {
+                                Board.ReadInt(); Board.Read(8);
+                                for (int k = 0; k < 5; k++) Board.ReadText(TDeviceClient.Win);
+                                Board.ReadInt(); Board.ReadText(TDeviceClient.Win);
+                                if (Command == 35) Board.ReadInt();
+                                int Measurement = Board.ReadInt();
+                                Board.ReadInt(); Board.ReadInt(); Board.Read(Command == 35 ? 4 : 3); Board.ReadInt();
+                                if (ID == First && Measurement == MeasurementID) Found++;
+                            }
+                        }
+                        if (Command != 37) Assert.Equal(1, Found);
+                    }
                 }
                 using (var B = new TExpertClient(Host.ExpertsPort, Second, "Second", "spass")) {
                     // the first expert hands the process to the second
