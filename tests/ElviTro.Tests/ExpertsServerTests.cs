@@ -110,9 +110,21 @@ namespace ElviTro.Tests {
                     Http("/Expert/" + First + "/Queue/Process/Redirect?Process=" + ProcessID + "&DestinationExpert=" + Second, First, "fpass", out Code);
                     Assert.Equal(HttpStatusCode.OK, Code);
                     Assert.Equal(18, A.ReadCommand());
+                    Assert.Equal(ProcessID, A.ReadInt());
                     Assert.Equal(6, B.ReadCommand());
-                    B.ReadInt(); B.ReadText(Encoding.ASCII); B.ReadInt();
+                    int SecondProcessID = B.ReadInt(); B.ReadText(Encoding.ASCII); B.ReadInt();
                     Assert.Equal(MeasurementID, B.ReadInt());
+                    B.ReadInt(); B.ReadInt();
+                    // and the second hands it back through the items-data server (39)
+                    using (var Workstation = new TItemsDataRawClient(Host.ItemsDataPort, false, Second, "Second", "spass")) {
+                        Workstation.WriteInt(39); Workstation.WriteText(Second, Encoding.ASCII); Workstation.WriteInt(SecondProcessID); Workstation.WriteText(First, Encoding.ASCII);
+                        Assert.True(Workstation.ReadInt() > 0);
+                    }
+                    Assert.Equal(18, B.ReadCommand());
+                    Assert.Equal(SecondProcessID, B.ReadInt());
+                    Assert.Equal(6, A.ReadCommand());
+                    A.ReadInt(); A.ReadText(Encoding.ASCII); A.ReadInt();
+                    Assert.Equal(MeasurementID, A.ReadInt());
                     // the device gives up its measurement
                     Http("/CGM/Processing/Cancel/" + MeasurementID, DeviceID, "dpass", out Code);
                     Assert.NotEqual(HttpStatusCode.InternalServerError, Code);

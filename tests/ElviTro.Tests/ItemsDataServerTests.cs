@@ -271,6 +271,25 @@ namespace ElviTro.Tests {
                 Assert.Equal(0, C.ReadInt());
                 C.WriteInt(19); C.WriteText("<ROOT><Number>Sweep</Number><Password>spass</Password><GUID>" + DeviceID + "</GUID></ROOT>", Win);
                 Assert.Contains("<guid_status>0</guid_status>", Win.GetString(C.ReadData()));
+                // the parked queue of the dispatcher (53, 54): a measurement that no expert could take yet
+                var Dispatcher = Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher;
+                Dispatcher.ExpertDispatching.AddItem(new ExpertsServer.TExpertDispatchingItem(DateTime.Now, ExpertsServer.TDispatchExpertPolicy.FFZEP, ExpertsServer.TDispatchExpertOption.None,
+                    Host.Program.DevicesServer.Devices.Devices_GetItem(DeviceID), PatientID, MeasurementID, TMeasurementType.Standard, new TBillingOrder(),
+                    ExpertsServer.TMeasurementProcessType.Diagnose, ExpertsServer.TMeasurementProcessPriority.Normal));
+                foreach (int Command in new[] { 53, 54 }) {
+                    C.WriteInt(Command);
+                    int Count = C.ReadInt(), Found = 0;
+                    for (int i = 0; i < Count; i++) {
+                        if (Command == 54) C.Read(8);
+                        C.ReadInt(); C.ReadInt();
+                        string Sender = C.ReadText(Encoding.ASCII);
+                        for (int k = 0; k < 4; k++) C.ReadText(Win);
+                        C.ReadInt(); C.ReadText(Win); C.ReadInt();
+                        if (C.ReadInt() == MeasurementID && Sender == DeviceID) Found++;
+                        C.ReadInt(); C.ReadInt();
+                    }
+                    Assert.Equal(1, Found);
+                }
                 // device day log, cancel of nothing
                 C.WriteInt(42); C.WriteText(DeviceID, Encoding.ASCII); C.WriteRaw(BitConverter.GetBytes(DateTime.Now.ToOADate()));
                 Assert.Contains("<ROOT>", C.ReadText(Encoding.UTF8));
