@@ -21,12 +21,13 @@ namespace ElviTro.Tests {
         }
 
         // a request as the clients make it: Basic authentication with the item id, the client version in Accept
-        private HttpWebResponse Request(string Method, string Url, string User, string Password, byte[] Body = null, bool flSecure = false, string MISAuthorization = null, string Accept = "1", string Type = null) {
+        private HttpWebResponse Request(string Method, string Url, string User, string Password, byte[] Body = null, bool flSecure = false, string MISAuthorization = null, string Accept = "1", string Type = null, int Timeout = 60000) {
             var R = (HttpWebRequest)WebRequest.Create((flSecure ? "https" : "http") + "://127.0.0.1:" + (flSecure ? Host.HTTPSPort : Host.HTTPPort) + Url);
             R.Method = Method;
             R.Accept = Accept;
             if (Type != null) { R.Headers["Type"] = Type; R.Headers["ResponseType"] = "zip"; }
-            R.Timeout = 60000;
+            R.Timeout = Timeout;
+            R.ReadWriteTimeout = Timeout;
             if (MISAuthorization != null) R.Headers["MISAuthorization"] = MISAuthorization;
             if (User != null) R.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(User + ":" + Password));
             if (Body != null) {
@@ -143,6 +144,52 @@ namespace ElviTro.Tests {
                 string Result = new StreamReader(Zip).ReadToEnd();
                 Assert.Contains("<Type>ECG.Convert</Type>", Result);
                 Assert.Contains("Name=\"ecg.bin\" Size=\"123\"", Result);
+            }
+        }
+
+        [Fact]
+        public void HTTP_ConvertsPatientIDs_ServesLogs_AndKeepsTheAccountCheck() {
+            string DeviceID = TDeviceClient.Register(Host, "Web", "wpass", "RU.BILL", TMeasurementDeviceRole.Ambulance);
+            bool flCancel = false;
+            int PatientID = Convert.ToInt32(Host.Program.DevicesServer.ESNServer.CreatePatient("<ROOT><Name>Billed Boris</Name><Domains>RU.BILL</Domains></ROOT>", ref flCancel));
+            Assert.Contains("<ID>" + PatientID + "</ID>", Text(Request("GET", "/Patient/ID/" + PatientID, DeviceID, "wpass", null, false, null, "2")));
+            string LogFolder = TMariaDB.CfgFolder + "/../LOG";
+            System.IO.Directory.CreateDirectory(LogFolder);
+            File.WriteAllText(LogFolder + "/day.log", "a day");
+            Assert.Equal("a day", Text(Request("GET", "/LOG/day.log", DeviceID, "wpass")));
+
+            // with the account check on, a device deep in debt is refused an expert
+            var Adapter = Host.Program.DevicesServer.ExpertsServer.DatabaseAdapter;
+            Adapter.AddSiteUserTransaction(Adapter.GetUIDByGUID(DeviceID), -500m, "debt");
+            Adapter.Configuration.flCheckAccount = true;
+            try {
+                // (a client of version 2 waits for the expert's answer, so it gets the refusal as the status)
+                using (var R = Request("POST", "/CGM/Process?MeasurementType=0", DeviceID, "wpass", DevicesServerTests.MeasurementZip(PatientID, "20261210233300000", 100), false, null, "2"))
+                    Assert.Equal(HttpStatusCode.Forbidden, R.StatusCode);
+                using (var C = new TDeviceClient(Host.DevicesPort, false, DeviceID, "Web", "wpass")) {
+                    C.WriteInt(1);
+                    C.WriteBlock(DevicesServerTests.MeasurementZip(PatientID, "20261210233400000", 100));
+                    Assert.Equal(0, C.ReadInt());
+                    C.ReadResult(out string Messages);
+                    Assert.Equal(-18, C.ReadInt());
+                }
+            } finally {
+                Adapter.Configuration.flCheckAccount = false;
+            }
+        }
+
+        [Fact]
+        public void HTTP_BusyDevice_IsAnswered423() {
+            string DeviceID = TDeviceClient.Register(Host, "Busy", "bpass", "RU.BUSY", TMeasurementDeviceRole.Ambulance);
+            // another session of the device holds its folder for the minute the upload waits
+            TNamedLock Busy = null;
+            var Holder = new System.Threading.Thread(() => Busy = TNamedLock.Lock(TElviTro.DevicesFolder + "/" + DeviceID));
+            Holder.Start(); Holder.Join();
+            try {
+                using (var R = Request("POST", "/CGM/Process?MeasurementType=0", DeviceID, "bpass", DevicesServerTests.MeasurementZip(1, "20261210233500000", 10), false, null, "1", null, 90000))
+                    Assert.Equal((HttpStatusCode)423, R.StatusCode);
+            } finally {
+                new System.Threading.Thread(() => Busy.Unlock()).Start();
             }
         }
 
