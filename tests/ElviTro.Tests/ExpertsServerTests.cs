@@ -158,6 +158,69 @@ namespace ElviTro.Tests {
             }
         }
 
+        // each policy's choice for a device of XA.City.Clinic between an expert of XA.City and one of XB
+        [Fact]
+        public void Dispatcher_Policies_ChooseAnExpertOfTheDevicesZone_WithinTheQueueLimit() {
+            string Near = TExpertClient.Register(Host, "Near", "npass", "XA.City"), Far = TExpertClient.Register(Host, "Far", "fpass", "XB");
+            var Device = Host.Program.DevicesServer.Devices.Devices_GetItem(TDeviceClient.Register(Host, "Device", "dpass", "XA.City.Clinic", TMeasurementDeviceRole.Ambulance));
+            var Dispatcher = Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher;
+            int MeasurementID = 900000;
+            Func<ExpertsServer.TDispatchExpertPolicy, ExpertsServer.TDispatchExpertOption, ExpertsServer.TMeasurementProcessPriority, string> Dispatch = (Policy, Option, Priority) =>
+                Dispatcher.DispatchExpert(Policy, Option, Device, 1, ++MeasurementID, TMeasurementType.Standard, null, ExpertsServer.TMeasurementProcessType.Diagnose, Priority, out var Process)?.ExpertID;
+            Action Clear = () => {
+                foreach (string ID in new[] { Near, Far })
+                    foreach (var P in Dispatcher.Experts_GetItem(ID).ProcessQueue.Clone()) Dispatcher.Experts_GetItem(ID).RemoveProcess(P);
+            };
+            using (new TExpertClient(Host.ExpertsPort, Near, "Near", "npass"))
+            using (new TExpertClient(Host.ExpertsPort, Far, "Far", "fpass")) {
+                foreach (string ID in new[] { Near, Far })
+                    for (int i = 0; i < 50 && Dispatcher.Experts_GetItem(ID).Status != ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online; i++) Thread.Sleep(100);
+                try {
+                    // FFEP: the online experts in turn, whatever their zone
+                    Assert.NotEqual(Dispatch(ExpertsServer.TDispatchExpertPolicy.FFEP, 0, 0), Dispatch(ExpertsServer.TDispatchExpertPolicy.FFEP, 0, 0));
+                    Clear();
+                    // the zone's expert up the device's zone; at the local level only: Arkhangelsk still, the others no one
+                    foreach (var Policy in new[] { ExpertsServer.TDispatchExpertPolicy.FFZEP, ExpertsServer.TDispatchExpertPolicy.ToAllSites, ExpertsServer.TDispatchExpertPolicy.Ekaterinburg, ExpertsServer.TDispatchExpertPolicy.Arkhangelsk, ExpertsServer.TDispatchExpertPolicy.Moscow }) {
+                        Assert.Equal(Near, Dispatch(Policy, ExpertsServer.TDispatchExpertOption.None, 0));
+                        Assert.Equal(Policy == ExpertsServer.TDispatchExpertPolicy.Arkhangelsk ? Near : null, Dispatch(Policy, ExpertsServer.TDispatchExpertOption.LocalLevelOnly, 0));
+                        Clear();
+                    }
+                    // a full queue takes no more, but a CITO one
+                    for (int i = 0; i < Host.Program.DevicesServer.ExpertsServer.Configuration.Dispatcher_ExpertQueueMaxLength; i++) Assert.Equal(Near, Dispatch(ExpertsServer.TDispatchExpertPolicy.FFZEP, 0, 0));
+                    Assert.Null(Dispatch(ExpertsServer.TDispatchExpertPolicy.FFZEP, 0, ExpertsServer.TMeasurementProcessPriority.Normal));
+                    Assert.Equal(Near, Dispatch(ExpertsServer.TDispatchExpertPolicy.FFZEP, 0, ExpertsServer.TMeasurementProcessPriority.Critical));
+                } finally {
+                    Clear();
+                }
+            }
+        }
+
+        // TExpertProcessMonitor: a CITO process idle past its time-out gets a copy with another expert
+        [Fact]
+        public void Dispatcher_RedispatchesAProcessIdlePastItsTimeout() {
+            string[] IDs = { TExpertClient.Register(Host, "Slow", "spass", "XC"), TExpertClient.Register(Host, "Quick", "qpass", "XC") };
+            var Device = Host.Program.DevicesServer.Devices.Devices_GetItem(TDeviceClient.Register(Host, "Device", "dpass", "XC.Clinic", TMeasurementDeviceRole.Ambulance));
+            var Dispatcher = Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher;
+            var Configuration = Host.Program.DevicesServer.ExpertsServer.Configuration;
+            int Timeout = Configuration.Dispatcher_CITOMeasurementTimeout;
+            using (new TExpertClient(Host.ExpertsPort, IDs[0], "Slow", "spass"))
+            using (new TExpertClient(Host.ExpertsPort, IDs[1], "Quick", "qpass")) {
+                foreach (string ID in IDs)
+                    for (int i = 0; i < 50 && Dispatcher.Experts_GetItem(ID).Status != ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online; i++) Thread.Sleep(100);
+                try {
+                    string First = Dispatcher.DispatchExpert(ExpertsServer.TDispatchExpertPolicy.FFZEP, 0, Device, 1, 910001, TMeasurementType.Standard, null, ExpertsServer.TMeasurementProcessType.Diagnose, ExpertsServer.TMeasurementProcessPriority.Critical, out var Process).ExpertID;
+                    var Other = Dispatcher.Experts_GetItem(First == IDs[0] ? IDs[1] : IDs[0]);
+                    Configuration.Dispatcher_CITOMeasurementTimeout = 1;
+                    for (int i = 0; i < 100 && !Other.ProcessIsExist(910001, ExpertsServer.TMeasurementProcessType.Diagnose, ExpertsServer.TMeasurementProcessPriority.Critical); i++) Thread.Sleep(100);
+                    Assert.True(Other.ProcessIsExist(910001, ExpertsServer.TMeasurementProcessType.Diagnose, ExpertsServer.TMeasurementProcessPriority.Critical));
+                } finally {
+                    Configuration.Dispatcher_CITOMeasurementTimeout = Timeout;
+                    foreach (string ID in IDs)
+                        foreach (var P in Dispatcher.Experts_GetItem(ID).ProcessQueue.Clone()) Dispatcher.Experts_GetItem(ID).RemoveProcess(P);
+                }
+            }
+        }
+
         [Fact]
         public void Expert_Inactive_IsRefused() {
             string ExpertID = TExpertClient.Register(Host, "Sleeping", "epass", "RU");
