@@ -222,6 +222,33 @@ namespace ElviTro.Tests {
         }
 
         [Fact]
+        public void Expert_AsksAConsultation_AndTheConsultantConcludesIt() {
+            string Asker = TExpertClient.Register(Host, "Asker", "apass", "RU.CONS"), Consultant = TExpertClient.Register(Host, "Consultant", "cpass", "RU.CONS");
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.CONS.Clinic", TMeasurementDeviceRole.Ambulance);
+            using (var A = new TExpertClient(Host.ExpertsPort, Asker, "Asker", "apass"))
+            using (var B = new TExpertClient(Host.ExpertsPort, Consultant, "Consultant", "cpass")) {
+                byte[] Device = SocketConnection.TConnection.EncryptDataV1(Encoding.ASCII.GetBytes(DeviceID), "apass");
+                byte[] To = SocketConnection.TConnection.EncryptDataV1(Encoding.ASCII.GetBytes(Consultant), "apass");
+                A.WriteInt(9); A.WriteInt(Device.Length); A.Write(Device); A.WriteInt(5); A.WriteInt(920001); A.WriteInt((int)ExpertsServer.TMeasurementProcessPriority.Normal);
+                A.WriteInt(To.Length); A.Write(To);
+                Assert.Equal(6, B.ReadCommand());
+                int ProcessID = B.ReadInt();
+                Assert.Equal(DeviceID, B.ReadText(Encoding.ASCII));
+                Assert.Equal(5, B.ReadInt()); Assert.Equal(920001, B.ReadInt());
+                Assert.Equal((int)ExpertsServer.TMeasurementProcessType.Consultancy, B.ReadInt()); B.ReadInt();
+                B.WriteInt(19); B.WriteInt(ProcessID);
+                B.WriteInt(7); B.WriteInt(ProcessID); B.WriteInt((int)ExpertsServer.TMeasurementProcessResultCode.Succeeded); B.WriteInt(0);
+                // the consultation has no order: the consultant's session goes on and its queue is empty
+                byte[] Text = SocketConnection.TConnection.EncryptDataV1(TDeviceClient.Win.GetBytes("Done"), "cpass");
+                To = SocketConnection.TConnection.EncryptDataV1(Encoding.ASCII.GetBytes(Asker), "cpass");
+                B.WriteInt(11); B.WriteInt(To.Length); B.Write(To); B.WriteInt(Text.Length); B.Write(Text);
+                Assert.Equal(12, A.ReadCommand());
+                Assert.Equal(Consultant, A.ReadText(Encoding.ASCII));
+                Assert.Equal(0, Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(Consultant).ProcessQueue.Count);
+            }
+        }
+
+        [Fact]
         public void Expert_Inactive_IsRefused() {
             string ExpertID = TExpertClient.Register(Host, "Sleeping", "epass", "RU");
             string File = TElviTro.ExpertsFolder + "/" + ExpertID + "/DATA.xml";

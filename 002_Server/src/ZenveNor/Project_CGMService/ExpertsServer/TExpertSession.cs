@@ -520,7 +520,7 @@ namespace ExpertsServer
                                                     lock (ExpertItem)
                                                     {
                                                         //FULQML0001 - expert redispatching is performed, billing operations must not be issued by redispatcher
-                                                        if (ExpertItem.ExpertRole != MeasurementExperts.TMeasurementExpertRole.Redispatcher)
+                                                        if (ExpertItem.ExpertRole != MeasurementExperts.TMeasurementExpertRole.Redispatcher && Process.Order != null)
                                                         {
                                                             if (Process.Order.OrderID == 0)
                                                                 Server.DatabaseAdapter.StartMeasurementOrder(Process.Order, Process.SenderID, Process.MeasurementType, Process.MeasurementID, ExpertItem.ExpertID);
