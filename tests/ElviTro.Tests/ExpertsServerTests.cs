@@ -248,6 +248,52 @@ namespace ElviTro.Tests {
             }
         }
 
+        // 22, 24, 25 set the process's next portion and command; 26's data requests are counted for the device (35)
+        [Fact]
+        public void Expert_StreamingControls_ReachTheProcess_AndTheDevice() {
+            string ExpertID = TExpertClient.Register(Host, "Streamer", "epass", "RU.STREAM");
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.STREAM.Clinic", TMeasurementDeviceRole.Ambulance);
+            bool flCancel = false;
+            int PatientID = Convert.ToInt32(Host.Program.DevicesServer.ESNServer.CreatePatient("<ROOT><Name>Streamed Stepan</Name><Domains>RU.STREAM.Clinic</Domains></ROOT>", ref flCancel));
+            using (var Expert = new TExpertClient(Host.ExpertsPort, ExpertID, "Streamer", "epass")) {
+                var Upload = Task.Run(() => {
+                    using (var C = new TDeviceClient(Host.DevicesPort, false, DeviceID, "Device", "dpass")) {
+                        C.WriteInt(1);
+                        C.WriteBlock(DevicesServerTests.MeasurementZip(PatientID, "20261210180000000", 300));
+                        C.ReadInt();
+                        C.ReadResult(out string Messages);
+                        return C.ReadResult(out Messages);
+                    }
+                });
+                Assert.Equal(6, Expert.ReadCommand());
+                int ProcessID = Expert.ReadInt();
+                Expert.ReadText(Encoding.ASCII); Expert.ReadInt();
+                int MeasurementID = Expert.ReadInt();
+                Expert.ReadInt(); Expert.ReadInt();
+                Expert.WriteInt(19); Expert.WriteInt(ProcessID);
+                Expert.WriteInt(15); Expert.WriteInt(ProcessID);
+                byte[] Thresholds = Encoding.UTF8.GetBytes("<HR>120</HR>");
+                Expert.WriteInt(22); Expert.WriteInt(ProcessID); Expert.WriteInt(7);
+                Expert.WriteInt(24); Expert.WriteInt(ProcessID); Expert.WriteInt(Thresholds.Length); Expert.Write(Thresholds);
+                Expert.WriteInt(25); Expert.WriteInt(ProcessID); Expert.WriteInt(3);
+                Expert.WriteInt(26); Expert.WriteInt(ProcessID); Expert.WriteInt(0);
+                Expert.WriteInt(26); Expert.WriteInt(ProcessID); Expert.WriteInt(0);
+                var Dispatcher = Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher;
+                Dispatcher.MeasurementIsBeingProcessed(MeasurementID, null, ExpertsServer.TMeasurementProcessType.Diagnose, 0, out var Item, out var Process);
+                for (int i = 0; i < 50 && Process.RequestDataCounter < 2; i++) Thread.Sleep(100);
+                Assert.Equal(7, Process.NextPortionInterval);
+                Assert.Equal("<HR>120</HR>", Process.NextPortionThresholds);
+                Assert.Equal(3, Process.Command);
+                string Viewer = TDeviceClient.Register(Host, "Viewer", "vpass", "RU.STREAM.Clinic", TMeasurementDeviceRole.Ambulance);
+                using (var C = new TDeviceClient(Host.DevicesPort, false, Viewer, "Viewer", "vpass")) {
+                    C.WriteInt(35); C.WriteInt(MeasurementID);
+                    Assert.Equal(2, C.ReadInt());
+                }
+                Expert.WriteInt(7); Expert.WriteInt(ProcessID); Expert.WriteInt((int)ExpertsServer.TMeasurementProcessResultCode.Succeeded); Expert.WriteInt(0);
+                Assert.True(Upload.Wait(60000));
+            }
+        }
+
         [Fact]
         public void Expert_Inactive_IsRefused() {
             string ExpertID = TExpertClient.Register(Host, "Sleeping", "epass", "RU");
