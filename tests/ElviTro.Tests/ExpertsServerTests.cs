@@ -295,6 +295,52 @@ namespace ElviTro.Tests {
         }
 
         [Fact]
+        public void Expert_GetsItsUnfinishedProcessAgain_AtTheNextLogIn() {
+            string ExpertID = TExpertClient.Register(Host, "Returning", "epass", "XD");
+            var Device = Host.Program.DevicesServer.Devices.Devices_GetItem(TDeviceClient.Register(Host, "Device", "dpass", "XD.Clinic", TMeasurementDeviceRole.Ambulance));
+            var Item = Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(ExpertID);
+            try {
+                foreach (int Session in new[] { 1, 2 })
+                    using (var E = new TExpertClient(Host.ExpertsPort, ExpertID, "Returning", "epass")) {
+                        if (Session == 1) {
+                            for (int i = 0; i < 50 && Item.Status != ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online; i++) Thread.Sleep(100);
+                            Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.DispatchExpert(ExpertsServer.TDispatchExpertPolicy.FFZEP, 0, Device, 1, 930001, TMeasurementType.Standard, null, ExpertsServer.TMeasurementProcessType.Diagnose, 0, out var Process);
+                        }
+                        Assert.Equal(6, E.ReadCommand());
+                        E.ReadInt(); E.ReadText(Encoding.ASCII); E.ReadInt();
+                        Assert.Equal(930001, E.ReadInt());
+                    }
+            } finally {
+                foreach (var P in Item.ProcessQueue.Clone()) Item.RemoveProcess(P);
+            }
+        }
+
+        // the day file under DATA/Experts/<ID>/LOG; days past Expert_LogFileLifeTime go to Expert_ArchiveFolder, or away without one
+        [Fact]
+        public void ExpertLog_WritesTheDaysEvents_AndArchivesOldDays() {
+            string ExpertID = TExpertClient.Register(Host, "Logged", "epass", "RU.LOG");
+            using (var E = new TExpertClient(Host.ExpertsPort, ExpertID, "Logged", "epass")) Assert.Equal(1, E.SessionCode);
+            string Folder = TElviTro.ExpertsFolder + "/" + ExpertID + "/LOG", Day = DateTime.Now.Day + "_" + DateTime.Now.Month + "_" + DateTime.Now.Year + ".log";
+            for (int i = 0; i < 50 && !System.IO.File.Exists(Folder + "/" + Day); i++) Thread.Sleep(100);
+            Assert.Contains("<Address>", System.IO.File.ReadAllText(Folder + "/" + Day));
+            var Configuration = Host.Program.DevicesServer.ExpertsServer.Configuration;
+            string Archive = TElviTro.ExpertsFolder + "/../LogArchive";
+            try {
+                foreach (string ArchiveFolder in new[] { Archive, "" }) {
+                    Configuration.Expert_ArchiveFolder = ArchiveFolder;
+                    System.IO.File.WriteAllText(Folder + "/1_1_2020.log", "<ROOT/>");
+                    System.IO.File.SetLastWriteTime(Folder + "/1_1_2020.log", new DateTime(2020, 1, 1));
+                    Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(ExpertID).Log.ArchiveOldLogFiles();
+                    Assert.False(System.IO.File.Exists(Folder + "/1_1_2020.log"));
+                    Assert.True(System.IO.File.Exists(Folder + "/" + Day));
+                }
+                Assert.True(System.IO.File.Exists(Archive + "/" + ExpertID + "/1_1_2020.log"));
+            } finally {
+                Configuration.Expert_ArchiveFolder = "";
+            }
+        }
+
+        [Fact]
         public void Expert_Inactive_IsRefused() {
             string ExpertID = TExpertClient.Register(Host, "Sleeping", "epass", "RU");
             string File = TElviTro.ExpertsFolder + "/" + ExpertID + "/DATA.xml";
