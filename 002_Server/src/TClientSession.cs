@@ -135,6 +135,7 @@ namespace ItemsDataServer
           if (!flPath)
           {
             TLog.Instance.WriteInfo("ItemsDataHTTPServer.Session", "[" + ClientID + "] error, unknown URL: " + url);
+            SendError(HttpStatusCode.NotFound, url);
 
             return;
           }

@@ -61,6 +61,7 @@ namespace ElviTro.Tests {
             using (var R = Request("GET", "/Version", DeviceID, "wrong")) Assert.Equal(HttpStatusCode.InternalServerError, R.StatusCode);
             using (var R = Request("POST", "/CGM/Process", null, null, new byte[] { 1 })) Assert.Equal(HttpStatusCode.Unauthorized, R.StatusCode);
             using (var R = Request("GET", "/DATA/Objects/0/none.xml", null, null)) Assert.Equal(HttpStatusCode.NotFound, R.StatusCode);
+            using (var R = Request("GET", "/No/Such/Route", DeviceID, "wpass")) Assert.Equal(HttpStatusCode.NotFound, R.StatusCode);
         }
 
         // an item's folder as a manager sends it: <ID>/DATA.xml
