@@ -195,6 +195,23 @@ namespace ElviTro.Tests {
             }
         }
 
+        // Ekaterinburg: a CITO process climbs the device's zone up to its top level, but not with ExceptLevel0
+        [Fact]
+        public void Dispatcher_Ekaterinburg_CITOReachesTheTopLevel_UnlessExceptLevel0() {
+            string Top = TExpertClient.Register(Host, "Top", "tpass", "XE");
+            var Device = Host.Program.DevicesServer.Devices.Devices_GetItem(TDeviceClient.Register(Host, "Device", "dpass", "XE.City.Clinic", TMeasurementDeviceRole.Ambulance));
+            var Dispatcher = Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher;
+            using (new TExpertClient(Host.ExpertsPort, Top, "Top", "tpass")) {
+                for (int i = 0; i < 50 && Dispatcher.Experts_GetItem(Top).Status != ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online; i++) Thread.Sleep(100);
+                try {
+                    Assert.Null(Dispatcher.DispatchExpert(ExpertsServer.TDispatchExpertPolicy.Ekaterinburg, ExpertsServer.TDispatchExpertOption.ExceptLevel0, Device, 1, 940001, TMeasurementType.Standard, null, ExpertsServer.TMeasurementProcessType.Diagnose, ExpertsServer.TMeasurementProcessPriority.Critical, out var Process));
+                    Assert.Equal(Top, Dispatcher.DispatchExpert(ExpertsServer.TDispatchExpertPolicy.Ekaterinburg, ExpertsServer.TDispatchExpertOption.None, Device, 1, 940001, TMeasurementType.Standard, null, ExpertsServer.TMeasurementProcessType.Diagnose, ExpertsServer.TMeasurementProcessPriority.Critical, out Process)?.ExpertID);
+                } finally {
+                    foreach (var P in Dispatcher.Experts_GetItem(Top).ProcessQueue.Clone()) Dispatcher.Experts_GetItem(Top).RemoveProcess(P);
+                }
+            }
+        }
+
         // TExpertProcessMonitor: a CITO process idle past its time-out gets a copy with another expert
         [Fact]
         public void Dispatcher_RedispatchesAProcessIdlePastItsTimeout() {
