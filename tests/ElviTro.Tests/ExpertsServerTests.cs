@@ -338,8 +338,13 @@ namespace ElviTro.Tests {
             string ExpertID = TExpertClient.Register(Host, "Logged", "epass", "RU.LOG");
             using (var E = new TExpertClient(Host.ExpertsPort, ExpertID, "Logged", "epass")) Assert.Equal(1, E.SessionCode);
             string Folder = TElviTro.ExpertsFolder + "/" + ExpertID + "/LOG", Day = DateTime.Now.Day + "_" + DateTime.Now.Month + "_" + DateTime.Now.Year + ".log";
-            for (int i = 0; i < 50 && !System.IO.File.Exists(Folder + "/" + Day); i++) Thread.Sleep(100);
-            Assert.Contains("<Address>", System.IO.File.ReadAllText(Folder + "/" + Day));
+            string Log = "";
+            // the session writes the file as it ends: read it once it is written
+            for (int i = 0; i < 50 && !Log.Contains("<Address>"); i++) {
+                try { Log = System.IO.File.ReadAllText(Folder + "/" + Day); } catch (System.IO.IOException) { }
+                Thread.Sleep(100);
+            }
+            Assert.Contains("<Address>", Log);
             var Configuration = Host.Program.DevicesServer.ExpertsServer.Configuration;
             string Archive = TElviTro.ExpertsFolder + "/../LogArchive";
             try {
