@@ -20,6 +20,8 @@ namespace ElviTro.Tests {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // the program's log, for a look when a test fails
             Console.SetOut(new StreamWriter(TMariaDB.CfgFolder + "/../ElviTro.log", false) { AutoFlush = true });
+            // no data of an earlier run (its parked measurements would reach this run's experts)
+            if (Directory.Exists(TMariaDB.CfgFolder + "/../DATA")) Directory.Delete(TMariaDB.CfgFolder + "/../DATA", true);
             foreach (string F in Directory.GetFiles(TMariaDB.RepoFolder + "/CFG", "*.*"))
                 File.Copy(F, TMariaDB.CfgFolder + "/" + Path.GetFileName(F), true);
             // the MIS systems and the SMS gateway: the stand-in, on a port of the tests
