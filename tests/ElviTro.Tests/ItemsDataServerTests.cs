@@ -9,21 +9,8 @@ using Xunit;
 
 namespace ElviTro.Tests {
     // a client program on the items-data server (TCP or TLS), for the commands TItemsDataServerClient does not have
-    public class TItemsDataRawClient : IDisposable {
-        private readonly TcpClient Client;
-        private readonly Stream Stream;
-        public readonly string Password;
-
-        public TItemsDataRawClient(int Port, bool flSecure, string ItemID, string Name, string pPassword) {
-            Password = pPassword;
-            Client = new TcpClient("127.0.0.1", Port);
-            Client.ReceiveTimeout = 60000;
-            Stream = Client.GetStream();
-            if (flSecure) {
-                var Ssl = new System.Net.Security.SslStream(Stream, false, (s, c, ch, e) => true);
-                Ssl.AuthenticateAsClient("localhost");
-                Stream = Ssl;
-            }
+    public class TItemsDataRawClient : TLoopbackClient {
+        public TItemsDataRawClient(int Port, bool flSecure, string ItemID, string Name, string pPassword) : base(Port, flSecure, pPassword) {
             ReadInt();
             Write(Encoding.ASCII.GetBytes(ItemID));
             Write(SocketConnection.TConnection.EncryptDataV1(TDeviceClient.Win.GetBytes(Name), Password));
@@ -33,7 +20,6 @@ namespace ElviTro.Tests {
             if (ReadInt() != 1) throw new Exception("no session");
         }
 
-        public void WriteInt(int Value) { Stream.Write(BitConverter.GetBytes(Value), 0, 4); }
         public void WriteRaw(byte[] Data) { Stream.Write(Data, 0, Data.Length); }
         public void WriteIDs(params string[] IDs) {
             foreach (string ID in IDs) WriteText(ID, Encoding.ASCII);
@@ -48,17 +34,6 @@ namespace ElviTro.Tests {
         public void Write(byte[] Data) { WriteInt(Data.Length); Stream.Write(Data, 0, Data.Length); }
         public void WriteText(string Text, Encoding E) { Write(SocketConnection.TConnection.EncryptDataV1(E.GetBytes(Text), Password)); }
 
-        public byte[] Read(int Count) {
-            byte[] B = new byte[Count];
-            for (int Done = 0; Done < Count;) {
-                int R = Stream.Read(B, Done, Count - Done);
-                if (R <= 0) throw new IOException("connection is closed");
-                Done += R;
-            }
-            return B;
-        }
-
-        public int ReadInt() { return BitConverter.ToInt32(Read(4), 0); }
         public string ReadText(Encoding E, bool flScrambled = true) {
             int Length = ReadInt();
             if (Length < 0) throw new Exception("error " + Length);
@@ -66,7 +41,7 @@ namespace ElviTro.Tests {
             return E.GetString(flScrambled ? SocketConnection.TConnection.DecryptDataV1(Data, Password) : Data);
         }
 
-        public void Dispose() {
+        public override void Dispose() {
             try { WriteInt(4); } catch (Exception) { }
             Client.Close();
         }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using EvroVio;
@@ -9,23 +8,11 @@ using SocketConnection;
 
 namespace ElviTro.Tests {
     // a measurement device as it talks to the devices server: identification, security descriptor, one command
-    public class TDeviceClient : IDisposable {
+    public class TDeviceClient : TLoopbackClient {
         public static readonly Encoding Win = Encoding.GetEncoding(1251);
-        private readonly TcpClient Client;
-        private readonly Stream Stream;
-        public readonly string Password;
         public int IdentificationCode, AuthenticationCode;
 
-        public TDeviceClient(int Port, bool flSecure, string DeviceID, string Name, string pPassword) {
-            Password = pPassword;
-            Client = new TcpClient("127.0.0.1", Port);
-            Client.ReceiveTimeout = 60000;
-            Stream = Client.GetStream();
-            if (flSecure) {
-                var Ssl = new SslStream(Stream, false, (s, c, ch, e) => true);
-                Ssl.AuthenticateAsClient("localhost");
-                Stream = Ssl;
-            }
+        public TDeviceClient(int Port, bool flSecure, string DeviceID, string Name, string pPassword) : base(Port, flSecure, pPassword) {
             if (ReadInt() != 1) throw new Exception("no confirmation");
             WriteInt(DeviceID.Length);
             Write(Encoding.ASCII.GetBytes(DeviceID));
@@ -48,22 +35,10 @@ namespace ElviTro.Tests {
         }
 
         public void Write(byte[] Data) { Stream.Write(Data, 0, Data.Length); }
-        public void WriteInt(int Value) { Write(BitConverter.GetBytes(Value)); }
         public void WriteBlock(byte[] Data) { WriteInt(Data.Length); Write(TConnection.EncryptDataV1((byte[])Data.Clone(), Password)); }
         public void WriteText(string Text) { WriteBlock(Win.GetBytes(Text)); }
         public void WritePlain(byte[] Data) { WriteInt(Data.Length); Write(Data); }
 
-        public byte[] Read(int Count) {
-            byte[] B = new byte[Count];
-            for (int Done = 0; Done < Count;) {
-                int R = Stream.Read(B, Done, Count - Done);
-                if (R <= 0) throw new IOException("connection is closed");
-                Done += R;
-            }
-            return B;
-        }
-
-        public int ReadInt() { return BitConverter.ToInt32(Read(4), 0); }
         public byte[] ReadBlock(int Length) { return TConnection.DecryptDataV1(Read(Length), Password); }
         public string ReadText(int Length) { return Win.GetString(ReadBlock(Length)); }
 
@@ -83,10 +58,6 @@ namespace ElviTro.Tests {
 
         public bool IsClosed() {
             try { return Stream.Read(new byte[1], 0, 1) <= 0; } catch (IOException) { return true; }
-        }
-
-        public void Dispose() {
-            Client.Close();
         }
     }
 }

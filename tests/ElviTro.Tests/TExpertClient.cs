@@ -8,18 +8,11 @@ using SocketConnection;
 
 namespace ElviTro.Tests {
     // an expert program on the experts server: log-in, then the server's commands and the expert's answers
-    public class TExpertClient : IDisposable {
-        private readonly TcpClient Client;
-        private readonly NetworkStream Stream;
-        public readonly string Password;
+    public class TExpertClient : TLoopbackClient {
         public int LoginCode, SessionCode, ItemsDataPort;
         public string DatabaseInfo;
 
-        public TExpertClient(int Port, string ExpertID, string Name, string pPassword) {
-            Password = pPassword;
-            Client = new TcpClient("127.0.0.1", Port);
-            Client.ReceiveTimeout = 60000;
-            Stream = Client.GetStream();
+        public TExpertClient(int Port, string ExpertID, string Name, string pPassword) : base(Port, false, pPassword) {
             ReadInt();
             WriteInt(ExpertID.Length); Write(Encoding.ASCII.GetBytes(ExpertID));
             byte[] Descriptor = TConnection.EncryptDataV1(TDeviceClient.Win.GetBytes(Name), Password);
@@ -44,19 +37,7 @@ namespace ElviTro.Tests {
         }
 
         public void Write(byte[] Data) { Stream.Write(Data, 0, Data.Length); }
-        public void WriteInt(int Value) { Write(BitConverter.GetBytes(Value)); }
 
-        public byte[] Read(int Count) {
-            byte[] B = new byte[Count];
-            for (int Done = 0; Done < Count;) {
-                int R = Stream.Read(B, Done, Count - Done);
-                if (R <= 0) throw new IOException("connection is closed");
-                Done += R;
-            }
-            return B;
-        }
-
-        public int ReadInt() { return BitConverter.ToInt32(Read(4), 0); }
         public string ReadText(Encoding E) {
             int Length = ReadInt();
             return Length > 0 ? E.GetString(TConnection.DecryptDataV1(Read(Length), Password)) : "";
@@ -71,7 +52,7 @@ namespace ElviTro.Tests {
             }
         }
 
-        public void Dispose() {
+        public override void Dispose() {
             try { WriteInt(4); } catch (Exception) { }
             Client.Close();
         }

@@ -6,38 +6,19 @@ using SocketConnection;
 
 namespace ElviTro.Tests {
     // a manager or site-admin program: the protocol version and 1, then commands with blocks scrambled by the password
-    public class TScrambledClient : IDisposable {
-        private readonly TcpClient Client;
-        private readonly Stream Stream;
-        public readonly string Password;
+    public class TScrambledClient : TLoopbackClient {
         public int ProtocolVersion;
 
-        public TScrambledClient(int Port, string pPassword) {
-            Password = pPassword;
-            Client = new TcpClient("127.0.0.1", Port);
-            Client.ReceiveTimeout = 60000;
-            Stream = Client.GetStream();
+        public TScrambledClient(int Port, string pPassword) : base(Port, false, pPassword) {
             ProtocolVersion = ReadInt();
             if (ReadInt() != 1) throw new Exception("no confirmation");
         }
 
         public void Write(byte[] Data) { Stream.Write(Data, 0, Data.Length); }
-        public void WriteInt(int Value) { Write(BitConverter.GetBytes(Value)); }
         public void WritePlain(byte[] Data) { WriteInt(Data.Length); Write(Data); }
         public void WriteBlock(byte[] Data) { WritePlain(TConnection.EncryptDataV1((byte[])Data.Clone(), Password)); }
         public void WriteText(string Text, Encoding E) { WriteBlock(E.GetBytes(Text)); }
 
-        public byte[] Read(int Count) {
-            byte[] B = new byte[Count];
-            for (int Done = 0; Done < Count;) {
-                int R = Stream.Read(B, Done, Count - Done);
-                if (R <= 0) throw new IOException("connection is closed");
-                Done += R;
-            }
-            return B;
-        }
-
-        public int ReadInt() { return BitConverter.ToInt32(Read(4), 0); }
         public byte[] ReadBlock(int Length) { return TConnection.DecryptDataV1(Read(Length), Password); }
 
         // a scrambled answer: its length (or an error code) first
@@ -45,10 +26,6 @@ namespace ElviTro.Tests {
             int Length = ReadInt();
             if (Length < 0) throw new Exception("error " + Length);
             return E.GetString(ReadBlock(Length));
-        }
-
-        public void Dispose() {
-            Client.Close();
         }
     }
 }
