@@ -155,7 +155,7 @@ namespace EvroVio
 
         private void DoOnHolterMeasurement(TObjectMeasurement Measurement)
         {
-            Utils.IniFile IniFile = new Utils.IniFile(Measurement.MeasurementFolder + "\\Pacient.dta");
+            Utils.IniFile IniFile = new Utils.IniFile(Measurement.MeasurementFolder + "/Pacient.dta");
             int LeadsCount = Convert.ToInt32(IniFile.IniReadValue("COMMON", "LeadsCount"));
             int FreqMult = Convert.ToInt32(IniFile.IniReadValue("COMMON", "FreqMult"));
             int ChannelsCount;
@@ -173,19 +173,19 @@ namespace EvroVio
             String FilePath;
             if (FreqMult == 1)
             {
-                FilePath = Measurement.MeasurementFolder + "\\TMHN.dta";
+                FilePath = Measurement.MeasurementFolder + "/TMHN.dta";
                 if (!Utils.File.Exists(FilePath))
                 {
-                    FilePath = Measurement.MeasurementFolder + "\\TMH.dta";
+                    FilePath = Measurement.MeasurementFolder + "/TMH.dta";
                     OptimizationMode = false;
                 }
             }
             else
             {
-                FilePath = Measurement.MeasurementFolder + "\\TMH_HI2N.dta";
+                FilePath = Measurement.MeasurementFolder + "/TMH_HI2N.dta";
                 if(!Utils.File.Exists(FilePath))
                 {
-                    FilePath = Measurement.MeasurementFolder + "\\TMH_HI2.dta";
+                    FilePath = Measurement.MeasurementFolder + "/TMH_HI2.dta";
                     OptimizationMode = false;
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using EvroVio;
@@ -23,15 +24,15 @@ namespace ElviTro.Tests {
             return C;
         }
 
-        // a measurement zip as a device makes it: <TimeID>/data.xml and <TimeID>/data.bin
-        public static byte[] MeasurementZip(int PatientID, string TimeID, int Samples, int Type = 0) {
+        // a measurement zip as a device makes it: <TimeID>/data.xml and <TimeID>/data.bin (and the files given)
+        public static byte[] MeasurementZip(int PatientID, string TimeID, int Samples, int Type = 0, params Tuple<string, byte[]>[] More) {
             var MS = new MemoryStream();
             using (var Zip = new ZipOutputStream(MS)) {
                 Zip.IsStreamOwner = false;
                 foreach (var File in new[] {
                     Tuple.Create("data.xml", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><ROOT><DATAFile>data.bin</DATAFile><Type>" + Type + "</Type><TimeID>" + TimeID +
                         "</TimeID><Channels>1</Channels><SampleRate>500</SampleRate><AudioDescriptionFile>data.wav</AudioDescriptionFile><TextDescription/><Object><ID>" + PatientID + "</ID></Object></ROOT>")),
-                    Tuple.Create("data.bin", new byte[Samples * 2]) }) {
+                    Tuple.Create("data.bin", new byte[Samples * 2]) }.Concat(More)) {
                     Zip.PutNextEntry(new ZipEntry(TimeID + "/" + File.Item1));
                     Zip.Write(File.Item2, 0, File.Item2.Length);
                 }

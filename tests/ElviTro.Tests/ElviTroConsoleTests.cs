@@ -18,6 +18,28 @@ namespace ElviTro.Tests {
         public void Console_CommandsWorkAndRestartTheWorkers() {
             using (var Program = new TElviTroProcess(DB.Port)) {
                 Program.WaitFor("processor has started", 0);
+                // a device that a manager adds creates a patient (the last event of its day log) and sends a Holter
+                // recording (23 of type Holter, 3 leads in two blocks) that the plug-in takes
+                Func<string, string, string> Ini = (Server, Key) => new Utils.IniFile(Program.Folder + "/CFG/" + Server + ".ini").IniReadValue("START", Key);
+                string DeviceID = Guid.NewGuid().ToString().ToUpper(), PatientID;
+                using (var M = new TScrambledClient(Convert.ToInt32(Ini("ManagersServer", "ListeningPort")), Ini("ManagersServer", "ManagerPassword"))) {
+                    M.WriteInt(5); M.WriteBlock(ManagersServerTests.ItemZip(DeviceID, "Logger", "dpass", "RU.LOG"));
+                    Assert.Equal(1, M.ReadInt());
+                }
+                int DevicesPort = Convert.ToInt32(Ini("DevicesServer", "ListeningPort"));
+                using (var D = new TDeviceClient(DevicesPort, false, DeviceID, "Logger", "dpass")) {
+                    D.WriteInt(10); D.WriteText("<ROOT><Name>Logged Lev</Name><Domains>RU.LOG</Domains></ROOT>");
+                    PatientID = D.ReadText(D.ReadInt());
+                }
+                using (var D = new TDeviceClient(DevicesPort, false, DeviceID, "Logger", "dpass")) {
+                    D.WriteInt(23); D.WriteInt((int)EvroVio.TMeasurementType.Holter); D.WritePlain(System.Text.Encoding.ASCII.GetBytes("COMPUTER")); D.WriteInt(0); D.WriteInt(60);
+                    D.WritePlain(DevicesServerTests.MeasurementZip(Convert.ToInt32(PatientID), "20261210200500000", 2000, (int)EvroVio.TMeasurementType.Holter,
+                        Tuple.Create("Pacient.dta", System.Text.Encoding.ASCII.GetBytes("[COMMON]\nLeadsCount=3\nFreqMult=1\n")), Tuple.Create("TMH.dta", new byte[2 * 3 * 3750])));
+                    Assert.Equal(0, D.ReadInt());
+                    Assert.True(D.ReadInt() > 0);
+                    Assert.True(D.IsClosed());
+                }
+                lock (Program.Output) Assert.DoesNotContain(Program.Output, L => L.Contains("Plugin"));
                 Assert.Contains("done.", Program.Command("dupdate", "done."));
                 Assert.Contains("done.", Program.Command("eupdate", "done."));
                 Assert.Contains("! unknown command !", Program.Command("hello", "! unknown command !"));
@@ -38,6 +60,9 @@ namespace ElviTro.Tests {
                 Assert.True(Program.Program.WaitForExit(60000));
                 Assert.Equal(0, Program.Program.ExitCode);
                 Assert.Equal(0, Program.WorkerProcessID("1"));
+                // the day log on disk, as the next start reads it for the managers' command 11
+                Assert.Contains("<ObjectID>" + PatientID + "</ObjectID>", System.IO.File.ReadAllText(Program.Folder + "/DATA/Devices/" + DeviceID + "/" + MeasurementDevices.TMeasurementDevice.LogFolderName + "/" +
+                    DateTime.Now.Day + "_" + DateTime.Now.Month + "_" + DateTime.Now.Year + ".log"));
             }
         }
     }

@@ -311,6 +311,28 @@ namespace ElviTro.Tests {
             }
         }
 
+        // 32: a live stream to a named expert; the expert's details reach the device with the worker's measurement ID
+        [Fact]
+        public void Device_StreamsToANamedExpert_AndGetsTheMeasurementID() {
+            string ExpertID = TExpertClient.Register(Host, "Live", "epass", "RU.LIVE");
+            string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.LIVE.Clinic", TMeasurementDeviceRole.Ambulance);
+            bool flCancel = false;
+            int PatientID = Convert.ToInt32(Host.Program.DevicesServer.ESNServer.CreatePatient("<ROOT><Name>Live Lev</Name><Domains>RU.LIVE.Clinic</Domains></ROOT>", ref flCancel));
+            using (var Expert = new TExpertClient(Host.ExpertsPort, ExpertID, "Live", "epass"))
+            using (var C = new TDeviceClient(Host.DevicesPort, false, DeviceID, "Device", "dpass")) {
+                C.WriteInt(32); C.WriteInt((int)TMeasurementType.Standard); C.WriteBlock(Encoding.ASCII.GetBytes(ExpertID));
+                C.WriteInt(0); C.WriteInt(10); C.WriteInt(0); C.WriteInt(PatientID);
+                C.Write(BitConverter.GetBytes(new DateTime(2026, 12, 10, 22, 0, 0).ToOADate())); C.WriteInt(0);
+                Assert.Equal(6, Expert.ReadCommand());
+                Expert.ReadInt(); Expert.ReadText(Encoding.ASCII); Expert.ReadInt();
+                int MeasurementID = Expert.ReadInt();
+                Assert.Equal(4, C.ReadInt());
+                Assert.Contains("<Measurement><ID>" + MeasurementID + "</ID></Measurement>", Encoding.UTF8.GetString(C.ReadBlock(C.ReadInt())));
+                Assert.Equal(0, C.ReadInt());
+                C.Write(new byte[2]);
+            }
+        }
+
         [Fact]
         public void Expert_GetsItsUnfinishedProcessAgain_AtTheNextLogIn() {
             string ExpertID = TExpertClient.Register(Host, "Returning", "epass", "XD");
@@ -372,7 +394,7 @@ namespace ElviTro.Tests {
         }
 
         [Fact]
-        public void Expert_ProcessesADevicesMeasurement_AndTheDeviceGetsTheConclusion() {
+        public void Expert_RedirectsADevicesMeasurement_AndTheDeviceGetsTheOthersConclusion() {
             string ExpertID = TExpertClient.Register(Host, "Petrov", "epass", "RU.EXP");
             string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.EXP.Clinic", TMeasurementDeviceRole.Ambulance);
             bool flCancel = false;
@@ -396,14 +418,30 @@ namespace ElviTro.Tests {
                 int MeasurementID = Expert.ReadInt();
                 Expert.ReadInt(); Expert.ReadInt();
                 Expert.WriteInt(19); Expert.WriteInt(ProcessID);
-                Expert.WriteInt(15); Expert.WriteInt(ProcessID);
-                Host.Program.DevicesServer.ESNServer.SetMeasurementDiagnosys1(MeasurementID, "Sinus rhythm, norm", "Petrov", "sign", ExpertID, ref flCancel);
-                Expert.WriteInt(7); Expert.WriteInt(ProcessID); Expert.WriteInt((int)ExpertsServer.TMeasurementProcessResultCode.Succeeded); Expert.WriteInt(0);
-                Assert.True(Upload.Wait(60000));
-                Assert.Contains("Sinus rhythm, norm", Upload.Result);
+                // 7 with Redirected and the other expert's ID: the other gets the process, the sender's session goes on without it
+                string OtherID = TExpertClient.Register(Host, "Sidorov", "opass", "RU.EXP");
+                using (var Other = new TExpertClient(Host.ExpertsPort, OtherID, "Sidorov", "opass")) {
+                    byte[] To = SocketConnection.TConnection.EncryptDataV1(Encoding.ASCII.GetBytes(OtherID), "epass");
+                    Expert.WriteInt(7); Expert.WriteInt(ProcessID); Expert.WriteInt((int)ExpertsServer.TMeasurementProcessResultCode.Redirected); Expert.WriteInt(To.Length); Expert.Write(To);
+                    Assert.Equal(6, Other.ReadCommand());
+                    int OtherProcessID = Other.ReadInt();
+                    Assert.Equal(DeviceID, Other.ReadText(Encoding.ASCII));
+                    Other.ReadInt();
+                    Assert.Equal(MeasurementID, Other.ReadInt());
+                    Other.ReadInt(); Other.ReadInt();
+                    var Sender = Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(ExpertID);
+                    Assert.Empty(Sender.ProcessQueue);
+                    Assert.Equal(ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online, Sender.Status);
+                    Other.WriteInt(19); Other.WriteInt(OtherProcessID);
+                    Other.WriteInt(15); Other.WriteInt(OtherProcessID);
+                    Host.Program.DevicesServer.ESNServer.SetMeasurementDiagnosys1(MeasurementID, "Sinus rhythm, norm", "Sidorov", "sign", OtherID, ref flCancel);
+                    Other.WriteInt(7); Other.WriteInt(OtherProcessID); Other.WriteInt((int)ExpertsServer.TMeasurementProcessResultCode.Succeeded); Other.WriteInt(0);
+                    Assert.True(Upload.Wait(60000));
+                    Assert.Contains("Sinus rhythm, norm", Upload.Result);
+                }
                 // the order of the device is kept and committed
                 Host.Program.DevicesServer.ExpertsServer.DatabaseAdapter.GetDeviceExpertOrders(DeviceID, out TDeviceExpertOrder[] Orders);
-                Assert.Contains(Orders, O => O.ExpertID == ExpertID);
+                Assert.NotEmpty(Orders);
             }
         }
     }

@@ -21,7 +21,7 @@ namespace ElviTro.Tests {
         }
 
         // an item's folder as a manager sends it: <ID>/DATA.xml
-        private static byte[] ItemZip(string ID, string Name, string Password, string Zone) {
+        internal static byte[] ItemZip(string ID, string Name, string Password, string Zone) {
             var MS = new MemoryStream();
             using (var Zip = new ZipOutputStream(MS)) {
                 Zip.IsStreamOwner = false;

@@ -10,12 +10,14 @@ namespace ElviTro.Tests {
     public class TElviTroProcess : IDisposable {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "elvitro-run-" + Guid.NewGuid().ToString("N"));
         public readonly Process Program;
-        private readonly List<string> Output = new List<string>();
+        public readonly List<string> Output = new List<string>();
 
         public TElviTroProcess(int DBPort) {
             Copy(TMariaDB.RepoFolder + "/bin", Folder + "/bin");
             Directory.CreateDirectory(Folder + "/CFG");
             foreach (string F in Directory.GetFiles(TMariaDB.RepoFolder + "/CFG", "*.ini")) File.Copy(F, Folder + "/CFG/" + Path.GetFileName(F));
+            // the TalveRio plug-in, as a site that has it runs it
+            File.WriteAllText(Folder + "/CFG/Plugin.ini", "[START]\nTypeID=Plugin.TalveRio\n");
             var Experts = new Utils.IniFile(Folder + "/CFG/ExpertsServer.ini");
             Experts.IniWriteValue("START", "DBServerPort", DBPort.ToString());
             foreach (string[] Port in new[] { new[] { "ExpertsServer", "ListeningPort" }, new[] { "ManagersServer", "ListeningPort" }, new[] { "SiteAdminServer", "ListeningPort" },

@@ -14,15 +14,16 @@ namespace ExpertsServer {
         Consultancy
     }
 
+    // an expert's result (experts server, message 7): a finished process is >= 0, the others are negative
     public enum TMeasurementProcessResultCode {
         NotProcessed = 0,
-        Succeeded,
-        CancelledBySender,
-        Cancelled,
-        CancelledByTimeout,
-        Errored,
-        Unknown,
-        Redirected
+        Succeeded = 1,
+        CancelledBySender = -1,
+        Cancelled = -2,
+        CancelledByTimeout = -3,
+        Errored = -4,
+        Unknown = -5,
+        Redirected = -6
     }
 
     // a value: a process holds its own copy (TExpertMeasurementProcess.Reset sets it to default)

@@ -2037,6 +2037,7 @@ namespace DevicesServer
 
                                             int Number;
                                             Server.ESNServer.CheckCreateMeasurement(ObjectID, (int)MeasurementType, TTimeStamp, Format, out Number, ref Connection.flCancel);
+                                            MeasurementID = Number;
 
                                             TDispatchExpertItem DispatchedExpert = null;
                                             TExpertMeasurementProcess DispatchedExpertMeasurementProcess = null;

@@ -104,6 +104,7 @@ public class TDevices
 
 	public void Destroy()
 	{
+		foreach (TDeviceItem Item in Devices) Item.Log.Finalize();
 		Devices.Clear();
 	}
 
