@@ -228,8 +228,8 @@ namespace ItemsDataServer
             }
             finally { RequestWriter.Close(); }
 
-            // Получить время последнего доступа к файлу прогресса
-            DateTime ProgressFileTimestamp = File.GetLastAccessTime(ProgressFileName);
+            // Получить время последней записи файла прогресса
+            DateTime ProgressFileTimestamp = File.GetLastWriteTime(ProgressFileName);
 
             // Открыть поток данных
             using (Stream S = Connection.Request.InputStream)
@@ -304,7 +304,7 @@ namespace ItemsDataServer
                 {
                   if (Utils.File.Exists(ProgressFileName))
                   {
-                    DateTime fileTimestamp = File.GetLastAccessTime(ProgressFileName);
+                    DateTime fileTimestamp = File.GetLastWriteTime(ProgressFileName);
                     if (fileTimestamp != ProgressFileTimestamp)
                     {
                       ProgressFileTimestamp = fileTimestamp;
@@ -2157,6 +2157,7 @@ namespace ItemsDataServer
         }
         else if (METHOD.Equals("Logout"))
         {
+          SendSuccess(HttpStatusCode.OK);
           return true;          //no routes for such logout
         }
         else

@@ -525,7 +525,10 @@ namespace MiocService
                 F.SetAttribute("Size", new FileInfo(Files[i]).Length.ToString());
                 XmlDocument P = new XmlDocument();
                 P.LoadXml("<ROOT><Value>" + (100 * (i + 1) / Files.Length) + "</Value><Description>" + SecurityElementEscape(Path.GetFileName(Files[i])) + "</Description></ROOT>");
-                P.Save(Folder + "/Progress.xml");
+                // the whole file at once (a reader never meets half of it)
+                P.Save(Folder + "/Progress.xml.new");
+                if (File.Exists(Folder + "/Progress.xml")) File.Replace(Folder + "/Progress.xml.new", Folder + "/Progress.xml", null);
+                else File.Move(Folder + "/Progress.xml.new", Folder + "/Progress.xml");
             }
             R.Save(ResultFolder + "/Result.xml");
             return ResultFolder;
@@ -586,7 +589,11 @@ namespace MiocService
                         A["Result"] = 0; break;
                     }
                 case "GetMeasurementObject":
-                    A["Result"] = Convert.ToInt32(MeasurementOf(Int(R, "MID")).GetAttribute("PID")); break;
+                    {
+                        // an unknown measurement belongs to no patient (0); the callers check what they get
+                        XmlElement M = FindMeasurement(Index(), Int(R, "MID"));
+                        A["Result"] = M == null ? 0 : Convert.ToInt32(M.GetAttribute("PID")); break;
+                    }
                 case "CheckCreateMeasurement":
                     {
                         int PID = Int(R, "ObjectID");
@@ -623,6 +630,8 @@ namespace MiocService
                     {
                         string Folder = Text(R, "PatientFolder");
                         string Measurement = Folder + "/Measurements/" + Text(R, "TimeID");
+                        // a missing folder has nothing to update
+                        if (!Directory.Exists(Measurement)) { A["Result"] = 0; break; }
                         XmlDocument Data = MeasurementData(Measurement);
                         int ID = Register(Convert.ToInt32(Path.GetFileName(Folder)), Text(R, "TimeID"), Field(Data, "Type").Length > 0 ? Convert.ToInt32(Field(Data, "Type")) : 0, null);
                         Interpret(ID, Measurement);

@@ -25,7 +25,8 @@ namespace ElviTro.Tests {
             var R = (HttpWebRequest)WebRequest.Create((flSecure ? "https" : "http") + "://127.0.0.1:" + (flSecure ? Host.HTTPSPort : Host.HTTPPort) + Url);
             R.Method = Method;
             R.Accept = Accept;
-            if (Type != null) { R.Headers["Type"] = Type; R.Headers["ResponseType"] = "zip"; }
+            // a job's answer streams its frames: as HTTP/1.0, without the chunks that Mono's client misreads when they come apart
+            if (Type != null) { R.Headers["Type"] = Type; R.Headers["ResponseType"] = "zip"; R.ProtocolVersion = HttpVersion.Version10; }
             R.Timeout = Timeout;
             R.ReadWriteTimeout = Timeout;
             if (MISAuthorization != null) R.Headers["MISAuthorization"] = MISAuthorization;
@@ -124,21 +125,25 @@ namespace ElviTro.Tests {
             Assert.Contains("Norm", Text(Request("GET", "/CGM/Diagnosis/" + MeasurementID, DeviceID, "wpass")));
             Assert.Contains("Norm", Text(Request("GET", "/GUID/20261210235900000", null, null)));
 
-            // any other POST of a zip is a job for the ESN server: progress frames, then the result zip
+            // any other POST of a zip is a job for the ESN server: progress frames while it runs (some seconds for
+            // its files), then the result zip
             var Job = new MemoryStream();
             using (var Zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(Job)) {
                 Zip.IsStreamOwner = false;
                 Zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("ecg.bin"));
                 Zip.Write(new byte[123], 0, 123);
+                for (int i = 0; i < 2000; i++) Zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("lead" + i + ".txt"));
             }
             using (var R = Request("POST", "/Jobs/Convert", DeviceID, "wpass", Job.ToArray(), false, null, "1", "ECG.Convert")) {
                 var S = R.GetResponseStream();
                 var B = new byte[4];
-                int Frame;
+                int Frame, Frames = 0;
                 do {
                     for (int Done = 0; Done < 4;) Done += S.Read(B, Done, 4 - Done);
                     Frame = BitConverter.ToInt32(B, 0);
+                    if (Frame < 0) Frames++;
                 } while (Frame < 0);
+                Assert.True(Frames > 0, "no progress frame");
                 var Zip = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(S);
                 var E = Zip.GetNextEntry();
                 Assert.Equal("Result.xml", E.Name);
@@ -211,6 +216,8 @@ namespace ElviTro.Tests {
             using (var R = Request("PUT", "/MIS/BARS/api/cases", DeviceID, "wpass", Encoding.UTF8.GetBytes("{\"case\":\"BARS-1\"}"), false, Token))
                 Assert.Equal(HttpStatusCode.OK, R.StatusCode);
             Assert.Contains("BARS-1", Text(Request("GET", "/MIS/BARS/api/cases", DeviceID, "wpass", null, false, Token)));
+            // its log-out has no route at BARS: answered here
+            using (var R = Request("GET", "/MIS/BARS/Logout", DeviceID, "wpass", null, false, Token, "1", null, 10000)) Assert.Equal(HttpStatusCode.OK, R.StatusCode);
             // ECP: log-in, then the directions search of the program's ECP processor
             Assert.Contains("sess_id", Text(Request("GET", "/MIS/ECP/Login", DeviceID, "wpass")));
             using (var R = Request("GET", "/MIS/ECP/Directions?Lpu_id=1&Person_id=2", DeviceID, "wpass")) Assert.Equal(HttpStatusCode.OK, R.StatusCode);

@@ -230,6 +230,13 @@ namespace ElviTro.Tests {
                     for (ICSharpCode.SharpZipLib.Zip.ZipEntry E; (E = Zip.GetNextEntry()) != null;) flData |= E.Name.EndsWith("data.bin");
                     Assert.True(flData, "command " + Command);
                 }
+                // 13, 14, 47 and 17 for a measurement that the worker does not know: -1
+                foreach (int Command in new[] { 13, 14, 47, 17 })
+                    using (var U = new TItemsDataRawClient(Host.ItemsDataPort, false, DeviceID, "Sweep", "spass")) {
+                        U.WriteInt(Command);
+                        if (Command == 17) { U.WriteInt(987654); U.WriteInt(1); } else U.WriteText(Command == 13 ? PatientID + "/Measurements/20000101000000000" : "0/Measurements/987654", Encoding.ASCII);
+                        Assert.Equal(-1, U.ReadInt());
+                    }
                 // 17: processed again
                 C.WriteInt(17); C.WriteInt(MeasurementID); C.WriteInt(1);
                 Assert.Equal(1, C.ReadInt());
