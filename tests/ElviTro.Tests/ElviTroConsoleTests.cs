@@ -72,16 +72,27 @@ namespace ElviTro.Tests {
     [Collection("ElviTro console")]
     public class SiteAdminScreensTests {
         [Fact]
-        public void Screens_OpenUnderXvfb_TheCheckBoxSavesTheSettingAndThePanelReturnsTheText() {
-            var P = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xvfb-run", "-a mono " + TMariaDB.RepoFolder + "/bin/SiteAdminScreens.exe \"Petrov P.P.\"") {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            P.ErrorDataReceived += (s, e) => { };
-            P.BeginErrorReadLine();
-            string Output = P.StandardOutput.ReadToEnd();
-            Assert.True(P.WaitForExit(60000));
-            Assert.Contains("checked: False, ServerIsActive=0", Output);
-            Assert.Contains("checked: True, ServerIsActive=1", Output);
-            Assert.Contains("accepted: True, typed: Petrov P.P.", Output);
+        public void Screens_OpenUnderXvfb_TheCheckBoxSavesTheSetting_ThePanelReturnsTheText_TheLogShowsTheAdmin() {
+            // the built layout with the shipped settings, the screen's server on a port of the test
+            string Folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "elvitro-screens-" + Guid.NewGuid().ToString("N"));
+            try {
+                TElviTroProcess.Copy(TMariaDB.RepoFolder + "/bin", Folder + "/bin");
+                System.IO.Directory.CreateDirectory(Folder + "/CFG");
+                foreach (string F in System.IO.Directory.GetFiles(TMariaDB.RepoFolder + "/CFG", "*.ini")) System.IO.File.Copy(F, Folder + "/CFG/" + System.IO.Path.GetFileName(F));
+                new Utils.IniFile(Folder + "/CFG/SiteAdminServer.ini").IniWriteValue("START", "ListeningPort", TMariaDB.FreePort().ToString());
+                var P = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xvfb-run", "-a mono " + Folder + "/bin/SiteAdminScreens.exe \"Petrov P.P.\"") {
+                    UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+                P.ErrorDataReceived += (s, e) => { };
+                P.BeginErrorReadLine();
+                string Output = P.StandardOutput.ReadToEnd();
+                Assert.True(P.WaitForExit(60000));
+                Assert.Contains("checked: False, ServerIsActive=0", Output);
+                Assert.Contains("checked: True, ServerIsActive=1", Output);
+                Assert.Contains("accepted: True, typed: Petrov P.P.", Output);
+                Assert.Matches("log: 127\\.0\\.0\\.1:[0-9]+ is logged out", Output);
+            } finally {
+                try { System.IO.Directory.Delete(Folder, true); } catch (Exception) { }
+            }
         }
     }
 }

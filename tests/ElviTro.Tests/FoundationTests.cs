@@ -108,8 +108,8 @@ namespace ElviTro.Tests {
                 Root.SetChanels(2);
                 ((TChanel)Root[1]).Name = "V1";
                 var Saver = new TSelectionsSaver(Root);
+                // frames handed in at once, before the writer has opened the file
                 Saver.StartSaving(FileName);
-                for (int i = 0; i < 100 && !Saver.flWorking; i++) Thread.Sleep(10);
                 for (int i = 0; i < 250; i++) Root.DoOnAddSelections(new int[] { i, -i });
                 Saver.StopSaving();
 
@@ -122,8 +122,7 @@ namespace ElviTro.Tests {
                     File.OnAddSelections = S => Read.Add((int[])S.Clone());
                     File.GetBufferFromPosition(0);
                     Assert.Equal(250, Read.Count);
-                    Assert.Equal(new int[] { 249, -249 }, Read[249]);
-                    Assert.Equal(new int[] { 17, -17 }, Read[17]);
+                    for (int i = 0; i < 250; i++) Assert.Equal(new int[] { i, -i }, Read[i]);
                 } finally {
                     File.Close();
                 }
@@ -146,6 +145,25 @@ namespace ElviTro.Tests {
             for (int f = 16; f < Frames; f++) {
                 Assert.InRange(BitConverter.ToInt16(Block, (f * Channels) * 2), -1, 1);
                 Assert.Equal(0, BitConverter.ToInt16(Block, (f * Channels + 1) * 2));
+            }
+            // two channels in two calls of 5 and 7 frames: each channel keeps its own window, as it would alone
+            var Both = new TAverager(2, 8);
+            var Single = new[] { new TAverager(1, 8), new TAverager(1, 8) };
+            int Sample = 0;
+            foreach (int Count in new[] { 5, 7 }) {
+                byte[] Mixed = new byte[Count * 4];
+                var Alone = new[] { new byte[Count * 2], new byte[Count * 2] };
+                for (int f = 0; f < Count; f++, Sample++)
+                    for (int c = 0; c < 2; c++) {
+                        byte[] Value = BitConverter.GetBytes((short)(c == 0 ? 100 * Sample : 3000 - 7 * Sample * Sample));
+                        Value.CopyTo(Mixed, (f * 2 + c) * 2);
+                        Value.CopyTo(Alone[c], f * 2);
+                    }
+                Both.ProcessSamplesBuffer(Mixed);
+                for (int c = 0; c < 2; c++) {
+                    Single[c].ProcessSamplesBuffer(Alone[c]);
+                    for (int f = 0; f < Count; f++) Assert.Equal(BitConverter.ToInt16(Alone[c], f * 2), BitConverter.ToInt16(Mixed, (f * 2 + c) * 2));
+                }
             }
         }
     }

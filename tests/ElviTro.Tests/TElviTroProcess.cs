@@ -33,7 +33,7 @@ namespace ElviTro.Tests {
             WaitFor("SERVICE IS UP AND RUNNING", 0);
         }
 
-        private static void Copy(string Source, string Destination) {
+        internal static void Copy(string Source, string Destination) {
             Directory.CreateDirectory(Destination);
             foreach (string D in Directory.GetDirectories(Source)) Copy(D, Destination + "/" + Path.GetFileName(D));
             foreach (string F in Directory.GetFiles(Source)) File.Copy(F, Destination + "/" + Path.GetFileName(F));

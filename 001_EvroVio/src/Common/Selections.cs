@@ -260,6 +260,7 @@ namespace unitChanels
             WorkerThread = new Thread(A);
             WorkerThread.IsBackground = true;
             flTerminate = false;
+            flWorking = true;
             WorkerThread.Start();
 
         }
@@ -290,7 +291,6 @@ namespace unitChanels
                 
                 int[] buffer;
                 Stream FileStream = new FileStream(FileName, FileMode.Create);
-                flWorking = true;
                 try
                 {
                     BinaryWriter BW = new BinaryWriter(FileStream);
@@ -346,7 +346,7 @@ namespace unitChanels
                 }
 
             }
-            catch (Exception) { }
+            catch (Exception) { flWorking = false; }
         }
         private void SaveSelectionsPortion()
         {

@@ -27,24 +27,24 @@ namespace unitChanels
         public void ProcessSamplesBuffer(byte[] BA)
         {
             int Sample_Count = (BA.Length >> 1) / ChannelsCount;
-            for (int CH = 0; CH < ChannelsCount; CH++)
+            for (int j = 0; j < Sample_Count; j++)
             {
-                for (int j = 0; j < Sample_Count; j++)
+                for (int CH = 0; CH < ChannelsCount; CH++)
                 {
                     int i = (j * ChannelsCount + CH) << 1;
                     Int16 S = (Int16)(BA[i] | (BA[i + 1] << 8));
                     AverageSums[CH] -= Buffer[CH][Pos];
                     AverageSums[CH] += S;
                     Buffer[CH][Pos] = S;
-                    Pos++;
-                    if (Pos >= Size)
-                    {
-                        Pos = 0;
-                    }
 
                     S -= (Int16)(AverageSums[CH] / Size);
                     BA[i] = (byte)(S & 0xFF);
                     BA[i + 1] = (byte)((S >> 8) & 0xFF);
+                }
+                Pos++;
+                if (Pos >= Size)
+                {
+                    Pos = 0;
                 }
             }
         }

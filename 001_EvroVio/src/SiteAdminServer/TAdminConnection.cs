@@ -49,7 +49,7 @@ namespace SiteAdminServer
                         switch (cmd)
                         {
                             // Команда [EXIT] - выход 
-                            case 4: { TLog.Instance.WriteInfo("SiteAdminServer", "[" + RemoteEndPointIP + "] is logged out"); return; }
+                            case 4: { TLog.Instance.WriteInfo("SiteAdminServer", "[" + RemoteEndPointIP + "] is logged out"); WriteLogEvent(RemoteEndPointIP, "is logged out"); return; }
 
                             // Команда [GetExpertsList] - получить список документов экспертов (сеанс)
                             case 5:
@@ -64,7 +64,7 @@ namespace SiteAdminServer
                                         if (GetExpertsList(NameContext, out byte[] Result)) { TConnection.Connection_WriteDescriptor(Connection, Result.Length); TConnection.Connection_WriteData(Connection, TConnection.EncryptDataV1(Result, Server.Configuration.SiteAdminPassword)); }
                                         else TConnection.Connection_WriteDescriptor(Connection, -1);
                                     }
-                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); }
+                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); WriteLogEvent(RemoteEndPointIP, "error while site admin server operation processing, " + ex.Message); }
                                     break;
                                 }
                             // Команда [Expert_ChangeService] - изменить характеристики услуги
@@ -80,7 +80,7 @@ namespace SiteAdminServer
 
                                         TConnection.Connection_WriteDescriptor(Connection, Result.Length); TConnection.Connection_WriteData(Connection, TConnection.EncryptDataV1(Result, Server.Configuration.SiteAdminPassword));
                                     }
-                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); }
+                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); WriteLogEvent(RemoteEndPointIP, "error while site admin server operation processing, " + ex.Message); }
                                     break;
                                 }
                             // Команда [Expert_RemoveService] - удалить услугу
@@ -96,7 +96,7 @@ namespace SiteAdminServer
 
                                         TConnection.Connection_WriteDescriptor(Connection, Result.Length); TConnection.Connection_WriteData(Connection, TConnection.EncryptDataV1(Result, Server.Configuration.SiteAdminPassword));
                                     }
-                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); }
+                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); WriteLogEvent(RemoteEndPointIP, "error while site admin server operation processing, " + ex.Message); }
                                     break;
                                 }
                             // Команда [GetSiteUserInfo] - получить информацию о пользователе (SiteUser)
@@ -112,7 +112,7 @@ namespace SiteAdminServer
 
                                         TConnection.Connection_WriteDescriptor(Connection, Result.Length); TConnection.Connection_WriteData(Connection, TConnection.EncryptDataV1(Result, Server.Configuration.SiteAdminPassword));
                                     }
-                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); }
+                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); WriteLogEvent(RemoteEndPointIP, "error while site admin server operation processing, " + ex.Message); }
                                     break;
                                 }
                             // Команда [GetSiteUserTransactionInfos] - получить информацию о списании средств
@@ -128,7 +128,7 @@ namespace SiteAdminServer
 
                                         TConnection.Connection_WriteDescriptor(Connection, Result.Length); TConnection.Connection_WriteData(Connection, TConnection.EncryptDataV1(Result, Server.Configuration.SiteAdminPassword));
                                     }
-                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); }
+                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); WriteLogEvent(RemoteEndPointIP, "error while site admin server operation processing, " + ex.Message); }
                                     break;
                                 }
                             // Команда [AddSiteUserTransaction] - добавить транзакцию
@@ -144,7 +144,7 @@ namespace SiteAdminServer
 
                                         TConnection.Connection_WriteDescriptor(Connection, Result.Length); TConnection.Connection_WriteData(Connection, TConnection.EncryptDataV1(Result, Server.Configuration.SiteAdminPassword));
                                     }
-                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); }
+                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); WriteLogEvent(RemoteEndPointIP, "error while site admin server operation processing, " + ex.Message); }
                                     break;
                                 }
 
@@ -161,7 +161,7 @@ namespace SiteAdminServer
 
                                         TConnection.Connection_WriteDescriptor(Connection, Result.Length); TConnection.Connection_WriteData(Connection, TConnection.EncryptDataV1(Result, Server.Configuration.SiteAdminPassword));
                                     }
-                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); }
+                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); WriteLogEvent(RemoteEndPointIP, "error while site admin server operation processing, " + ex.Message); }
                                     break;
                                 }
 
@@ -178,7 +178,7 @@ namespace SiteAdminServer
 
                                         TConnection.Connection_WriteDescriptor(Connection, Result.Length); TConnection.Connection_WriteData(Connection, TConnection.EncryptDataV1(Result, Server.Configuration.SiteAdminPassword));
                                     }
-                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); }
+                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); WriteLogEvent(RemoteEndPointIP, "error while site admin server operation processing, " + ex.Message); }
                                     break;
                                 }
 
@@ -195,7 +195,7 @@ namespace SiteAdminServer
                                         if (GetTariffsList(NameContext, out byte[] Result)) { TConnection.Connection_WriteDescriptor(Connection, Result.Length); TConnection.Connection_WriteData(Connection, TConnection.EncryptDataV1(Result, Server.Configuration.SiteAdminPassword)); }
                                         else TConnection.Connection_WriteDescriptor(Connection, -1);
                                     }
-                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); }
+                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); WriteLogEvent(RemoteEndPointIP, "error while site admin server operation processing, " + ex.Message); }
                                     break;
                                 }
 
@@ -212,7 +212,7 @@ namespace SiteAdminServer
 
                                         TConnection.Connection_WriteDescriptor(Connection, Result.Length); TConnection.Connection_WriteData(Connection, TConnection.EncryptDataV1(Result, Server.Configuration.SiteAdminPassword));
                                     }
-                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); }
+                                    catch (Exception ex) { TConnection.Connection_WriteDescriptor(Connection, -1); TLog.Instance.WriteError("SiteAdminServer", "[" + RemoteEndPointIP + "] error while site admin server operation processing, " + ex.Message, ex); WriteLogEvent(RemoteEndPointIP, "error while site admin server operation processing, " + ex.Message); }
                                     break;
                                 }
 
@@ -231,6 +231,13 @@ namespace SiteAdminServer
             }
         }
 		
+		// the admin's event also reaches the screen that holds the server (none in the console program)
+		private void WriteLogEvent(IPEndPoint RemoteEndPointIP, string EventString)
+		{
+			if (Server.Form != null)
+				Server.Form.Invoke(new TfmSiteAdminServer.LogEvent(Server.Form.WriteLogEvent), RemoteEndPointIP.ToString(), EventString);
+		}
+
 		private bool GetExpertsList(string NameContext, out byte[] Result)
 		{
 			Result = null;
