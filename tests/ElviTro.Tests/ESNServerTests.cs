@@ -64,7 +64,7 @@ namespace ElviTro.Tests {
         [Fact]
         public void ESNServer_PassesTheWorkersErrorsOn() {
             bool flCancel = false;
-            var E = Assert.Throws<Exception>(() => Host.Program.DevicesServer.ESNServer.GetMeasurementObject(987654, out int ObjectID, ref flCancel));
+            var E = Assert.Throws<Exception>(() => Host.Program.DevicesServer.ESNServer.ProcessMeasurementSpecifically(987654, 1, ref flCancel));
             Assert.Contains("measurement is not found", E.Message);
         }
     }
