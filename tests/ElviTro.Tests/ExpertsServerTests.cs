@@ -429,15 +429,15 @@ namespace ElviTro.Tests {
                     Other.ReadInt();
                     Assert.Equal(MeasurementID, Other.ReadInt());
                     Other.ReadInt(); Other.ReadInt();
-                    var Sender = Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(ExpertID);
-                    Assert.Empty(Sender.ProcessQueue);
-                    Assert.Equal(ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online, Sender.Status);
                     Other.WriteInt(19); Other.WriteInt(OtherProcessID);
                     Other.WriteInt(15); Other.WriteInt(OtherProcessID);
                     Host.Program.DevicesServer.ESNServer.SetMeasurementDiagnosys1(MeasurementID, "Sinus rhythm, norm", "Sidorov", "sign", OtherID, ref flCancel);
                     Other.WriteInt(7); Other.WriteInt(OtherProcessID); Other.WriteInt((int)ExpertsServer.TMeasurementProcessResultCode.Succeeded); Other.WriteInt(0);
                     Assert.True(Upload.Wait(60000));
                     Assert.Contains("Sinus rhythm, norm", Upload.Result);
+                    var Sender = Host.Program.DevicesServer.ExpertsServer.ExpertsDispatcher.Experts_GetItem(ExpertID);
+                    Assert.Empty(Sender.ProcessQueue);
+                    Assert.Equal(ItemsDataServer.ItemsDataServerDefines.TMeasurementExpertStatus.Online, Sender.Status);
                 }
                 // the order of the device is kept and committed
                 Host.Program.DevicesServer.ExpertsServer.DatabaseAdapter.GetDeviceExpertOrders(DeviceID, out TDeviceExpertOrder[] Orders);

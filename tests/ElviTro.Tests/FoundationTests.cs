@@ -102,32 +102,37 @@ namespace ElviTro.Tests {
 
         [Fact]
         public void SelectionsSaver_WritesAFileThatSelectionsFileReadsBack() {
-            string FileName = Path.GetTempFileName();
+            string[] FileNames = { Path.GetTempFileName(), Path.GetTempFileName() };
             try {
                 var Root = new TChanels(null);
                 Root.SetChanels(2);
                 ((TChanel)Root[1]).Name = "V1";
                 var Saver = new TSelectionsSaver(Root);
-                // frames handed in at once, before the writer has opened the file
-                Saver.StartSaving(FileName);
-                for (int i = 0; i < 250; i++) Root.DoOnAddSelections(new int[] { i, -i });
-                Saver.StopSaving();
+                // frames handed in at once, before the writer has opened the file; then started again on a second file
+                int[] Frames = { 250, 10 };
+                for (int n = 0; n < 2; n++) {
+                    Saver.StartSaving(FileNames[n]);
+                    for (int i = 0; i < Frames[n]; i++) Root.DoOnAddSelections(new int[] { i, -i });
+                    Saver.StopSaving();
+                }
 
-                var File = new TSelectionsFile(FileName, 1000);
-                try {
-                    Assert.Equal(2, File.Count);
-                    Assert.Equal("V1", ((TChanel)File[1]).Name);
-                    Assert.Equal(250, File.RecordCount);
-                    var Read = new List<int[]>();
-                    File.OnAddSelections = S => Read.Add((int[])S.Clone());
-                    File.GetBufferFromPosition(0);
-                    Assert.Equal(250, Read.Count);
-                    for (int i = 0; i < 250; i++) Assert.Equal(new int[] { i, -i }, Read[i]);
-                } finally {
-                    File.Close();
+                for (int n = 0; n < 2; n++) {
+                    var File = new TSelectionsFile(FileNames[n], 1000);
+                    try {
+                        Assert.Equal(2, File.Count);
+                        Assert.Equal("V1", ((TChanel)File[1]).Name);
+                        Assert.Equal(Frames[n], File.RecordCount);
+                        var Read = new List<int[]>();
+                        File.OnAddSelections = S => Read.Add((int[])S.Clone());
+                        File.GetBufferFromPosition(0);
+                        Assert.Equal(Frames[n], Read.Count);
+                        for (int i = 0; i < Frames[n]; i++) Assert.Equal(new int[] { i, -i }, Read[i]);
+                    } finally {
+                        File.Close();
+                    }
                 }
             } finally {
-                System.IO.File.Delete(FileName);
+                foreach (string FileName in FileNames) System.IO.File.Delete(FileName);
             }
         }
 

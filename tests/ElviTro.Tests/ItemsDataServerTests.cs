@@ -230,11 +230,15 @@ namespace ElviTro.Tests {
                     for (ICSharpCode.SharpZipLib.Zip.ZipEntry E; (E = Zip.GetNextEntry()) != null;) flData |= E.Name.EndsWith("data.bin");
                     Assert.True(flData, "command " + Command);
                 }
-                // 13, 14, 47 and 17 for a measurement that the worker does not know: -1
+                // 13, 14, 47 (with a client content) and 17 for a measurement that the worker does not know: -1, and the connection goes on
                 foreach (int Command in new[] { 13, 14, 47, 17 })
                     using (var U = new TItemsDataRawClient(Host.ItemsDataPort, false, DeviceID, "Sweep", "spass")) {
                         U.WriteInt(Command);
                         if (Command == 17) { U.WriteInt(987654); U.WriteInt(1); } else U.WriteText(Command == 13 ? PatientID + "/Measurements/20000101000000000" : "0/Measurements/987654", Encoding.ASCII);
+                        if (Command == 47) U.WriteText("<ROOT></ROOT>", Encoding.ASCII);
+                        Assert.Equal(-1, U.ReadInt());
+                        // the connection goes on
+                        U.WriteInt(17); U.WriteInt(987654); U.WriteInt(1);
                         Assert.Equal(-1, U.ReadInt());
                     }
                 // 17: processed again

@@ -254,6 +254,8 @@ namespace unitChanels
         public void StartSaving(string pFileName)
         {
             StopSaving();
+            Init();
+            CurrentCount = 0;
             FileName = pFileName;
             WorkQueue.Clear();
             ThreadStart A = new ThreadStart(this.WorkerProc);

@@ -1348,6 +1348,12 @@ public class TClientSession
                   ObjectIDStr = Convert.ToString(ObjectIndex);
                 }
 
+                // Read client content
+                TFolderExistingContent ClientContent = null;
+                byte[] ClientContentData = ReadDecryptedOptionalData(Password);
+                if (ClientContentData != null)
+                  ClientContent = new TFolderExistingContent(enc.GetString(ClientContentData, 0, ClientContentData.Length));
+
                 if (TimeItemsString == "")
                 {
                   // Wrong time ID
@@ -1358,12 +1364,6 @@ public class TClientSession
                 string ObjectLocation = TElviTro.ObjectsFolder + "/" + ObjectIDStr;
                 string TimeIDLocation = ObjectLocation + "/" + TMeasurementObject.MeasurementsFolder + "/" + TimeItemsString;
                 string TimeIDLocation1 = ObjectIDStr + "/" + TMeasurementObject.MeasurementsFolder + "/" + TimeItemsString;
-
-                // Read client content
-                TFolderExistingContent ClientContent = null;
-                byte[] ClientContentData = ReadDecryptedOptionalData(Password);
-                if (ClientContentData != null)
-                  ClientContent = new TFolderExistingContent(enc.GetString(ClientContentData, 0, ClientContentData.Length));
 
                 MemoryStream result = new MemoryStream();
                 try

@@ -620,6 +620,11 @@ namespace ExpertsServer
                                                                 NewProcess.Order, NewProcess.ProcessType, NewProcess.Priority, out RedirectedProcess);
                                                             if (ReceipientExpert != null)
                                                             {
+                                                                lock (Process)
+                                                                {
+                                                                    Process.ProcessResult = ProcessResult;
+                                                                    Process.flFinished = true;
+                                                                }
                                                                 //Cancel other active processes for this measurement
                                                                 bool flCancellingProcessing;
                                                                 Server.ExpertsDispatcher.CancelMeasurementProcessesOfExperts(RedirectedProcess.MeasurementID, ReceipientExpert.ExpertID, out flCancellingProcessing);
