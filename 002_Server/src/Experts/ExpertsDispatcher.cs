@@ -1973,9 +1973,9 @@ namespace ExpertsServer
 				Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture("en-US");
 				while (true)
 				{
+					TNotification item = null;
 					try
 					{
-						TNotification item = null;
 						lock (Notifications)
 						{
 							if (Notifications.Count > 0) item = (TNotification)Notifications[0];
@@ -1994,6 +1994,10 @@ namespace ExpertsServer
 					catch (Exception E)
 					{
 						TLog.Instance.WriteError("ExpertsDispatcher.SMSNotifier", "error: " + E.Message, E);
+						lock (Notifications)
+						{
+							if (Notifications.Contains(item)) { Notifications.Remove(item); Notifications.Add(item); }
+						}
 					}
 
 					Thread.Sleep(1000);

@@ -127,6 +127,14 @@ namespace ExpertsServer
                         catch (Exception exception)
                         {
                             TLog.Instance.WriteError("ExpertsDispatcher.SMSNotifier", "error: " + exception.Message, exception);
+                            lock (Notifications)
+                            {
+                                if (Notifications.Contains(notification))
+                                {
+                                    Notifications.Remove(notification);
+                                    Notifications.Add(notification);
+                                }
+                            }
                         }
                     }
 
