@@ -242,6 +242,8 @@ namespace ExpertsServer
 
 		public void WriteLoginEvent(string Address)
 		{
+			lock(this)
+			{
 			System.Xml.XmlNode Records = OperationsLogNode();
 			
 			System.Xml.XmlNode MSG = Records.OwnerDocument.CreateElement("", "MSG" + ((int)(TOperationMessageType.omevLogin)).ToString(), "");
@@ -256,10 +258,13 @@ namespace ExpertsServer
 			MSG.AppendChild(Record_Address);
 
 			Records.AppendChild(MSG);
+			}
 		}
 		
 		public void WriteLogoutEvent()
 		{
+			lock(this)
+			{
 			System.Xml.XmlNode Records = OperationsLogNode();
 			
 			System.Xml.XmlNode MSG = Records.OwnerDocument.CreateElement("", "MSG" + ((int)(TOperationMessageType.omevLogout)).ToString(), "");
@@ -270,10 +275,13 @@ namespace ExpertsServer
 			MSG.AppendChild(Record_Time);
 
 			Records.AppendChild(MSG);
+			}
 		}
 
 		public void WriteExpertSetWorkModeEvent(TExpertWorkMode WorkMode)
 		{
+			lock(this)
+			{
 			System.Xml.XmlNode Records = OperationsLogNode();
 			
 			System.Xml.XmlNode MSG = Records.OwnerDocument.CreateElement("", "MSG" + ((int)(TOperationMessageType.omevSetWorkMode)).ToString(), "");
@@ -288,10 +296,13 @@ namespace ExpertsServer
 			
 			
 			Records.AppendChild(MSG);
+			}
 		}
 
 		public void WriteProcessMeasurementEvent(int MeasurementID)
 		{
+			lock(this)
+			{
 			System.Xml.XmlNode Records = OperationsLogNode();
 			
 			System.Xml.XmlNode MSG = Records.OwnerDocument.CreateElement("", "MSG" + ((int)(TOperationMessageType.omevProcessMeasurement)).ToString(), "");
@@ -306,10 +317,13 @@ namespace ExpertsServer
 			
 			
 			Records.AppendChild(MSG);
+			}
 		}
 
 		public void WriteProcessMeasurementWithPriorityEvent(string SenderID, EvroVio.TMeasurementType MeasurementType, int MeasurementID, TMeasurementProcessType ProcessType, TMeasurementProcessPriority Priority)
 		{
+			lock(this)
+			{
 			System.Xml.XmlNode Records = OperationsLogNode();
 
 			System.Xml.XmlNode MSG = Records.OwnerDocument.CreateElement("", "MSG" + ((int)(TOperationMessageType.omevProcessMeasurementWithPriority)).ToString(), "");
@@ -340,10 +354,13 @@ namespace ExpertsServer
 			
 			
 			Records.AppendChild(MSG);
+			}
 		}
 
 		public void WriteMeasurementProcessIsArrivedEvent(string SenderID, EvroVio.TMeasurementType MeasurementType, int MeasurementID)
 		{
+			lock(this)
+			{
 			System.Xml.XmlNode Records = OperationsLogNode(false);
 
 			System.Xml.XmlNode MSG = Records.OwnerDocument.CreateElement("", "MSG" + ((int)(TOperationMessageType.omevMeasurementProcessIsArrived)).ToString(), "");
@@ -366,10 +383,13 @@ namespace ExpertsServer
 			
 			
 			Records.AppendChild(MSG);
+			}
 		}
 
 		public void WriteMeasurementProcessIsProcessingEvent(string SenderID, EvroVio.TMeasurementType MeasurementType, int MeasurementID)
 		{
+			lock(this)
+			{
 			System.Xml.XmlNode Records = OperationsLogNode();
 
 			System.Xml.XmlNode MSG = Records.OwnerDocument.CreateElement("", "MSG" + ((int)(TOperationMessageType.omevMeasurementProcessIsProcessing)).ToString(), "");
@@ -392,10 +412,13 @@ namespace ExpertsServer
 			
 			
 			Records.AppendChild(MSG);
+			}
 		}
 
 		public void WriteMeasurementProcessIsFinishedEvent(string SenderID, EvroVio.TMeasurementType MeasurementType, int MeasurementID, TMeasurementProcessPriority Priority, TMeasurementProcessResult Result)
 		{
+			lock(this)
+			{
 			System.Xml.XmlNode Records = OperationsLogNode();
 
 			System.Xml.XmlNode MSG = Records.OwnerDocument.CreateElement("", "MSG" + ((int)(TOperationMessageType.omevMeasurementProcessIsFinished)).ToString(), "");
@@ -426,10 +449,13 @@ namespace ExpertsServer
 			
 			
 			Records.AppendChild(MSG);
+			}
 		}
 		
 		public void WriteRequestExpertConsultancyEvent(EvroVio.TMeasurementType MeasurementType, int MeasurementID, string ConsultancyExpertID, TMeasurementProcessPriority Priority)
 		{
+			lock(this)
+			{
 			System.Xml.XmlNode Records = OperationsLogNode();
 			
 			System.Xml.XmlNode MSG = Records.OwnerDocument.CreateElement("", "MSG" + ((int)(TOperationMessageType.omevRequestExpertConsultancy)).ToString(), "");
@@ -456,10 +482,13 @@ namespace ExpertsServer
 			
 			
 			Records.AppendChild(MSG);
+			}
 		}
 
 		public void WriteRedirectEvent(EvroVio.TMeasurementType MeasurementType, int MeasurementID, string RedirectionExpertID, TMeasurementProcessPriority Priority)
 		{
+			lock(this)
+			{
 			System.Xml.XmlNode Records = OperationsLogNode();
 			
 			System.Xml.XmlNode MSG = Records.OwnerDocument.CreateElement("", "MSG" + ((int)(TOperationMessageType.omevRedirect)).ToString(), "");
@@ -486,10 +515,13 @@ namespace ExpertsServer
 			
 			
 			Records.AppendChild(MSG);
+			}
 		}
 		
 		public void WriteSendTextMessageToExpertEvent(string RecipientID, string TextMessage)
 		{
+			lock(this)
+			{
 			System.Xml.XmlNode Records = OperationsLogNode();
 			
 			System.Xml.XmlNode MSG = Records.OwnerDocument.CreateElement("", "MSG" + ((int)(TOperationMessageType.omevSendTextMessageToExpert)).ToString(), "");
@@ -508,6 +540,7 @@ namespace ExpertsServer
 			
 			
 			Records.AppendChild(MSG);
+			}
 		}
 	}
 }
