@@ -28,6 +28,7 @@ namespace ExpertsServer
 				Answer.ExpertPhone = this.ExpertPhone;
 				Answer.ExpertTextDescription = this.ExpertTextDescription;
 				Answer.ExpertRole = this.ExpertRole;
+				Answer.ExpertState = this.ExpertState;
 				Answer.WorkMode = this.WorkMode;
 				Answer.flStandby = this.flStandby;
 			}
