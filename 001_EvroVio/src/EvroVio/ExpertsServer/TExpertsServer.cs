@@ -186,7 +186,15 @@ namespace ExpertsServer
             while (true)
             {
               Socket sck = ListeningSocket.Accept();
-              new TExpertSession(this, new SocketConnection.TSocketConnection(new SocketConnection.TClientSocket(sck)));
+              try
+              {
+                new TExpertSession(this, new SocketConnection.TSocketConnection(new SocketConnection.TClientSocket(sck)));
+              }
+              catch (System.Exception E)
+              {
+                Console.WriteLine("  ExpertsServer: expert session could not be created: " + E.Message);
+                sck.Close();
+              }
             }
           }
           finally
@@ -195,8 +203,9 @@ namespace ExpertsServer
           }
         }
       }
-      catch (System.Exception)
+      catch (System.Exception E)
       {
+        Console.WriteLine("  ExpertsServer: listening is stopped: " + E.Message);
       }
     }
 
