@@ -60,6 +60,7 @@ namespace unitChanels
                 return;
 
             Count -= ShiftCount;
+            if (Count < 0) Count = 0;
         }
     }
 
