@@ -76,8 +76,17 @@ namespace ExpertsServer
 					int To = 30; //сек.
 					//
 					int ExpertIDLen = TConnection.Connection_ReadDescriptor(Connection, To);
-					byte[] ExpertID = new byte[ExpertIDLen];
-					TConnection.Connection_ReadData(Connection, ExpertID, ExpertID.Length, To);
+					if (ExpertIDLen < 0)
+						throw (new IOException("!!! Invalid expert ID length"));
+					MemoryStream ExpertIDStream = new MemoryStream();
+					byte[] ExpertIDChunk = new byte[Math.Min(ExpertIDLen, 256)];
+					while (ExpertIDStream.Length < ExpertIDLen)
+						{
+						int ChunkLen = (int)Math.Min(ExpertIDChunk.Length, ExpertIDLen - ExpertIDStream.Length);
+						TConnection.Connection_ReadData(Connection, ExpertIDChunk, ChunkLen, To);
+						ExpertIDStream.Write(ExpertIDChunk, 0, ChunkLen);
+						}
+					byte[] ExpertID = ExpertIDStream.ToArray();
 
 					//
 					ASCIIEncoding Encoding = new ASCIIEncoding();
