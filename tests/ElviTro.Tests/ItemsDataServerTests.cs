@@ -230,6 +230,9 @@ namespace ElviTro.Tests {
                     for (ICSharpCode.SharpZipLib.Zip.ZipEntry E; (E = Zip.GetNextEntry()) != null;) flData |= E.Name.EndsWith("data.bin");
                     Assert.True(flData, "command " + Command);
                 }
+                // 47 with a client content that lists none of the measurement's files: they are sent
+                C.WriteInt(47); C.WriteText(UID, Encoding.ASCII); C.WriteText("<ROOT></ROOT>", Encoding.ASCII);
+                Assert.Contains("data.bin", Encoding.ASCII.GetString(C.ReadData()));
                 // 13, 14, 47 (with a client content) and 17 for a measurement that the worker does not know: -1, and the connection goes on
                 foreach (int Command in new[] { 13, 14, 47, 17 })
                     using (var U = new TItemsDataRawClient(Host.ItemsDataPort, false, DeviceID, "Sweep", "spass")) {

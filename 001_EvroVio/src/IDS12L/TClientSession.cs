@@ -1166,6 +1166,7 @@ public class TClientSession
                         catch (Exception)
                         {
                           TConnection.Connection_WriteDescriptor(Connection, -1);
+                          throw;
                         }
                       }
                     }
@@ -1398,7 +1399,7 @@ public class TClientSession
                             TFolderContentItem Item = null;
                             if (ClientContent != null)
                               Item = ClientContent.GetItem(Path.GetFileName(Fname));
-                            if (ClientContent == null || (Item != null && Item.IsNew(LastFileUpdateTime)))
+                            if (ClientContent == null || Item == null || Item.IsNew(LastFileUpdateTime))
                             { 
                               // Sending file
                               FileStream fs = File.OpenRead(Fname);
