@@ -72,7 +72,10 @@ namespace ManagersServer
                     socket.Close();
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.TraceError("Managers server listener stopped: " + ex);
+            }
         }
     }
 }
