@@ -120,7 +120,8 @@ namespace SiteAdminServer {
 				} finally {
           listenSocket.Close();
         }
-      } catch (Exception) {
+      } catch (Exception E) {
+        TLog.Instance.WriteError("SiteAdminServer", "server listening error, port: " + Configuration.ListeningPort.ToString() + ", " + E.Message, E);
       }
     }
   }

@@ -133,7 +133,15 @@ namespace SiteAdminServer
                         Socket NewSocket = Listener.Accept();
                         if (Configuration.ServerIsActive)
                         {
-                            TAdminConnection Connection = new TAdminConnection(this, new TSocketConnection(new TClientSocket(NewSocket)));
+                            try
+                            {
+                                TAdminConnection Connection = new TAdminConnection(this, new TSocketConnection(new TClientSocket(NewSocket)));
+                            }
+                            catch (Exception ConnectionError)
+                            {
+                                System.Diagnostics.Trace.WriteLine(ConnectionError.ToString());
+                                NewSocket.Close();
+                            }
                         }
                         else
                             NewSocket.Close();
@@ -144,8 +152,12 @@ namespace SiteAdminServer
                     Listener.Close();
                 }
             }
-            catch (Exception)
+            catch (ThreadAbortException)
             {
+            }
+            catch (Exception ListenError)
+            {
+                System.Diagnostics.Trace.WriteLine(ListenError.ToString());
             }
         }
     }
