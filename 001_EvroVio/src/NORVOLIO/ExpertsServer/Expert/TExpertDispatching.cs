@@ -69,7 +69,7 @@ namespace ExpertsServer
                     TExpertDispatchingItem Item = new TExpertDispatchingItem();
                     XmlNode nTim = n_i.SelectSingleNode("TimeStamp");
                     if (nTim != null)
-                        Item.TimeStamp = DateTime.FromOADate(Convert.ToDouble(nTim.InnerText));
+                        Item.TimeStamp = DateTime.FromOADate(Convert.ToDouble(nTim.InnerText, System.Globalization.CultureInfo.InvariantCulture));
                     else
                         Item.TimeStamp = DateTime.FromOADate(0);
                     Item.DispatchExpertPolicy = (TDispatchExpertPolicy)Convert.ToInt32(n_i.SelectSingleNode("DispatchExpertPolicy").InnerText);
@@ -96,7 +96,7 @@ namespace ExpertsServer
         {
             string fn = Dispatcher.ExpertsFolder + "/" + DispatchingQueueFileName;
             string fn_tmp = fn + ".tmp";
-            lock (this)
+            lock (Items)
             {
                 XmlTextWriter xml = new XmlTextWriter(fn_tmp, ASCIIEncoding.UTF8);
                 try
@@ -111,7 +111,7 @@ namespace ExpertsServer
                         xml.WriteStartElement("I" + i.ToString());
                         // timestamp
                         xml.WriteStartElement("TimeStamp");
-                        xml.WriteString(Item.TimeStamp.ToOADate().ToString());
+                        xml.WriteString(Item.TimeStamp.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture));
                         xml.WriteEndElement();
                         // dispatchpolicy
                         xml.WriteStartElement("DispatchExpertPolicy");
