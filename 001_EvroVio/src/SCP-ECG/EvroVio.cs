@@ -217,6 +217,7 @@ namespace EvroVio
 
             private static void Folder_Copy(string Source, string Destination)
             {
+                Directory.CreateDirectory(Destination);
                 foreach (string dirPath in Directory.GetDirectories(Source, "*",SearchOption.AllDirectories))
                 {
                     Directory.CreateDirectory(dirPath.Replace(Source, Destination));
