@@ -47,6 +47,13 @@ namespace ItemsDataServer
 		{
 			Disconnect();
 		}
+
+		private static void CheckTargetPath(string ObjectsFolder, string TargetPath)
+		{
+			string Root = Path.GetFullPath(ObjectsFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+			if (!Path.GetFullPath(TargetPath).StartsWith(Root, StringComparison.OrdinalIgnoreCase))
+				throw new Exception("недопустимый путь в архиве: " + TargetPath);
+		}
 		
 		public void Connect()
 		{
@@ -480,6 +487,7 @@ namespace ItemsDataServer
 
 								if (FileName != String.Empty)
 								{
+									CheckTargetPath(ObjectsFolder, ObjectsFolder + @"/" + DirName + @"/" + FileName);
 									string TargetPath = ObjectsFolder + @"/" + DirName; 
 									if (!Directory.Exists(TargetPath)) 
 										Directory.CreateDirectory(TargetPath);
@@ -562,6 +570,7 @@ namespace ItemsDataServer
 									if (parts.Length == 3 && parts[1] == TMeasurementObject.MeasurementsFolder
 										&& MeasurementFolder == "")
 										MeasurementFolder = ObjectsFolder + @"/" + DirName;
+									CheckTargetPath(ObjectsFolder, ObjectsFolder + @"/" + DirName + @"/" + FileName);
 								
 									
 									string TargetPath = ObjectsFolder + @"/" + DirName; 
