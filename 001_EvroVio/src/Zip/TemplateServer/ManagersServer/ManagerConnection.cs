@@ -92,6 +92,8 @@ namespace ManagersServer
                                                     zoneItemName = Path.GetDirectoryName(entry.Name);
                                                     zoneFolder = EvroVio.TEvroVio.DevicesFolder + "/" + zoneItemName;
                                                     string fileName = Path.GetFileName(entry.Name);
+                                                    if (!IsInsideFolder(EvroVio.TEvroVio.DevicesFolder, zoneFolder + "/" + fileName))
+                                                        throw new Exception("invalid entry name: " + entry.Name);
                                                     // записать файл
                                                     if (fileName != string.Empty && fileName != "")
                                                     {
@@ -122,19 +124,19 @@ namespace ManagersServer
                                                             fStream.Close();
                                                         }
                                                     }
-                                                    // зарегистрировать устройство
-                                                    if (Server.DatabaseAdapter.IsConnected())
+                                                }
+                                                // зарегистрировать устройство
+                                                if (flCreated && Server.DatabaseAdapter.IsConnected())
+                                                {
+                                                    TMeasurementDevice NewDevice = new TMeasurementDevice(zoneFolder);
+                                                    try
                                                     {
-                                                        TMeasurementDevice NewDevice = new TMeasurementDevice(zoneFolder);
-                                                        try
-                                                        {
-                                                            Server.DatabaseAdapter.RegisterDevice(zoneItemName, NewDevice.Name, NewDevice.Password, NewDevice.Zone, NewDevice.PhoneNumber,
-                                                                NewDevice.TextDescription);
-                                                        }
-                                                        finally
-                                                        {
-                                                            NewDevice.Dispose();
-                                                        }
+                                                        Server.DatabaseAdapter.RegisterDevice(zoneItemName, NewDevice.Name, NewDevice.Password, NewDevice.Zone, NewDevice.PhoneNumber,
+                                                            NewDevice.TextDescription);
+                                                    }
+                                                    finally
+                                                    {
+                                                        NewDevice.Dispose();
                                                     }
                                                 }
                                             }
@@ -185,6 +187,8 @@ namespace ManagersServer
                                 {
                                     // удалить устройство
                                     string zFolder = EvroVio.TEvroVio.DevicesFolder + "/" + zoneItemName;
+                                    if (!IsInsideFolder(EvroVio.TEvroVio.DevicesFolder, zFolder))
+                                        throw new Exception("invalid device name: " + zoneItemName);
                                     // блокировка на папку
                                     TNamedLock zoneItemLock = TNamedLock.Lock(zFolder);
                                     try
@@ -321,6 +325,8 @@ namespace ManagersServer
                                                         expertItemName = Path.GetDirectoryName(entry.Name);
                                                         expertFolder = EvroVio.TEvroVio.ExpertsFolder + "/" + expertItemName;
                                                         string fileName = Path.GetFileName(entry.Name);
+                                                        if (!IsInsideFolder(EvroVio.TEvroVio.ExpertsFolder, expertFolder + "/" + fileName))
+                                                            throw new Exception("invalid entry name: " + entry.Name);
                                                         // записать файл
                                                         if (fileName != string.Empty && fileName != "")
                                                         {
@@ -351,19 +357,19 @@ namespace ManagersServer
                                                                 fStream.Close();
                                                             }
                                                         }
-                                                        // зарегистрировать эксперта
-                                                        if (Server.DatabaseAdapter.IsConnected())
+                                                    }
+                                                    // зарегистрировать эксперта
+                                                    if (flCreated && Server.DatabaseAdapter.IsConnected())
+                                                    {
+                                                        TMeasurementExpert NewExpert = new TMeasurementExpert(expertFolder);
+                                                        try
                                                         {
-                                                            TMeasurementExpert NewExpert = new TMeasurementExpert(expertFolder);
-                                                            try
-                                                            {
-                                                                Server.DatabaseAdapter.RegisterExpert(expertItemName, NewExpert.Name, NewExpert.Password, NewExpert.Zone, 
-                                                                    NewExpert.PhoneNumber, NewExpert.TextDescription);
-                                                            }
-                                                            finally
-                                                            {
-                                                                NewExpert.Dispose();
-                                                            }
+                                                            Server.DatabaseAdapter.RegisterExpert(expertItemName, NewExpert.Name, NewExpert.Password, NewExpert.Zone, 
+                                                                NewExpert.PhoneNumber, NewExpert.TextDescription);
+                                                        }
+                                                        finally
+                                                        {
+                                                            NewExpert.Dispose();
                                                         }
                                                     }
                                                 }
@@ -419,6 +425,8 @@ namespace ManagersServer
                                 {
                                     // удалить эксперта
                                     string expFolder = EvroVio.TEvroVio.ExpertsFolder + "/" + expertItemName;
+                                    if (!IsInsideFolder(EvroVio.TEvroVio.ExpertsFolder, expFolder))
+                                        throw new Exception("invalid expert name: " + expertItemName);
                                     // блокировка на папку
                                     TNamedLock expertItemLock = TNamedLock.Lock(expFolder);
                                     try
@@ -861,6 +869,13 @@ namespace ManagersServer
             {
                 TLog.Instance.WriteError("ManagersServer.Session", "[" + ClientIP + "] error: " + E.Message, E);
             }
+        }
+
+        private static bool IsInsideFolder(string baseFolder, string path)
+        {
+            string root = Path.GetFullPath(baseFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(path).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            return full.Length > root.Length && full.StartsWith(root, StringComparison.Ordinal);
         }
 
         private struct TDeviceListItem
