@@ -659,7 +659,7 @@ namespace DevicesServer
                                                                                 for (int i = 0; i < Files.Length; i++)
                                                                                 {
                                                                                     string S = MeasurementFolder + "/" + Files[i];
-                                                                                    if (Utils.File.Exists(S))
+                                                                                    if (IsSafeRelativePath(MID) && IsSafeRelativePath(Files[i]) && Utils.File.Exists(S))
                                                                                     {
                                                                                         using (FileStream FS = File.OpenRead(S))
                                                                                         {
@@ -3717,6 +3717,16 @@ namespace DevicesServer
             }
         }
 
+        private static bool IsSafeRelativePath(string RelativePath)
+        {
+            if (RelativePath == null || Path.IsPathRooted(RelativePath))
+                return false;
+            foreach (string Part in RelativePath.Split('/', '\\'))
+                if (Part == "..")
+                    return false;
+            return true;
+        }
+
         public void Measurement_SaveFileStream(Stream S, string DeviceID, string DeviceFolder, out string Measurement)
         {
             S.Position = 0;
@@ -3740,6 +3750,8 @@ namespace DevicesServer
                     }
 
                     Measurement = Path.GetDirectoryName(entry.Name);
+                    if (!IsSafeRelativePath(Measurement))
+                        throw new Exception("invalid archive entry path: " + entry.Name);
                     string FileName = Path.GetFileName(entry.Name);
                     if (FileName != string.Empty && FileName != "")
                     {
@@ -3792,6 +3804,8 @@ namespace DevicesServer
                 while ((entry = zS.GetNextEntry()) != null)
                 {
                     Measurement = Path.GetDirectoryName(entry.Name);
+                    if (!IsSafeRelativePath(Measurement))
+                        throw new Exception("invalid archive entry path: " + entry.Name);
                     string FileName = Path.GetFileName(entry.Name);
                     if (FileName != string.Empty && FileName != "")
                     {
@@ -3847,6 +3861,8 @@ namespace DevicesServer
                     while ((entry = zS.GetNextEntry()) != null)
                     {
                         Pid = Path.GetDirectoryName(entry.Name);
+                        if (!IsSafeRelativePath(Pid))
+                            throw new Exception("invalid archive entry path: " + entry.Name);
                         FolderPath = TElviTro.ObjectsFolder + "/" + Pid;
                         string FileName = Path.GetFileName(entry.Name);
                         if (FileName != string.Empty && FileName != "")
