@@ -92,6 +92,8 @@ public class TExpertMeasurementProcess
              Process.ID = this.ID;
              Process.TimeStamp = this.TimeStamp;
              Process.SenderID = this.SenderID;
+             Process.SenderName = this.SenderName;
+             Process.SenderZone = this.SenderZone;
              Process.ObjectID = this.ObjectID;
              Process.MeasurementID = this.MeasurementID;
              Process.MeasurementType = this.MeasurementType;
