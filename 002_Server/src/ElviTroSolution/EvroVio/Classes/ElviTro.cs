@@ -169,6 +169,7 @@ namespace EvroVio {
 
                         while (true) {
                             var S = Console.ReadLine();
+                            if (S == null) { System.Threading.Thread.Sleep(1000); continue; }
                             if (S.Equals(@"exit")) {
                                 break;
                             } else if (S.Equals(@"cls")) {
