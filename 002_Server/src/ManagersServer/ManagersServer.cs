@@ -45,6 +45,7 @@ public void Start() {
   } // Start
 
 public void Stop() {
+  if (socket != null) socket.Close();
   try {
     Listening.Interrupt();
     }
@@ -79,7 +80,8 @@ private void Listen() {
       socket.Close();
       }
     } 
-  catch (Exception) {
+  catch (Exception E) {
+    EvroVio.TLog.Instance.WriteInfo("ManagersServer", "server stopped listening: " + E.Message);
     }
   } // Listen
 
