@@ -21,12 +21,13 @@ namespace ElviTro.Tests {
         }
 
         // an item's folder as a manager sends it: <ID>/DATA.xml
-        internal static byte[] ItemZip(string ID, string Name, string Password, string Zone) {
+        internal static byte[] ItemZip(string ID, string Name, string Password, string Zone, bool flFolderEntry = false) {
             var MS = new MemoryStream();
             using (var Zip = new ZipOutputStream(MS)) {
                 Zip.IsStreamOwner = false;
                 byte[] Data = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><ROOT><Name>" + Name + "</Name><Password>" + Password + "</Password><TextDescription>added by a manager</TextDescription><Zone>" +
                     Zone + "</Zone><PhoneNumber>+7000</PhoneNumber><Role>0</Role><flStandby>0</flStandby></ROOT>");
+                if (flFolderEntry) Zip.PutNextEntry(new ZipEntry(ID + "/"));
                 Zip.PutNextEntry(new ZipEntry(ID + "/DATA.xml"));
                 Zip.Write(Data, 0, Data.Length);
             }
@@ -42,7 +43,7 @@ namespace ElviTro.Tests {
         public void Manager_AddsEditsListsAndRemovesDevicesAndExperts() {
             string DeviceID = Guid.NewGuid().ToString().ToUpper(), ExpertID = Guid.NewGuid().ToString().ToUpper();
             using (var C = Manager()) {
-                C.WriteInt(5); C.WriteBlock(ItemZip(DeviceID, "Cardio-1", "dpass", "RU.MOW"));
+                C.WriteInt(5); C.WriteBlock(ItemZip(DeviceID, "Cardio-1", "dpass", "RU.MOW", true));
                 Assert.Equal(1, C.ReadInt());
                 Assert.NotNull(Host.Program.DevicesServer.Devices.Devices_GetItem(DeviceID));
                 Assert.Equal(0, Host.Program.DevicesServer.ExpertsServer.DatabaseAdapter.IsDeviceEnabled(DeviceID));
@@ -69,7 +70,7 @@ namespace ElviTro.Tests {
                 }
                 Assert.True(flListed);
 
-                C.WriteInt(7); C.WriteBlock(ItemZip(ExpertID, "Ivanov", "epass", "RU"));
+                C.WriteInt(7); C.WriteBlock(ItemZip(ExpertID, "Ivanov", "epass", "RU", true));
                 Assert.Equal(1, C.ReadInt());
                 C.WriteInt(10);
                 Count = C.ReadInt();

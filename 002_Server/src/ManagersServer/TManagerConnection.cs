@@ -64,6 +64,7 @@ namespace ManagersServer
 											try {
 												while ((zipentry = zip.GetNextEntry()) != null) {
 												    DeviceName = Path.GetDirectoryName(TElviTro.FileSystem_Path_Normalize(zipentry.Name));
+													if (!IsSafeName(DeviceName)) throw new Exception("invalid device name: " + DeviceName);
 													devicefolder = EvroVio.TElviTro.DevicesFolder + "/" + DeviceName;
 													string filename2= Path.GetFileName(TElviTro.FileSystem_Path_Normalize(zipentry.Name));
 												    if ((filename2 != String.Empty)&&(filename2 != "")) {
@@ -86,10 +87,10 @@ namespace ManagersServer
 												            streamWriter.Close();
 												        }
 													}
-													if ((Server.DatabaseAdapter.IsConnected())) {
-														using (TMeasurementDevice device = new TMeasurementDevice(devicefolder)) {
-															Server.DatabaseAdapter.RegisterDevice(DeviceName, device.Name, device.Password, device.Zone, device.PhoneNumber, device.TextDescription);
-														}
+												}
+												if (flFolderChecked && Server.DatabaseAdapter.IsConnected()) {
+													using (TMeasurementDevice device = new TMeasurementDevice(devicefolder)) {
+														Server.DatabaseAdapter.RegisterDevice(DeviceName, device.Name, device.Password, device.Zone, device.PhoneNumber, device.TextDescription);
 													}
 												}
 											}
@@ -127,6 +128,7 @@ namespace ManagersServer
 							try {
 								DosANSI = Encoding.ASCII;
 								DeviceName = DosANSI.GetString(buffer, 0, buffer.Length);
+								if (!IsSafeName(DeviceName)) throw new Exception("invalid device name: " + DeviceName);
 								bool flExists = false;
 								TNamedLock Lock = TNamedLock.Lock(EvroVio.TElviTro.DevicesFolder);
 								try {
@@ -226,6 +228,7 @@ namespace ManagersServer
 												try {
 													while ((zipentry = zip.GetNextEntry()) != null) {
 													    ExpertName = Path.GetDirectoryName(TElviTro.FileSystem_Path_Normalize(zipentry.Name));
+														if (!IsSafeName(ExpertName)) throw new Exception("invalid expert name: " + ExpertName);
 														expertfolder = EvroVio.TElviTro.ExpertsFolder + "/" + ExpertName;
 														string filename2 = Path.GetFileName(TElviTro.FileSystem_Path_Normalize(zipentry.Name));
 													    if ((filename2 != String.Empty)&&(filename2 != "")) {
@@ -248,10 +251,10 @@ namespace ManagersServer
 													            streamWriter.Close();
 													        }
 														}
-														if ((Server.DatabaseAdapter.IsConnected())) {
-															using (TMeasurementExpert expert = new TMeasurementExpert(expertfolder)) {
-																Server.DatabaseAdapter.RegisterExpert(ExpertName, expert.Name, expert.Password, expert.Zone, expert.PhoneNumber, expert.TextDescription);
-															}
+													}
+													if (flFolderChecked && Server.DatabaseAdapter.IsConnected()) {
+														using (TMeasurementExpert expert = new TMeasurementExpert(expertfolder)) {
+															Server.DatabaseAdapter.RegisterExpert(ExpertName, expert.Name, expert.Password, expert.Zone, expert.PhoneNumber, expert.TextDescription);
 														}
 													}
 												}
@@ -293,6 +296,7 @@ namespace ManagersServer
 							try {
 								DosANSI = Encoding.ASCII;
 								ExpertName = DosANSI.GetString(buffer, 0, buffer.Length);
+								if (!IsSafeName(ExpertName)) throw new Exception("invalid expert name: " + ExpertName);
 								bool flExists = false;
 								TNamedLock Lock = TNamedLock.Lock(EvroVio.TElviTro.ExpertsFolder);
 								try {
@@ -785,6 +789,11 @@ namespace ManagersServer
 			catch (Exception E) {
 				TLog.Instance.WriteError("ManagersServer.Session", "error: " + E.Message, E);
 			}
+		}
+		private static bool IsSafeName(string name) {
+			if (name == null || Path.IsPathRooted(name)) return false;
+			foreach (string part in name.Split('/', '\\')) if (part == "..") return false;
+			return true;
 		}
 		private struct TDeviceListItem {
 			public string DeviceID;
