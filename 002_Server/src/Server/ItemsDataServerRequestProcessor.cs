@@ -32,7 +32,7 @@ namespace EvroVio
                         {
                             //-----------------------------
                             XmlNode FileNode = Request.DocumentElement.SelectSingleNode("File");
-                            string Name = FileNode.SelectSingleNode("Name").InnerText;
+                            string Name = System.IO.Path.GetFileName(FileNode.SelectSingleNode("Name").InnerText);
                             string Data = FileNode.SelectSingleNode("Data").InnerText;
                             //-----------------------------
                             byte[] FileData = System.Convert.FromBase64String(Data);
