@@ -10,6 +10,9 @@ namespace Utils
  
    [DllImport("kernel32")]
    private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
+
+   [DllImport("kernel32")]
+   private static extern int GetPrivateProfileString(string section, string key, string def, [Out] char[] retVal, int size, string filePath);
  
    private string path;
  
@@ -30,9 +33,9 @@ namespace Utils
    // считывает из ini-файла секцию "section"
    public string iniGetSection(string section)
    {
-     StringBuilder stRetVal = new StringBuilder(2048); // 2Kb - должно хватить
-     GetPrivateProfileString(section, null, "", stRetVal, 2048, path);
-     return stRetVal.ToString();
+     char[] stRetVal = new char[2048]; // 2Kb - должно хватить
+     int len = GetPrivateProfileString(section, null, "", stRetVal, 2048, path);
+     return new string(stRetVal, 0, len).TrimEnd('\0');
    }
 
    /// добавляет в ini-файл значение "param" параметра "name" в секцию "section"
