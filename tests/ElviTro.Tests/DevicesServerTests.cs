@@ -53,6 +53,8 @@ namespace ElviTro.Tests {
             string DeviceID = TDeviceClient.Register(Host, "Device", "dpass", "RU.MOW", TMeasurementDeviceRole.Ambulance);
             using (var C = new TDeviceClient(Host.DevicesPort, false, "NO-SUCH-DEVICE", "Device", "dpass")) Assert.Equal(-10, C.IdentificationCode);
             using (var C = new TDeviceClient(Host.DevicesPort, false, DeviceID, "Device", "wrong")) Assert.Equal(-13, C.AuthenticationCode);
+            // a device without a password logs in
+            using (Login(TDeviceClient.Register(Host, "Open", "", "RU.MOW", TMeasurementDeviceRole.Ambulance), "Open", "")) { }
             using (var C = Login(DeviceID, "Device", "dpass")) {
                 C.WriteInt(999);
                 Assert.True(C.IsClosed());

@@ -149,7 +149,8 @@ namespace SocketConnection {
         byte[] pas = WinEncoding.GetBytes(Password);
         int pas_index = 0;
         string str;
-        if (SecurityDescriptor.Length >= pas.Length) {
+        SecurityDescriptor = (byte[])SecurityDescriptor.Clone();
+        if (pas.Length > 0 && SecurityDescriptor.Length >= pas.Length) {
           for (int i = 0; i < SecurityDescriptor.Length; i++) {
             SecurityDescriptor[i] = (byte)(SecurityDescriptor[i]-pas[pas_index]);
             pas_index++; if (pas_index >= pas.Length) pas_index = 0;
