@@ -132,7 +132,7 @@ namespace ItemsDataServer
             }
           }
 
-          if (!flPath)
+          if (!flPath || !IsPathInside(url, TElviTro.RootFolder + "/../DATA/" + S2, false))
           {
             TLog.Instance.WriteInfo("ItemsDataHTTPServer.Session", "[" + ClientID + "] error, unknown URL: " + url);
             SendError(HttpStatusCode.NotFound, url);
@@ -475,6 +475,7 @@ namespace ItemsDataServer
           {
             string cFile = TElviTro.RootFolder + "/.." + HttpUtility.UrlDecode(RequestURL.AbsolutePath);
             string FileName = cFile;
+            if (!IsPathInside(cFile, cFile.Substring(0, cFile.Length - url.Length) + "/DATA", true)) { SendError(HttpStatusCode.BadRequest, ""); return true; }
             if (Connection.Request.HttpMethod == HttpMethod.Post.Method)       //client только передаёт
             {
               TNamedLock Lock = TNamedLock.Lock(FileName);
@@ -593,6 +594,7 @@ namespace ItemsDataServer
                     {
                       origin = Path.GetDirectoryName(EvroVio.TElviTro.FileSystem_Path_Normalize(entry.Name));
                       sDeviceFolder = EvroVio.TElviTro.DevicesFolder + "/" + origin;
+                      if (!IsPathInside(sDeviceFolder, EvroVio.TElviTro.DevicesFolder, true)) throw new Exception("invalid device folder: " + origin);
                       string FileName = Path.GetFileName(EvroVio.TElviTro.FileSystem_Path_Normalize(entry.Name));
                       if ((FileName != string.Empty) && (FileName != ""))
                       {
@@ -1342,6 +1344,7 @@ namespace ItemsDataServer
                           int oID = int.Parse(doc.DocumentElement.SelectSingleNode("Object/ID").InnerText);
 
                           MeasurementFolder = path + "/" + TMeasurementDevice.MeasurementsFolder + "/" + timeID;
+                          if (!IsPathInside(MeasurementFolder, path + "/" + TMeasurementDevice.MeasurementsFolder, false)) throw new Exception("invalid TimeID: " + timeID);
                           if (!Directory.Exists(MeasurementFolder)) Directory.CreateDirectory(MeasurementFolder);
                           /// Переместить в папку измерения
                           string[] files = Directory.GetFiles(TempMeasurementFolder, "*.*", SearchOption.TopDirectoryOnly);
@@ -2292,6 +2295,14 @@ namespace ItemsDataServer
       Connection.Response.Headers.Add("Access-Control-Allow-Headers", "Authorization, Origin, X-Requested-With, Content-Type, Accept, Type, ResponseType");
       Connection.Response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
       Connection.Response.OutputStream.Close();
+    }
+
+    private static bool IsPathInside(string pPath, string pFolder, bool flAllowSame)
+    {
+      string full = Path.GetFullPath(pPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+      string root = Path.GetFullPath(pFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+      if (full.Equals(root, StringComparison.Ordinal)) return flAllowSame;
+      return full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal);
     }
 
     private void Measurement_SaveFileStream(Stream S, string DeviceID, string DeviceFolder, out string Measurement)
