@@ -75,6 +75,9 @@ namespace ExpertsServer
 
                     //Read ExpertID
                     int Len = TConnection.Connection_ReadDescriptor(Connection, TimeoutSec);
+                    const int MaxExpertIDLen = 1024;
+                    if (Len < 0 || Len > MaxExpertIDLen)
+                        throw new Exception("!!! Expert ID length is invalid: " + Len.ToString());
                     var ExpertIDBytes = new byte[Len];
                     TConnection.Connection_ReadData(Connection, ExpertIDBytes, ExpertIDBytes.Length, TimeoutSec);
                     var ExpertIDEnc = Encoding.ASCII;
