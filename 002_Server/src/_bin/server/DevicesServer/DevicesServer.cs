@@ -35,6 +35,7 @@ public class TDevicesServer
 	<TDeviceSession> DeviceSessions;
 	private Thread Listening;
 	private Socket Connection = null;
+	protected Socket ListeningSocket = null;
 	public bool flLogging = false;
 	/// <summary>
 	//  таймер для удалениия объектов старее определенной даты
@@ -124,6 +125,9 @@ public class TDevicesServer
 			Listening.Interrupt ();
 		}
 		catch (Exception) { }
+		Socket L = ListeningSocket;
+		ListeningSocket = null;
+		if (L != null) L.Close ();
 	}
 
 	/// <summary>
@@ -146,6 +150,7 @@ public class TDevicesServer
 				);
 			try
 			{
+				ListeningSocket = listeningSocket;
 				// Bind forAccepting
 				listeningSocket.Bind (ServerIPEndPoint);
 				listeningSocket.Listen (Configuration.MaxConnections);
@@ -166,7 +171,8 @@ public class TDevicesServer
 		}
 		catch (Exception E)
 		{
-			TLog.Instance.WriteError ("DevicesServer", "server listening error, " +
+			if (ListeningSocket == null) TLog.Instance.WriteInfo ("DevicesServer", "server is stopped");
+			else TLog.Instance.WriteError ("DevicesServer", "server listening error, " +
 				E.Message, E);
 		}
 	}
@@ -280,6 +286,7 @@ public class TDevicesSecureServer:TDevicesServer
 				IPAddress.Any,
 				Configuration.ListeningSecurePort);
 			secureListener.Start();
+			ListeningSocket = secureListener.Server;
 			try
 			{
 				secureListener.Server.Listen(Configuration.MaxConnections);
@@ -297,7 +304,8 @@ public class TDevicesSecureServer:TDevicesServer
 					}
 					catch(Exception E)
 					{
-						TLog.Instance.WriteError("DevicesSecureServer","listening error: " + E.Message,E);
+						if (ListeningSocket == null) TLog.Instance.WriteInfo ("DevicesSecureServer", "secure server is stopped");
+						else TLog.Instance.WriteError("DevicesSecureServer","listening error: " + E.Message,E);
 						break;
 					}
 				}
