@@ -254,6 +254,8 @@ namespace ExpertsServer
         // Сохраняет очередь измерений в файле:
         public void ProcessQueue_Save()
         {
+            lock (ProcessQueue)
+            {
             string tmp_QueueFileName = ExpertsDispatcher.ExpertsFolder + "/" + ExpertID + "/" + ProcessQueueFileName;
             string tmp_TmpFileName = tmp_QueueFileName + ".tmp";
             XmlTextWriter tmp_Writer = new XmlTextWriter(tmp_TmpFileName, System.Text.Encoding.UTF8);
@@ -350,6 +352,7 @@ namespace ExpertsServer
             }
             System.IO.File.Delete(tmp_QueueFileName);
             System.IO.File.Move(tmp_TmpFileName, tmp_QueueFileName);
+            }
         }
 
         // Подсчитывает, сколько заметок и записей об измерениях содержится в очереди измерений:
