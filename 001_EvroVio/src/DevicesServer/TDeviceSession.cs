@@ -3717,7 +3717,7 @@ namespace DevicesServer
             }
         }
 
-        private static bool IsSafeRelativePath(string RelativePath)
+        internal static bool IsSafeRelativePath(string RelativePath)
         {
             if (RelativePath == null || Path.IsPathRooted(RelativePath))
                 return false;

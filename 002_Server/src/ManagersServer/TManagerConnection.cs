@@ -64,7 +64,7 @@ namespace ManagersServer
 											try {
 												while ((zipentry = zip.GetNextEntry()) != null) {
 												    DeviceName = Path.GetDirectoryName(TElviTro.FileSystem_Path_Normalize(zipentry.Name));
-													if (!IsSafeName(DeviceName)) throw new Exception("invalid device name: " + DeviceName);
+													if (!DevicesServer.TDeviceSession.IsSafeRelativePath(DeviceName)) throw new Exception("invalid device name: " + DeviceName);
 													devicefolder = EvroVio.TElviTro.DevicesFolder + "/" + DeviceName;
 													string filename2= Path.GetFileName(TElviTro.FileSystem_Path_Normalize(zipentry.Name));
 												    if ((filename2 != String.Empty)&&(filename2 != "")) {
@@ -128,7 +128,7 @@ namespace ManagersServer
 							try {
 								DosANSI = Encoding.ASCII;
 								DeviceName = DosANSI.GetString(buffer, 0, buffer.Length);
-								if (!IsSafeName(DeviceName)) throw new Exception("invalid device name: " + DeviceName);
+								if (!DevicesServer.TDeviceSession.IsSafeRelativePath(DeviceName)) throw new Exception("invalid device name: " + DeviceName);
 								bool flExists = false;
 								TNamedLock Lock = TNamedLock.Lock(EvroVio.TElviTro.DevicesFolder);
 								try {
@@ -228,7 +228,7 @@ namespace ManagersServer
 												try {
 													while ((zipentry = zip.GetNextEntry()) != null) {
 													    ExpertName = Path.GetDirectoryName(TElviTro.FileSystem_Path_Normalize(zipentry.Name));
-														if (!IsSafeName(ExpertName)) throw new Exception("invalid expert name: " + ExpertName);
+														if (!DevicesServer.TDeviceSession.IsSafeRelativePath(ExpertName)) throw new Exception("invalid expert name: " + ExpertName);
 														expertfolder = EvroVio.TElviTro.ExpertsFolder + "/" + ExpertName;
 														string filename2 = Path.GetFileName(TElviTro.FileSystem_Path_Normalize(zipentry.Name));
 													    if ((filename2 != String.Empty)&&(filename2 != "")) {
@@ -296,7 +296,7 @@ namespace ManagersServer
 							try {
 								DosANSI = Encoding.ASCII;
 								ExpertName = DosANSI.GetString(buffer, 0, buffer.Length);
-								if (!IsSafeName(ExpertName)) throw new Exception("invalid expert name: " + ExpertName);
+								if (!DevicesServer.TDeviceSession.IsSafeRelativePath(ExpertName)) throw new Exception("invalid expert name: " + ExpertName);
 								bool flExists = false;
 								TNamedLock Lock = TNamedLock.Lock(EvroVio.TElviTro.ExpertsFolder);
 								try {
@@ -789,11 +789,6 @@ namespace ManagersServer
 			catch (Exception E) {
 				TLog.Instance.WriteError("ManagersServer.Session", "error: " + E.Message, E);
 			}
-		}
-		private static bool IsSafeName(string name) {
-			if (name == null || Path.IsPathRooted(name)) return false;
-			foreach (string part in name.Split('/', '\\')) if (part == "..") return false;
-			return true;
 		}
 		private struct TDeviceListItem {
 			public string DeviceID;
