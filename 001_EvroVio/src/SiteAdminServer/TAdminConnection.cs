@@ -55,7 +55,7 @@ namespace SiteAdminServer
                             case 5:
                                 {
                                     int lenBuffer = TConnection.Connection_ReadDescriptor(Connection);
-                                    byte[] Buffer = new byte[lenBuffer]; TConnection.Connection_ReadData(Connection, Buffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
+                                    byte[] Buffer = ReadBuffer(lenBuffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
                                     try
                                     {
                                         Encoding enc = Encoding.GetEncoding(1251);
@@ -71,7 +71,7 @@ namespace SiteAdminServer
                             case 6:
                                 {
                                     int lenBuffer = TConnection.Connection_ReadDescriptor(Connection);
-                                    byte[] Buffer = new byte[lenBuffer]; TConnection.Connection_ReadData(Connection, Buffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
+                                    byte[] Buffer = ReadBuffer(lenBuffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
                                     try
                                     {
                                         Encoding enc = Encoding.GetEncoding(1251);
@@ -87,7 +87,7 @@ namespace SiteAdminServer
                             case 7:
                                 {
                                     int lenBuffer = TConnection.Connection_ReadDescriptor(Connection);
-                                    byte[] Buffer = new byte[lenBuffer]; TConnection.Connection_ReadData(Connection, Buffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
+                                    byte[] Buffer = ReadBuffer(lenBuffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
                                     try
                                     {
                                         Encoding enc = Encoding.GetEncoding(1251);
@@ -103,7 +103,7 @@ namespace SiteAdminServer
                             case 8:
                                 {
                                     int lenBuffer = TConnection.Connection_ReadDescriptor(Connection);
-                                    byte[] Buffer = new byte[lenBuffer]; TConnection.Connection_ReadData(Connection, Buffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
+                                    byte[] Buffer = ReadBuffer(lenBuffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
                                     try
                                     {
                                         Encoding enc = Encoding.GetEncoding(1251);
@@ -119,7 +119,7 @@ namespace SiteAdminServer
                             case 9:
                                 {
                                     int lenBuffer = TConnection.Connection_ReadDescriptor(Connection);
-                                    byte[] Buffer = new byte[lenBuffer]; TConnection.Connection_ReadData(Connection, Buffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
+                                    byte[] Buffer = ReadBuffer(lenBuffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
                                     try
                                     {
                                         Encoding enc = Encoding.GetEncoding(1251);
@@ -135,7 +135,7 @@ namespace SiteAdminServer
                             case 10:
                                 {
                                     int lenBuffer = TConnection.Connection_ReadDescriptor(Connection);
-                                    byte[] Buffer = new byte[lenBuffer]; TConnection.Connection_ReadData(Connection, Buffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
+                                    byte[] Buffer = ReadBuffer(lenBuffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
                                     try
                                     {
                                         Encoding enc = Encoding.GetEncoding(1251);
@@ -152,7 +152,7 @@ namespace SiteAdminServer
                             case 11:
                                 {
                                     int lenBuffer = TConnection.Connection_ReadDescriptor(Connection);
-                                    byte[] Buffer = new byte[lenBuffer]; TConnection.Connection_ReadData(Connection, Buffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
+                                    byte[] Buffer = ReadBuffer(lenBuffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
                                     try
                                     {
                                         Encoding enc = Encoding.GetEncoding(1251);
@@ -169,7 +169,7 @@ namespace SiteAdminServer
                             case 12:
                                 {
                                     int lenBuffer = TConnection.Connection_ReadDescriptor(Connection);
-                                    byte[] Buffer = new byte[lenBuffer]; TConnection.Connection_ReadData(Connection, Buffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
+                                    byte[] Buffer = ReadBuffer(lenBuffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
                                     try
                                     {
                                         Encoding enc = Encoding.GetEncoding(1251);
@@ -186,7 +186,7 @@ namespace SiteAdminServer
                             case 13:
                                 {
                                     int lenBuffer = TConnection.Connection_ReadDescriptor(Connection);
-                                    byte[] Buffer = new byte[lenBuffer]; TConnection.Connection_ReadData(Connection, Buffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
+                                    byte[] Buffer = ReadBuffer(lenBuffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
                                     try
                                     {
                                         Encoding enc = Encoding.GetEncoding(1251);
@@ -203,7 +203,7 @@ namespace SiteAdminServer
                             case 14:
                                 {
                                     int lenBuffer = TConnection.Connection_ReadDescriptor(Connection);
-                                    byte[] Buffer = new byte[lenBuffer]; TConnection.Connection_ReadData(Connection, Buffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
+                                    byte[] Buffer = ReadBuffer(lenBuffer); TConnection.DecryptDataV1(Buffer, Server.Configuration.SiteAdminPassword);
                                     try
                                     {
                                         Encoding enc = Encoding.GetEncoding(1251);
@@ -231,6 +231,20 @@ namespace SiteAdminServer
             }
         }
 		
+		// a request's data in blocks as it arrives: its length alone allocates no more than one block
+		private byte[] ReadBuffer(int lenBuffer)
+		{
+			MemoryStream Data = new MemoryStream();
+			byte[] Block = new byte[Math.Min(lenBuffer, 4096)];
+			while (Data.Length < lenBuffer)
+			{
+				int lenBlock = (int)Math.Min(Block.Length, lenBuffer - Data.Length);
+				TConnection.Connection_ReadData(Connection, Block, lenBlock);
+				Data.Write(Block, 0, lenBlock);
+			}
+			return Data.ToArray();
+		}
+
 		// the admin's event also reaches the screen that holds the server (none in the console program)
 		private void WriteLogEvent(IPEndPoint RemoteEndPointIP, string EventString)
 		{
