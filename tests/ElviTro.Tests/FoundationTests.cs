@@ -115,6 +115,16 @@ namespace ElviTro.Tests {
                     for (int i = 0; i < Frames[n]; i++) Root.DoOnAddSelections(new int[] { i, -i });
                     Saver.StopSaving();
                 }
+                // a file that cannot be created: the saver stops and its log says so
+                var Log = new StringWriter(); var Out = Console.Out;
+                Console.SetOut(Log);
+                try {
+                    Saver.StartSaving(FileNames[0] + ".missing/selections.bin");
+                    for (int i = 0; i < 100 && Saver.flWorking; i++) Thread.Sleep(50);
+                } finally {
+                    Console.SetOut(Out);
+                }
+                Assert.Contains("saving to " + FileNames[0] + ".missing/selections.bin is stopped", Log.ToString());
 
                 for (int n = 0; n < 2; n++) {
                     var File = new TSelectionsFile(FileNames[n], 1000);

@@ -348,7 +348,7 @@ namespace unitChanels
                 }
 
             }
-            catch (Exception) { flWorking = false; }
+            catch (Exception E) { EvroVio.TLog.Instance.WriteError("SelectionsSaver", "saving to " + FileName + " is stopped, " + E.Message, E); flWorking = false; }
         }
         private void SaveSelectionsPortion()
         {
