@@ -458,6 +458,7 @@ namespace EvroVio
                     Items_Process_Index++;
                 }
 
+                DateTime Deadline = DateTime.Now.AddSeconds(300);
                 for (; ; )
                 {
                     TItem Item = this.Items[ProcessIndex];
@@ -486,6 +487,8 @@ namespace EvroVio
                             Lock.Unlock();
                         }
                     }
+                    if (DateTime.Now > Deadline)
+                        throw new TimeoutException("ESNProcessor searching timeout");
                 }
             }
         }
