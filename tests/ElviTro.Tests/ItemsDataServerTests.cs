@@ -154,6 +154,13 @@ namespace ElviTro.Tests {
                 C.WriteInt(41); C.WriteText("+79990009999", Encoding.ASCII); C.WriteText("Call the clinic", Win);
                 Assert.Equal(1, C.ReadInt());
             }
+            // the device's domains do not hold the expert's: the expert keeps its own
+            using (var C = new TItemsDataRawClient(Host.ItemsDataPort, false, DeviceID, "Station", "spass")) {
+                C.WriteInt(26); C.WriteText(ExpertID, Encoding.ASCII); C.WriteText("RU.IDS.Other", Win);
+                Assert.Equal(-1, C.ReadInt());
+                C.WriteInt(28); C.WriteText(ExpertID, Encoding.ASCII);
+                Assert.Equal("RU.IDS", C.ReadText(Win));
+            }
             for (int i = 0; i < 50; i++) {
                 using (var Client = new System.Net.WebClient())
                     if (Client.DownloadString("http://127.0.0.1:" + Host.MISPort + "/SMS/sent").Contains("Call the clinic")) return;

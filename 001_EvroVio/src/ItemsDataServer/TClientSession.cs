@@ -1749,7 +1749,9 @@ public class TClientSession
                 string ItemDomains = ReadDecryptedOptionalText(Encoding.GetEncoding(1251), Password);
                 try
                 {
-                  if (SetItemDomains(ItemGUID, ItemDomains))
+                  // the item and its new domains must lie within the client's own access domains
+                  TDomains AccessDomains = new TDomains(GetAccessDomains(ExpertGUID));
+                  if (AccessDomains.CheckAccess(new TDomains(Server.Provider.GetItemDomains(ItemGUID)), false) && AccessDomains.CheckAccess(new TDomains(ItemDomains), false) && SetItemDomains(ItemGUID, ItemDomains))
                     TConnection.Connection_WriteDescriptor(Connection, 1);
                   else
                     TConnection.Connection_WriteDescriptor(Connection, -1);
