@@ -132,7 +132,7 @@ namespace ElviTro.Tests {
                 Zip.IsStreamOwner = false;
                 Zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("ecg.bin"));
                 Zip.Write(new byte[123], 0, 123);
-                for (int i = 0; i < 2000; i++) Zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("lead" + i + ".txt"));
+                for (int i = 0; i < 6000; i++) Zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("lead" + i + ".txt"));
             }
             using (var R = Request("POST", "/Jobs/Convert", DeviceID, "wpass", Job.ToArray(), false, null, "1", "ECG.Convert")) {
                 var S = R.GetResponseStream();
